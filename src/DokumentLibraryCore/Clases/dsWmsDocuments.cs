@@ -1,0 +1,98 @@
+#pragma warning disable 1591
+
+using System;
+
+namespace DokumentLibraryCore {
+    
+    
+    /// <summary>
+    ///Represents a strongly typed in-memory cache of data.
+    ///</summary>
+    [global::System.Serializable()]
+    [global::System.ComponentModel.DesignerCategoryAttribute("code")]
+    [global::System.ComponentModel.ToolboxItem(true)]
+    [global::System.Xml.Serialization.XmlSchemaProviderAttribute("GetTypedDataSetSchema")]
+    [global::System.Xml.Serialization.XmlRootAttribute("dsWmsDocuments")]
+    [global::System.ComponentModel.Design.HelpKeywordAttribute("vs.data.DataSet")]
+    public partial class dsWmsDocuments : global::System.Data.DataSet {
+        
+        private dsSchematyImportu.ImportSchematRow schema;
+
+        public void uruchomSchemat(dsSchematyImportu.ImportSchematRow schemat, bool pokażForm = false, string parms = "")
+        {
+            if (schemat.Isc_Kierunek == 0)
+            {
+
+                getFromDb(schemat, parms);
+
+                foreach (WmsDocumentsRow row in this.WmsDocuments)
+                {
+                    try
+                    {
+                        dsSchematyImportu.ImportResoult rezImport = saveToERP(row, schemat);
+
+                            if (rezImport!=null && rezImport.Id > 0)
+                            {
+                                dsSchematyImportu.updateAfterImport(row.Id, rezImport, schemat);
+                                if (Erp.ERP.ResultsList != null)
+                                {
+                                    Erp.ERP.ResultsList.AddInfo(row.Id, 0, row.NumberString, rezImport.Numer, 0);
+
+                                }
+                            }
+                       
+
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Message("Bład podczas importu WMS :" + e);
+                        if (Erp.ERP.ResultsList != null)
+                        {
+                            Erp.ERP.ResultsList.AddInfo(row.Id, 0 , row.NumberString, e.Message, 1);
+                        }
+                    }
+
+                }
+            }
+        }
+
+        public void getLinesFromDb(int DocId)
+        {
+            Erp.PolaczRemoteSql(schema);
+            string selectCmd = schema.Isc_ImpElemQuery + " where DocumentId = " + DocId;
+            var ordersDA = new System.Data.SqlClient.SqlDataAdapter(selectCmd, Erp.remoteConn);
+
+            this.WmsLines.Clear();
+            try
+            {
+                ordersDA.Fill(this.WmsLines);
+            }
+            catch (Exception ex)
+            {
+
+            }
+        }
+
+        public virtual dsSchematyImportu.ImportResoult saveToERP(WmsDocumentsRow row, dsSchematyImportu.ImportSchematRow schemat)
+        {
+            return null;
+        }
+
+        public void getFromDb(dsSchematyImportu.ImportSchematRow schemat, string parms = "")
+        {
+            this.schema = schemat;
+            var ordersDA = dsSchematyImportu.getNagFromDB(schemat, parms);
+
+            this.WmsDocuments.Clear();
+            try
+            {
+                ordersDA.Fill(this.WmsDocuments);
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}
+
+#pragma warning restore 1591
