@@ -1,0 +1,49 @@
+// Zamiennik biblioteki PosPrintingHelper (producenta; stand-in for PosPrintingHelper): transliteracja polskich
+// znaków i "drukarka" jako katalog kolejki — drukarka to urządzenie, więc plik trafia do folderu o jej nazwie.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace PosPrintingHelper
+{
+#pragma warning disable CS8981 // nazwa klasy jak w wywołaniach
+    public static class tools
+#pragma warning restore CS8981
+    {
+        private const string Polskie = "ąćęłńóśźżĄĆĘŁŃÓŚŹŻ";
+        private const string Lacinskie = "acelnoszzACELNOSZZ";
+
+        /// <summary>Zamienia polskie litery na łacińskie odpowiedniki (null → null).</summary>
+        public static string usunPolskieZnaki(string tekst)
+        {
+            if (tekst == null) return null;
+            var sb = new StringBuilder(tekst);
+            for (int i = 0; i < sb.Length; i++)
+            {
+                int p = Polskie.IndexOf(sb[i]);
+                if (p >= 0) sb[i] = Lacinskie[p];
+            }
+            return sb.ToString();
+        }
+    }
+
+    public static class RawPrinterHelper
+    {
+        /// <summary>Katalog kolejki wydruków; każda drukarka ma w nim swój podkatalog.</summary>
+        public static string KatalogKolejki { get; set; } = Path.Combine(Path.GetTempPath(), "PosPrintingHelper");
+
+        /// <summary>Kopiuje plik do kolejki drukarki tyle razy, ile kopii (co najmniej raz); false gdy brak pliku.</summary>
+        public static bool SendFileToPrinter(string printerName, string filePath, int copies)
+        {
+            if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath)) return false;
+            string nazwa = new string((printerName ?? "").Select(c => "\\/:*?\"<>|".IndexOf(c) >= 0 || char.IsControl(c) ? '_' : c).ToArray());
+            string katalog = Path.Combine(KatalogKolejki, nazwa == "" ? "_" : nazwa);
+            Directory.CreateDirectory(katalog);
+            string znacznik = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + "_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            for (int i = 1; i <= Math.Max(1, copies); i++)
+                File.Copy(filePath, Path.Combine(katalog, znacznik + "_" + i + Path.GetExtension(filePath)));
+            return true;
+        }
+    }
+}
