@@ -1,17 +1,4 @@
 using DokumentLibraryCore;
-using DokumentLibraryCore.DsCrmTableAdapters;
-using DokumentLibraryCore.DsPanelProdukcjaTableAdapters;
-using iposlibend.ilogin;
-using iPosLib.Json;
-using iPosLib.Model;
-using iPosLib.Client;
-using iPosLib.Model.Contractor;
-using iPosLib.Model.Ksi;
-using iPosLib.Model.Product;
-using iPosLib.Model.Sales;
-using iPosLib.Model.SalesInfo;
-using iPosLib.Model.Stock;
-using IntegrationClients.Core;
 using System;
 using System.Collections.Generic;
 using Microsoft.Data.SqlClient;
@@ -39,7 +26,7 @@ namespace DokumentLibraryCore
         public dsRCP RCP = null;
         public dsPanelProdukcja PP = null;
         public dsProdOperacje ProdOperations = null;
-        public DocumentLibCore.dsWmsDocuments WMS = null;
+        public dsWmsDocuments WMS = null;
         public dsPracownicy Pracownicy = null;
         public dsKsiegowoscInterface ksiegowosc = null;
         public dsKsi ksi = null;
@@ -337,6 +324,10 @@ namespace DokumentLibraryCore
                 else if (schemat.Isc_Rodzaj == (int)DokumentLibraryCore.dsSchematyImportu.RodzajSchematu.WMS)
                 {
                     WMS.uruchomSchemat(schemat, pokazform, parms, impRecordId);
+                }
+                else if (schemat.Isc_Rodzaj == (int)DokumentLibraryCore.dsSchematyImportu.RodzajSchematu.Platnosci)
+                {
+                    Integracje.SchematDispatcher.SprobujWykonac(new Integracje.SchematKontekst(this, schemat) { Dokument = dokument }, schemat.Isc_Kierunek, parms, impRecordId, out ret);
                 }
             }
             catch (Exception schemEx)

@@ -41,6 +41,12 @@ namespace DokumentLibraryCore
             Results.Add(line);
         }
 
+        /// <summary>Wiersz wyniku bez nowego Id i informacji dodatkowej.</summary>
+        public void AddInfo(int ObjId, int ObjElem, string ObjName, string msg, int err)
+        {
+            AddInfo(ObjId, ObjElem, ObjName, msg, 0, "", err);
+        }
+
         /// <summary>
         /// Skrót na <see cref="AddInfo"/>: przekłada dsSchematyImportu.ImportResoult
         /// (Numer, Id, ErrStatus, ErrMsg, AfterQueryError) na wiersz wyniku.

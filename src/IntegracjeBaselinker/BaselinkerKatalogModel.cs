@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DokumentLibraryCore.Integracje.Baselinker.Mapowanie;
 using IntegrationClients.Http;
 
 namespace DokumentLibraryCore.Integracje.Baselinker

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DokumentLibraryCore.Dokumenty;
 using IntegrationClients.Baselinker;
 using IntegrationClients.Http;
 

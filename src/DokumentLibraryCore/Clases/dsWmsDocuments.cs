@@ -18,7 +18,7 @@ namespace DokumentLibraryCore {
         
         private dsSchematyImportu.ImportSchematRow schema;
 
-        public void uruchomSchemat(dsSchematyImportu.ImportSchematRow schemat, bool pokażForm = false, string parms = "")
+        public void uruchomSchemat(dsSchematyImportu.ImportSchematRow schemat, bool pokażForm = false, string parms = "", int impRecordId = 0)
         {
             if (schemat.Isc_Kierunek == 0)
             {
@@ -27,6 +27,7 @@ namespace DokumentLibraryCore {
 
                 foreach (WmsDocumentsRow row in this.WmsDocuments)
                 {
+                    if (impRecordId > 0 && row.Id != impRecordId) continue;
                     try
                     {
                         dsSchematyImportu.ImportResoult rezImport = saveToERP(row, schemat);
@@ -60,7 +61,7 @@ namespace DokumentLibraryCore {
         {
             Erp.PolaczRemoteSql(schema);
             string selectCmd = schema.Isc_ImpElemQuery + " where DocumentId = " + DocId;
-            var ordersDA = new System.Data.SqlClient.SqlDataAdapter(selectCmd, Erp.remoteConn);
+            var ordersDA = new Microsoft.Data.SqlClient.SqlDataAdapter(selectCmd, Erp.remoteConn);
 
             this.WmsLines.Clear();
             try

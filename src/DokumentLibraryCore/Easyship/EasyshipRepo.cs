@@ -228,7 +228,7 @@ UPDATE dbo.EasyshipZamowienia
         }
 
         public void Log(int? eszId, int? trnId, string operacja, string url,
-                        int? httpStatus, string request, string response, string blad)
+                        int? httpStatus, string request, string response, string blad = null)
         {
             try
             {

@@ -215,6 +215,19 @@ namespace DokumentLibraryCore.Integracje
             }
         }
 
+        /// <summary>Wartość kursora klucza; brak, pusty albo zepsuty JSON — null.</summary>
+        public static string OdczytajKursor(string json, string klucz)
+        {
+            try
+            {
+                return string.IsNullOrWhiteSpace(json) ? null : (string)ParsujKursory(json)[klucz];
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
+
         /// <summary>
         /// Czysta funkcja na słowniku kursorów (testowalna bez bazy).
         /// Pusty/zepsuty JSON traktowany jak pusty słownik.

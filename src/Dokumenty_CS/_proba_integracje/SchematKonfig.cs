@@ -91,6 +91,8 @@ namespace DokumentLibraryCore.Integracje
             return _parametry.TryGetValue(klucz, out var v) && v != "";
         }
 
+        public string Tekst(string klucz) => Tekst(klucz, "");
+
         public string Tekst(string klucz, string domyslna)
         {
             return _parametry.TryGetValue(klucz, out var v) && v != "" ? v : domyslna;

@@ -16,6 +16,9 @@ namespace DokumentLibraryCore.Integracje.Baselinker
     /// </summary>
     public sealed class BlOrdersRepo
     {
+        /// <summary>Stany zamówienia w blOrders.Stan: 0 nowe, 3 błąd — oba do ponownego przetworzenia.</summary>
+        public const byte StanPrzetworzony = 1, StanSprzedane = 2, StanBlad = 3, StanAnulowane = 4;
+
         private readonly Func<SqlConnection> _polaczenie;
         private readonly bool _zamykaj;
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
-using DokumentLibraryCore.Integracje.IPOS;
-using DokumentLibraryCore.Integracje.Baselinker.API;
 using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
 

@@ -1,10 +1,6 @@
-using DokumentLibraryCore.Integracje.IPOS;
-using DokumentLibraryCore.Konfiguracja;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DokumentLibraryCore.Commons;
 using Microsoft.Data.SqlClient;
-using DokumentLibraryCore.Integracje.Baselinker.API;
 
 namespace DokumentLibraryCore.Integracje.Baselinker
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using DokumentLibraryCore.Baza;
 using IntegrationClients.Baselinker;
 using IntegrationClients.Http;
 using Microsoft.Data.SqlClient;

@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.SqlClient;
+using Serwisy;
+using Xunit;
+
+namespace DokumentLibraryCore.Tests
+{
+    /// <summary>Testy silnika idą po kolei: Erp.ERP, Erp.conn i rejestr handlerów są statyczne.</summary>
+    [CollectionDefinition(Srodowisko.Kolekcja, DisableParallelization = true)]
+    public class KolekcjaSilnika
+    {
+    }
+
+    /// <summary>
+    /// Świeże stanowisko jak przy starcie programu: serwer SQL ze skryptami i danymi startowymi, usługi
+    /// zewnętrzne z seed.json (konta wskazują na ich adres) i aktywny ErpOptima połączony z bazą.
+    /// </summary>
+    public sealed class Srodowisko : IDisposable
+    {
+        public const string Kolekcja = "Silnik";
+
+        public static readonly string Repo = ZnajdzRepo();
+
+        static Srodowisko()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
+        public SerwerSql.SerwerSql Sql { get; }
+        public WebApplication Serwisy { get; }
+        public string AdresSerwisow { get; }
+        public ErpZastepczy.ErpOptima Erp { get; }
+
+        public Srodowisko()
+        {
+            Sql = SerwerSql.SerwerSql.Start(0, null, Sciezka("stubs/Erp/optima.sql"), Sciezka("sql/integracje-wspolne.sql"),
+                Sciezka("examples/IntegratorDokumentu/seed.sql"));
+            Serwisy = SerwisyHost.Start(0, Sciezka("stubs/Serwisy/seed.json"));
+            AdresSerwisow = SerwisyHost.Adres(Serwisy);
+            Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET Ikn_BaseUrl = REPLACE(Ikn_BaseUrl, 'http://127.0.0.1:5080', '" + AdresSerwisow + "')");
+            Erp = new ErpZastepczy.ErpOptima(Sql.ConnectionString());
+            Erp.Aktywuj();
+            Erp.PolaczSql();
+        }
+
+        public static string Sciezka(string wzgledna) => Path.Combine(Repo, wzgledna);
+
+        /// <summary>Polecenie na osobnym połączeniu; wynik pierwszej kolumny pierwszego wiersza.</summary>
+        public object Wykonaj(string sql)
+        {
+            using var conn = new SqlConnection(Sql.ConnectionString());
+            conn.Open();
+            using var cmd = new SqlCommand(sql, conn);
+            return cmd.ExecuteScalar();
+        }
+
+        public void Dispose()
+        {
+            Erp.LogOut();
+            global::DokumentLibraryCore.Erp.ERP = null;
+            SqlConnection.ClearAllPools();
+            Serwisy.StopAsync().GetAwaiter().GetResult();
+            Sql.Dispose();
+        }
+
+        private static string ZnajdzRepo()
+        {
+            var katalog = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(katalog.FullName, "DokumentLibraryCore.sln")))
+            {
+                katalog = katalog.Parent;
+            }
+            return katalog.FullName;
+        }
+    }
+}
