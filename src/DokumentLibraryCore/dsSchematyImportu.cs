@@ -62,7 +62,11 @@ namespace DokumentLibraryCore {
             var da = new SqlDataAdapter("SELECT * FROM dbo.ImportSchematExt WHERE Isc_Id = @id", Erp.conn);
             da.SelectCommand.Parameters.Add("@id", SqlDbType.Int).Value = id;
             da.Fill(ds.ImportSchemat);
-            return ds.ImportSchemat.Count > 0 ? ds.ImportSchemat[0] : null;
+            if (ds.ImportSchemat.Count == 0) {
+                Log.LogAdd("Brak schematu o Isc_Id " + id + " w dbo.ImportSchematExt.", 4);
+                return null;
+            }
+            return ds.ImportSchemat[0];
         }
 
         /// <summary>Parametry uruchomienia schematu (warunek dokładany do zapytania nagłówków); null = brak.</summary>
