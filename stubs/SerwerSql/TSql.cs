@@ -627,8 +627,8 @@ sealed class Tlumacz : TSqlFragmentVisitor
         RightFunctionCall r => () => "prawy(" + string.Join(", ", r.Parameters.Select(E)) + ")",
         FunctionCall c => Funkcja(c),
         ParameterlessCall { ParameterlessCallType: ParameterlessCallType.CurrentTimestamp } => () => "getdate()",
-        CastCall c => () => Rzutuj(E(c.Parameter), Silnik.TypZ(c.DataType)),
-        ConvertCall c => () => Rzutuj(E(c.Parameter), Silnik.TypZ(c.DataType)),
+        CastCall c => () => Rzutuj(E(c.Parameter), Silnik.TypZ(c.DataType), Typuj(c.Parameter)),
+        ConvertCall c => () => Rzutuj(E(c.Parameter), Silnik.TypZ(c.DataType), Typuj(c.Parameter)),
         BinaryExpression { BinaryExpressionType: BinaryExpressionType.Add } b => () => Typuj(b)?.Tekstowy == true ? "(" + E(b.FirstExpression) + " || " + E(b.SecondExpression) + ")" : T(b),
         BooleanComparisonExpression b => () => Porownanie(b),
         ColumnReferenceExpression c when c.MultiPartIdentifier?.Count > 2 => () => string.Join(".", c.MultiPartIdentifier.Identifiers.TakeLast(2).Select(x => Q(x.Value))),
@@ -661,14 +661,16 @@ sealed class Tlumacz : TSqlFragmentVisitor
         };
     }
 
-    static string Rzutuj(string x, Typ t) => t.Nazwa switch
+    /// <summary>Rzutowanie; decimal na tekst z jego skalą, jak w SQL Server (118.00, nie 118).</summary>
+    static string Rzutuj(string x, Typ t, Typ z) => t.Nazwa switch
     {
         "int" or "bigint" or "smallint" or "tinyint" or "bit" => $"CAST({x} AS INTEGER)",
         "decimal" or "money" or "smallmoney" => $"round(CAST({x} AS REAL), {t.Skala})",
         "float" or "real" => $"CAST({x} AS REAL)",
         "datetime" or "datetime2" or "date" or "smalldatetime" => $"rzutuj_date({x}, '{t.Nazwa}')",
         "varbinary" or "binary" => $"CAST({x} AS BLOB)",
-        _ => t.Dlugosc > 0 ? $"substr(CAST({x} AS TEXT), 1, {t.Dlugosc})" : $"CAST({x} AS TEXT)"
+        _ => z?.Nazwa is "decimal" or "money" ? Rzutuj($"printf('%.{z.Skala}f', {x})", t, null)
+            : t.Dlugosc > 0 ? $"substr(CAST({x} AS TEXT), 1, {t.Dlugosc})" : $"CAST({x} AS TEXT)"
     };
 
     string Zwrot(SelectElement e) => e is SelectScalarExpression { Expression: ColumnReferenceExpression c } x
