@@ -130,14 +130,6 @@ namespace DokumentLibraryCore {
                 ("Isc_Parm3", typeof(string), ""), ("Isc_Parm4", typeof(string), ""), ("Isc_ImpNagQuery", typeof(string), ""),
                 ("Isc_ImpElemQuery", typeof(string), ""), ("Isc_Eksport", typeof(string), "")) {
             }
-
-            protected override DataTable CreateInstance() {
-                return new ImportSchematDataTable();
-            }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) {
-                return new ImportSchematRow(builder);
-            }
         }
 
         public class ImportSchematRow : WierszTypowany {

@@ -41,14 +41,6 @@ namespace DokumentLibraryCore {
             public void AddTowaryRow(TowaryRow row) {
                 Rows.Add(row);
             }
-
-            protected override DataTable CreateInstance() {
-                return new TowaryDataTable();
-            }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) {
-                return new TowaryRow(builder);
-            }
         }
 
         public class TowaryRow : WierszTypowany {

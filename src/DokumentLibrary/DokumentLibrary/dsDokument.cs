@@ -120,14 +120,6 @@ namespace DokumentLibraryCore {
             public void AddElementsRow(ElementsRow row) {
                 Rows.Add(row);
             }
-
-            protected override DataTable CreateInstance() {
-                return new ElementsDataTable();
-            }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) {
-                return new ElementsRow(builder);
-            }
         }
 
         public class ElementsRow : WierszTypowany {
@@ -169,14 +161,6 @@ namespace DokumentLibraryCore {
             public void AddTaxSummaryRow(TaxSummaryRow row) {
                 Rows.Add(row);
             }
-
-            protected override DataTable CreateInstance() {
-                return new TaxSummaryDataTable();
-            }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) {
-                return new TaxSummaryRow(builder);
-            }
         }
 
         public class TaxSummaryRow : WierszTypowany {
@@ -211,14 +195,6 @@ namespace DokumentLibraryCore {
 
             public void AddNaglowkiRow(NaglowkiRow row) {
                 Rows.Add(row);
-            }
-
-            protected override DataTable CreateInstance() {
-                return new NaglowkiDataTable();
-            }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) {
-                return new NaglowkiRow(builder);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Reflection;
 
 namespace DokumentLibraryCore {
 
@@ -35,6 +36,14 @@ namespace DokumentLibraryCore {
 
         protected override Type GetRowType() {
             return typeof(TRow);
+        }
+
+        protected override DataTable CreateInstance() {
+            return (DataTable)Activator.CreateInstance(GetType());
+        }
+
+        protected override DataRow NewRowFromBuilder(DataRowBuilder builder) {
+            return (DataRow)Activator.CreateInstance(typeof(TRow), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { builder }, null);
         }
     }
 
