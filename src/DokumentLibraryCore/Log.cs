@@ -95,7 +95,7 @@ namespace DokumentLibraryCore
             {
                 path = AppDomain.CurrentDomain.BaseDirectory;
             }
-            path += "\\Logs";
+            path = System.IO.Path.Combine(path, "Logs");
 
             if (!System.IO.Directory.Exists(path))
             {
@@ -106,7 +106,7 @@ namespace DokumentLibraryCore
                 FileName = "ServiceLog";
 
 
-            string filepath = path + "\\" + FileName + "_" +  DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt";   //Text File Name
+            string filepath = System.IO.Path.Combine(path, FileName + "_" +  DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt");   //Text File Name
             if (!System.IO.File.Exists(filepath))
             {
                 using (System.IO.StreamWriter sw = System.IO.File.CreateText(filepath))

@@ -79,7 +79,9 @@ namespace DokumentLibraryCore {
                     writer.WriteLine(outputLine);
                 }
                 writer.Close();
-                this.setNagasExported(Erp.conn, this.TrNId, this.Zaznaczenia);
+                if (markasexported) {
+                    this.setNagasExported(Erp.conn, this.TrNId, this.Zaznaczenia);
+                }
             }
         }
         public static void readKolektor(string filePath, int kodIdx, int iloscIdx, int cenaIdx, int NazwaIdx,int nrdokIx, bool CenaWGroszach, bool showConfirmation, string numerTxtDokumentu, string sciezkaWyjscia, bool MarkExported, DocFormInterface docForm) {
@@ -90,9 +92,9 @@ namespace DokumentLibraryCore {
             string nrdok = "";
             foreach (string fline in lines) {
                 string[] tab = fline.Split(',');
-                if (nrdokIx >= 0) {
-                    string Idno = numerTxtDokumentu + "_" + tab[nrdokIx].Trim();
-                    if (nrdok != Idno) {
+                if (nrdokIx >= 0 || doc == null) {
+                    string Idno = nrdokIx >= 0 ? numerTxtDokumentu + "_" + tab[nrdokIx].Trim() : "";
+                    if (nrdok != Idno || doc == null) {
                         if (doc != null) {
                             dokumenty.Add(doc);
                         }
@@ -242,7 +244,6 @@ namespace DokumentLibraryCore {
             string um = this.getParametrPCMLine("Jm", line);
             if (um != "") {
                 row.UnitOfMeasure = um;
-                row.Code = um;
             }
 
             string stVat = this.getParametrPCMLine("Vat", line);
@@ -256,7 +257,7 @@ namespace DokumentLibraryCore {
             string stIlosc = this.getParametrPCMLine("Ilosc", line);
             if (stIlosc != "") {
                 try {
-                    row.InvoiceQuantity = decimal.Parse(stIlosc);
+                    row.InvoiceQuantity = decimal.Parse(stIlosc, System.Globalization.CultureInfo.InvariantCulture);
                 } catch {
 
                 }
@@ -492,8 +493,8 @@ namespace DokumentLibraryCore {
             using (var proc = System.Diagnostics.Process.Start(procInfo)) {
                 if (waitForExit) {
                     proc.WaitForExit();
+                    ret = proc.ExitCode;
                 }
-                ret = proc.ExitCode;
             }
             return ret;
 
@@ -572,6 +573,9 @@ namespace DokumentLibraryCore {
         /// Oznaczenie w Optimie eksportu nagłówków dokumentów.
         /// </summary>
         public void setNagasExported(Microsoft.Data.SqlClient.SqlConnection conn, int TrNId, string Zaznaczenia) {
+            if (TrNId == 0 && string.IsNullOrEmpty(Zaznaczenia)) {
+                return;
+            }
             string query = "update CDN.TraNag set TrN_TS_Export = CURRENT_TIMESTAMP ";
             if (TrNId != 0) {
                 query = query + " where TrN_TrNId=\t" + TrNId.ToString();

@@ -86,11 +86,11 @@ namespace DokumentLibraryCore
                 } 
                 if (templatePath.Length < 2)
                 {
-                    templatePath = folder + @"\wzor.prn";
+                    templatePath = Path.Combine(folder, "wzor.prn");
                 }
                 else if (!File.Exists(templatePath))
                 {
-                    templatePath = folder + @"\" + templatePath; 
+                    templatePath = Path.Combine(folder, templatePath);
                 }
                 if (File.Exists(templatePath))
                 {
@@ -287,7 +287,7 @@ namespace DokumentLibraryCore
                     sourceText = Regex.Replace(sourceText, @"\[\[[^\[\]]*\]\]", ""); 
 
                     fileCount ++; // licznik obok Ticks, bo pliki tworzone w jednym ticku dostawały tę samą nazwę
-                    string tempPath = folder + @"\tmp_" + DateTime.Now.Ticks.ToString() + fileCount.ToString() + ".prn";
+                    string tempPath = Path.Combine(folder, "tmp_" + DateTime.Now.Ticks.ToString() + fileCount.ToString() + ".prn");
                     var encoding1250 = Encoding.GetEncoding(1250, new EncoderReplacementFallback(""), new DecoderReplacementFallback(""));
                // tworzenie pliku
                     File.WriteAllText (tempPath, sourceText, encoding1250); 
