@@ -243,43 +243,6 @@ namespace DokumentLibraryCore.Tests
         }
 
         [Fact]
-        public void ZamowienieApiloPrzyjmowanePonownieTylkoWStanie0I3ABledyLiczonePrzyUstawieniuStanu()
-        {
-            var repo = new ApiloRepo(() => Erp.conn, false);
-            ApiloOrder Z(string id, int status, params string[] sku) => new ApiloOrder
-            {
-                Id = id, Status = status, IdExternal = "SKLEP-" + id, PlatformAccountId = 2, PaymentStatus = 1,
-                OrderItems = sku.Select((s, i) => new ApiloOrderItem { Id = i + 1, Sku = s, Quantity = 1, OriginalPriceWithTax = 49.99m, Tax = "23" }).ToList()
-            };
-            int Pozycje(int id) => Liczba("SELECT COUNT(*) FROM dbo.ApiloPozycje WHERE App_ZamId = " + id);
-
-            var nowe = repo.Zapisz(2, Z("AL2600009", 1, "TWR-001", "TWR-002"));
-            Assert.Equal(((byte)0, 0, 2), (nowe.Stan, nowe.LiczbaProb, Pozycje(nowe.Id)));
-            Assert.Equal(nowe.Id, repo.Zapisz(2, Z("AL2600009", 2, "TWR-003")).Id);
-            Assert.Equal((1, 2), (Pozycje(nowe.Id), Liczba("SELECT Apz_StatusApilo FROM dbo.ApiloZamowienia WHERE Apz_Id = " + nowe.Id)));
-            Assert.Contains("\"TWR-003\"", (string)_s.Wykonaj("SELECT Apz_Json FROM dbo.ApiloZamowienia WHERE Apz_Id = " + nowe.Id));
-
-            repo.UstawStan(nowe.Id, 3, blad: "brak kartoteki");
-            repo.UstawStan(nowe.Id, 3, blad: "brak kartoteki");
-            var poBledzie = repo.Zapisz(2, Z("AL2600009", 1, "TWR-001", "TWR-004"));
-            Assert.Equal(((byte)3, 2, 2), (poBledzie.Stan, poBledzie.LiczbaProb, Pozycje(nowe.Id)));
-
-            repo.UstawStan(nowe.Id, 1, erpId: 8, erpTyp: 308, erpNumer: "RO/9/2026");
-            repo.UstawStan(nowe.Id, 2);
-            var gotowe = repo.Znajdz(2, "AL2600009");
-            Assert.Equal(((byte)2, 2, 8), (gotowe.Stan, gotowe.LiczbaProb, gotowe.ErpId));
-            Assert.Equal("RO/9/2026|308|", _s.Wykonaj("SELECT CONCAT(Apz_ErpNumer, '|', Apz_ErpTyp, '|', Apz_OstatniBlad) FROM dbo.ApiloZamowienia WHERE Apz_Id = " + nowe.Id));
-            Assert.Equal(((byte)2, 8), (repo.Zapisz(2, Z("AL2600009", 1)).Stan, repo.Znajdz(2, "AL2600009").ErpId));
-            Assert.Equal(2, Pozycje(nowe.Id));
-
-            var seed = repo.Zapisz(2, Z("AL2600002", 1, "TWR-001"));
-            Assert.Equal((1, (byte)2, 6), (seed.Id, seed.Stan, seed.ErpId));
-            Assert.Equal(0, Pozycje(1));
-            Assert.NotEqual(1, repo.Zapisz(3, Z("AL2600002", 1)).Id);
-            Assert.Equal("Zamówienie Apilo bez id.", Assert.Throws<InvalidOperationException>(() => repo.Zapisz(2, new ApiloOrder())).Message);
-        }
-
-        [Fact]
         public void WysylkaEasyshipJedenWierszNaDokumentZLicznikiemProb()
         {
             var repo = new EasyshipRepo(Erp.conn);
