@@ -144,7 +144,7 @@ namespace DokumentLibraryCore.Easyship
             zz.Opcje["TypDokumentu"] = k.Parametr("TypDokumentu", "306");
             foreach (var r in realizacje.Where(r => r.IloscZrealizowana > 0))
             {
-                zz.Pozycje.Add(new PozycjaZamowieniaZewnetrznego { ZewnetrznyId = r.TrEId.ToString(), Kod = r.TwrKod, Ilosc = r.IloscZrealizowana });
+                zz.Pozycje.Add(new PozycjaZamowieniaZewnetrznego { ZewnetrznyId = r.TrEId.ToString(), Kod = r.TwrKod, Ean = r.TwrKod, Ilosc = r.IloscZrealizowana });
             }
             if (zz.Pozycje.Count == 0)
             {

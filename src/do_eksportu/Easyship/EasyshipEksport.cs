@@ -123,6 +123,8 @@ namespace DokumentLibraryCore.Easyship
                 if (znaleziony != null)
                 {
                     repo.OznaczWyslane(istniejace.Id, znaleziony.Value, null);
+                    repo.ZapiszPozycje(istniejace.Id, zamowienie.EspOrderLines);
+                    dsSchematyImportu.updateAfterImport(trnId, new dsSchematyImportu.ImportResoult(znaleziony.Value, numer, 0) { ErrMsg = "" }, _schemat);
                     Wynik(trnId, numer, "Zamówienie było już w EasyShip (poprzednia próba niepewna) — przejęto id", znaleziony.Value);
                     return true;
                 }
