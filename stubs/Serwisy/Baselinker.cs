@@ -63,7 +63,9 @@ namespace Serwisy
                     ["getOrderStatusList"] = p => new JObject { ["statuses"] = _seed["statuses"] ?? new JArray() },
                     ["getOrderSources"] = p => new JObject { ["sources"] = _seed["sources"] ?? new JObject() },
                     ["getCouriersList"] = p => new JObject { ["couriers"] = _seed["couriers"] ?? new JArray() },
-                    ["getInventoryPriceGroups"] = p => new JObject { ["price_groups"] = _seed["price_groups"] ?? new JArray() },
+                    // Konto bez grup cen (bez modułu magazynu BL, brak "price_groups" w danych) — błąd metody.
+                    ["getInventoryPriceGroups"] = p => new JObject { ["price_groups"] = _seed["price_groups"]
+                        ?? throw new BladBl("ERROR_NO_ACCESS", "No access to price groups of the BaseLinker storage") },
                     ["getOrders"] = p => new JObject
                     {
                         ["orders"] = new JArray(_zamowienia
