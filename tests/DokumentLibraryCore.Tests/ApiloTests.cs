@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using DokumentLibraryCore.Integracje;
 using DokumentLibraryCore.Integracje.Apilo;
@@ -46,14 +45,7 @@ namespace DokumentLibraryCore.Tests
         private object[] Tokeny() => new[] { "Ikn_AccessToken", "Ikn_RefreshToken", "Ikn_AuthCode" }
             .Select(k => _s.Wykonaj("SELECT " + k + " FROM dbo.ApiIntegracjeKonta WHERE Ikn_Id = 2")).ToArray();
 
-        /// <summary>Pierwszy wiersz zapytania jako wartości rozdzielone '|'.</summary>
-        private string Wiersz(string sql)
-        {
-            using var conn = Polaczenie();
-            conn.Open();
-            using var r = new SqlCommand(sql, conn).ExecuteReader();
-            return r.Read() ? string.Join("|", Enumerable.Range(0, r.FieldCount).Select(i => Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture))) : null;
-        }
+        private string Wiersz(string sql) => _s.Wiersze(sql);
 
         private string Zamowienie(string apiloId, string kolumny) =>
             Wiersz("SELECT " + kolumny + " FROM dbo.ApiloZamowienia WHERE Apz_ApiloId = '" + apiloId + "'");

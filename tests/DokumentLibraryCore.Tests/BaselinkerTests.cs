@@ -30,17 +30,7 @@ namespace DokumentLibraryCore.Tests
         private void Parametry(int id, string parm1, string parm2 = null) =>
             _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_Parm1 = '" + parm1 + "', Isc_Parm2 = " + (parm2 == null ? "NULL" : "'" + parm2 + "'") + " WHERE Isc_Id = " + id);
 
-        /// <summary>Wiersze zapytania: kolumny przez ':', wiersze przez '|'.</summary>
-        private string Wiersze(string sql)
-        {
-            using var conn = new SqlConnection(_s.Sql.ConnectionString());
-            conn.Open();
-            using var r = new SqlCommand(sql, conn).ExecuteReader();
-            var wiersze = new List<string>();
-            while (r.Read())
-                wiersze.Add(string.Join(":", Enumerable.Range(0, r.FieldCount).Select(i => Convert.ToString(r.GetValue(i), System.Globalization.CultureInfo.InvariantCulture))));
-            return string.Join("|", wiersze);
-        }
+        private string Wiersze(string sql) => _s.Wiersze(sql, ":", "|");
 
         /// <summary>Stan usługi Baselinker tym samym wywołaniem, co klient (connector.php, method + parameters).</summary>
         private JObject Bl(string metoda, string parametry)

@@ -31,17 +31,7 @@ namespace DokumentLibraryCore.Tests
         private void Jeden(int schemat, int trnId) =>
             _s.Erp.uruchomSchemat(dsSchematyImportu.getSchemat(schemat), null, null, false, false, true, true, "", trnId);
 
-        /// <summary>Wiersze zapytania jako tekst: kolumny po '|', wiersze po ','.</summary>
-        private string Wiersze(string sql)
-        {
-            using var conn = new SqlConnection(_s.Sql.ConnectionString());
-            conn.Open();
-            using var r = new SqlCommand(sql, conn).ExecuteReader();
-            var wiersze = new List<string>();
-            while (r.Read())
-                wiersze.Add(string.Join("|", Enumerable.Range(0, r.FieldCount).Select(i => Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture))));
-            return string.Join(",", wiersze);
-        }
+        private string Wiersze(string sql) => _s.Wiersze(sql);
 
         private string Wiersz(string kolumny, int trnId) => Wiersze("SELECT " + kolumny + " FROM dbo.EasyshipZamowienia WHERE Esz_TrNId = " + trnId);
 

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.SqlClient;
@@ -55,6 +58,20 @@ namespace DokumentLibraryCore.Tests
             conn.Open();
             using var cmd = new SqlCommand(sql, conn);
             return cmd.ExecuteScalar();
+        }
+
+        /// <summary>Wiersze zapytania jako tekst: wartości rozdzielone <paramref name="kolumny"/>, wiersze <paramref name="wiersze"/>.</summary>
+        public string Wiersze(string sql, string kolumny = "|", string wiersze = ",")
+        {
+            using var conn = new SqlConnection(Sql.ConnectionString());
+            conn.Open();
+            using var r = new SqlCommand(sql, conn).ExecuteReader();
+            var wynik = new List<string>();
+            while (r.Read())
+            {
+                wynik.Add(string.Join(kolumny, Enumerable.Range(0, r.FieldCount).Select(i => Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture))));
+            }
+            return string.Join(wiersze, wynik);
         }
 
         public void Dispose()
