@@ -6,7 +6,6 @@ using System.Net.Http;
 using DokumentLibraryCore.Integracje;
 using DokumentLibraryCore.Integracje.Baselinker;
 using IntegrationClients.Baselinker;
-using Microsoft.Data.SqlClient;
 using Newtonsoft.Json.Linq;
 using Serwisy;
 using Xunit;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using DokumentLibraryCore.Easyship;
@@ -9,7 +8,6 @@ using DokumentLibraryCore.Integracje;
 using IntegrationClients.Easyship;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Serwisy;
 using Xunit;
