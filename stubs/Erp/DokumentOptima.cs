@@ -37,19 +37,14 @@ namespace ErpZastepczy
 
         public override void zapiszNumerListu(int erpId, string kurier, string nrListu, string linkSledzenia = null)
         {
-            using var cmd = Polecenie("UPDATE CDN.TraNag SET TrN_NrListu = @nr, TrN_Kurier = ISNULL(@k, TrN_Kurier), TrN_LinkSledzenia = ISNULL(@l, TrN_LinkSledzenia) WHERE TrN_TrNID = @id",
-                null, ("@nr", Utnij(nrListu, 100)), ("@k", Utnij(kurier, 100)), ("@l", Utnij(linkSledzenia, 400)), ("@id", erpId));
+            using var cmd = Polecenie("UPDATE CDN.TraNag SET TrN_NrListu = @nr WHERE TrN_TrNID = @id", null, ("@nr", Utnij(nrListu, 100)), ("@id", erpId));
             cmd.ExecuteNonQuery();
         }
 
         public override StatusDokumentuErp pobierzStatusDokumentu(int erpId)
         {
-            return Czytaj("SELECT TrN_NumerPelny, TrN_Bufor, TrN_Anulowany, TrN_NrListu FROM CDN.TraNag WHERE TrN_TrNID = @id", r => r.Read()
-                ? new StatusDokumentuErp
-                {
-                    ErpId = erpId, Istnieje = true, Numer = r.GetString(0), Zatwierdzony = Convert.ToInt32(r.GetValue(1)) == 0,
-                    Anulowany = Convert.ToInt32(r.GetValue(2)) != 0, NrListu = Str(r, 3)
-                }
+            return Czytaj("SELECT TrN_NumerPelny, TrN_Anulowany FROM CDN.TraNag WHERE TrN_TrNID = @id", r => r.Read()
+                ? new StatusDokumentuErp { ErpId = erpId, Istnieje = true, Numer = r.GetString(0), Anulowany = Convert.ToInt32(r.GetValue(1)) != 0 }
                 : new StatusDokumentuErp { ErpId = erpId }, ("@id", erpId));
         }
 
@@ -179,7 +174,7 @@ namespace ErpZastepczy
 
         // ---------------------------------------------------------------- PDF
 
-        /// <summary>Jednostronicowy PDF (Helvetica) z wierszami tekstu; znaki spoza ASCII bez polskich ogonków.</summary>
+        /// <summary>Jednostronicowy PDF (Helvetica) z wierszami tekstu; polskie litery bez ogonków, inne spoza ASCII jako '?'.</summary>
         private static byte[] Pdf(IEnumerable<string> wiersze)
         {
             var tresc = new StringBuilder("BT /F1 10 Tf 40 800 Td 14 TL\n");
@@ -207,16 +202,7 @@ namespace ErpZastepczy
             return Encoding.ASCII.GetBytes(pdf.ToString());
         }
 
-        private static string PdfTekst(string s)
-        {
-            var sb = new StringBuilder();
-            foreach (char c in s.Replace('ł', 'l').Replace('Ł', 'L').Normalize(NormalizationForm.FormD))
-            {
-                if (CharUnicodeInfo.GetUnicodeCategory(c) == UnicodeCategory.NonSpacingMark) continue;
-                if (c == '(' || c == ')' || c == '\\') sb.Append('\\');
-                sb.Append(c < 32 || c > 126 ? '?' : c);
-            }
-            return sb.ToString();
-        }
+        private static string PdfTekst(string s) => string.Concat(PosPrintingHelper.tools.usunPolskieZnaki(s)
+            .Select(c => c == '(' || c == ')' || c == '\\' ? "\\" + c : c < 32 || c > 126 ? "?" : c.ToString()));
     }
 }

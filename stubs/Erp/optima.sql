@@ -3,7 +3,7 @@
 CREATE SCHEMA CDN
 GO
 
--- Dokumenty handlowe. TrN_TypDokumentu: 302 FS, 305 PA, 306 WZ, 307 PZ, 308 RO ...; TrN_TypNB 1 netto, 2 brutto.
+-- Dokumenty handlowe. TrN_TypDokumentu: 302 FS, 305 PA, 306 WZ, 307 PZ, 308 RO ...
 CREATE TABLE CDN.TraNag (
     TrN_TrNID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     TrN_TypDokumentu int NOT NULL,
@@ -16,10 +16,8 @@ CREATE TABLE CDN.TraNag (
     TrN_DataOpe datetime NOT NULL,
     TrN_DataWys datetime NULL,
     TrN_Opis nvarchar(1000) NULL,
-    TrN_PodId int NULL,
     TrN_PodKod nvarchar(50) NULL,
     TrN_PodNazwa nvarchar(200) NULL,
-    TrN_PodmiotGLN nvarchar(20) NULL,
     TrN_PodNipKraj nvarchar(5) NULL,
     TrN_PodNipE nvarchar(20) NULL,
     TrN_OdbNazwa nvarchar(200) NULL,
@@ -30,9 +28,6 @@ CREATE TABLE CDN.TraNag (
     TrN_OdbTelefon nvarchar(50) NULL,
     TrN_OdbEmail nvarchar(150) NULL,
     TrN_FPlId int NULL,
-    TrN_TypNB int NOT NULL DEFAULT 2,
-    TrN_Korekta int NOT NULL DEFAULT 0,
-    TrN_ZwrIdOpt int NULL,
     TrN_Waluta nvarchar(5) NOT NULL DEFAULT 'PLN',
     TrN_MagId int NULL,
     TrN_RazemNetto decimal(18,2) NOT NULL DEFAULT 0,
@@ -41,8 +36,7 @@ CREATE TABLE CDN.TraNag (
     TrN_Anulowany tinyint NOT NULL DEFAULT 0,
     TrN_TS_Export datetime NULL,
     TrN_NrListu nvarchar(100) NULL,
-    TrN_Kurier nvarchar(100) NULL,
-    TrN_LinkSledzenia nvarchar(400) NULL
+    TrN_Kurier nvarchar(100) NULL
 )
 GO
 

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using IntegrationClients.Http;
@@ -124,7 +123,6 @@ namespace IntegrationClients.Apilo
     public sealed class ApiloShipment
     {
         public int Id { get; set; }
-        public string IdExternal { get; set; }
         public string Tracking { get; set; }
         public int? CarrierProviderId { get; set; }
         public string Media { get; set; }
@@ -135,7 +133,6 @@ namespace IntegrationClients.Apilo
         public int Id { get; set; }
         public string Key { get; set; }
         public string Name { get; set; }
-        public string Description { get; set; }
     }
 
     public sealed class ApiloIdentity
@@ -148,14 +145,12 @@ namespace IntegrationClients.Apilo
     {
         public int Id { get; set; }
         public int Type { get; set; }
-        public string Number { get; set; }
-        public string Media { get; set; }
     }
 
     public sealed class ApiloClient : IDisposable
     {
         /// <summary>Typ dokumentu Apilo nadawany fakturom (słownik api/orders/documents/map/).</summary>
-        public const int TypFaktura = 1;
+        private const int TypFaktura = 1;
         private const int RozmiarStrony = 512;
 
         private static readonly JsonSerializerSettings Json = new JsonSerializerSettings
@@ -174,9 +169,9 @@ namespace IntegrationClients.Apilo
 
         public ApiloClient(ApiloClientOptions options, ITokenStore tokenStore, HttpMessageHandler handler)
         {
-            _opcje = options ?? throw new ArgumentNullException(nameof(options));
-            _magazyn = tokenStore ?? throw new ArgumentNullException(nameof(tokenStore));
-            _http = handler == null ? new HttpClient() : new HttpClient(handler);
+            _opcje = options;
+            _magazyn = tokenStore;
+            _http = new HttpClient(handler ?? new HttpClientHandler());
             _http.BaseAddress = new Uri(options.BaseUrl.TrimEnd('/') + "/");
             _limit = new LimitNaMinute(options.RequestsPerMinute);
         }
@@ -241,11 +236,11 @@ namespace IntegrationClients.Apilo
         public async Task<ApiloDocument> AddOrderInvoiceAsync(string orderId, string idExternal, string number,
             decimal priceWithoutTax, decimal priceWithTax, string currency, byte[] file, string fileName)
         {
-            var tresc = new ByteArrayContent(file ?? new byte[0]);
+            var tresc = new ByteArrayContent(file);
             tresc.Headers.ContentType = new MediaTypeHeaderValue("application/pdf");
             tresc.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment") { FileName = fileName };
             var media = await WyslijAsync<JObject>(HttpMethod.Post, "api/media/", tresc, "media",
-                "(plik " + fileName + ", " + (file?.Length ?? 0) + " B)").ConfigureAwait(false);
+                "(plik " + fileName + ", " + file.Length + " B)").ConfigureAwait(false);
             return await WyslijAsync<ApiloDocument>(HttpMethod.Post, Zamowienie(orderId) + "documents/", new
             {
                 idExternal, number, priceWithTax, priceWithoutTax, currency, currencyValue = 1m, type = TypFaktura,
@@ -253,7 +248,7 @@ namespace IntegrationClients.Apilo
             }, "orders/documents").ConfigureAwait(false);
         }
 
-        private static string Zamowienie(string orderId) => "api/orders/" + Uri.EscapeDataString(orderId ?? "") + "/";
+        private static string Zamowienie(string orderId) => "api/orders/" + Uri.EscapeDataString(orderId) + "/";
 
         private IEnumerable<string> Sekrety() =>
             new[] { _opcje.ClientSecret, _tokeny?.AccessToken, _tokeny?.RefreshToken, _tokeny?.AuthCode };
@@ -325,7 +320,7 @@ namespace IntegrationClients.Apilo
             string json = JsonConvert.SerializeObject(new { grantType, token });
             zadanie.Content = new StringContent(json, Encoding.UTF8, "application/json");
             var (status, odp) = await Wywolanie.WyslijAsync(_http, zadanie, "auth/token", "POST auth/token/\n" + json,
-                new LogBezTokenow(_opcje.LogSink), Sekrety(), _limit).ConfigureAwait(false);
+                _opcje.LogSink, Sekrety(), _limit).ConfigureAwait(false);
             if (status == 400 || status == 401 || status == 403) return false;
             if (status >= 300) throw new ApiloApiException("auth/token", status, OdpowiedzApi.Komunikat(odp));
             var nowe = OdpowiedzApi.Czytaj<OdpowiedzTokenu>(odp, "auth/token", Json);
@@ -354,50 +349,6 @@ namespace IntegrationClients.Apilo
         {
             public List<ApiloOrder> Orders { get; set; }
             public int TotalCount { get; set; }
-        }
-
-        /// <summary>Log wywołania auth/token bez wartości nowo wydanych tokenów w odpowiedzi.</summary>
-        private sealed class LogBezTokenow : ILogSink
-        {
-            private readonly ILogSink _cel;
-            public LogBezTokenow(ILogSink cel) { _cel = cel; }
-            public void Log(ApiLogEntry entry)
-            {
-                entry.Response = OdpowiedzApi.BezTokenow(entry.Response);
-                _cel?.Log(entry);
-            }
-        }
-    }
-}
-
-namespace IntegrationClients.Http
-{
-    /// <summary>Odczyt odpowiedzi klientów REST (Apilo, Easyship): treść JSON, komunikat błędu, maskowanie tokenów.</summary>
-    internal static class OdpowiedzApi
-    {
-        private static readonly Regex Tokeny = new Regex("(\"[a-z]*token\"\\s*:\\s*\")[^\"]*", RegexOptions.IgnoreCase);
-
-        public static string BezTokenow(string tekst) => tekst == null ? null : Tokeny.Replace(tekst, "$1" + SecretMasker.Maska);
-
-        public static T Czytaj<T>(string tresc, string operacja, JsonSerializerSettings ustawienia)
-        {
-            if (string.IsNullOrWhiteSpace(tresc)) return default;
-            try { return JsonConvert.DeserializeObject<T>(tresc, ustawienia); }
-            catch (JsonException ex) { throw new ApiTransportException(operacja + ": nieczytelna odpowiedź (" + ex.Message + ")", ex); }
-        }
-
-        /// <summary>Komunikat z treści błędu: pole message/Message/error/title, inaczej początek treści.</summary>
-        public static string Komunikat(string tresc)
-        {
-            if (string.IsNullOrWhiteSpace(tresc)) return null;
-            try
-            {
-                if (JToken.Parse(tresc) is JObject j)
-                    foreach (var pole in new[] { "message", "error", "title" })
-                        if (j.GetValue(pole, StringComparison.OrdinalIgnoreCase) is JValue v && v.Value != null) return v.ToString();
-            }
-            catch (JsonException) { }
-            return tresc.Length > 300 ? tresc.Substring(0, 300) : tresc;
         }
     }
 }

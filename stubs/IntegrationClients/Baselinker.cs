@@ -205,7 +205,7 @@ namespace IntegrationClients.Baselinker
 
         public BaselinkerClient(string token, BaselinkerClientOptions options, HttpMessageHandler handler)
         {
-            _token = token ?? throw new ArgumentNullException(nameof(token));
+            _token = token;
             _opcje = options ?? new BaselinkerClientOptions();
             _http = new HttpClient(handler ?? new HttpClientHandler());
             _limit = new LimitNaMinute(_opcje.RequestsPerMinute);
@@ -255,7 +255,7 @@ namespace IntegrationClients.Baselinker
 
         public async Task SetOrderFieldsAsync(long orderId, Dictionary<string, object> fields)
         {
-            var parametry = JObject.FromObject(fields ?? new Dictionary<string, object>());
+            var parametry = JObject.FromObject(fields);
             parametry["order_id"] = orderId;
             await WywolajAsync("setOrderFields", parametry).ConfigureAwait(false);
         }
@@ -271,7 +271,7 @@ namespace IntegrationClients.Baselinker
 
         /// <summary>Plik faktury (PDF) jako base64 z prefiksem "data:", z numerem faktury z ERP.</summary>
         public Task AddOrderInvoiceFileAsync(long invoiceId, byte[] file, string externalNumber) =>
-            WywolajAsync("addOrderInvoiceFile", new { invoice_id = invoiceId, file = "data:" + Convert.ToBase64String(file ?? new byte[0]), external_invoice_number = externalNumber });
+            WywolajAsync("addOrderInvoiceFile", new { invoice_id = invoiceId, file = "data:" + Convert.ToBase64String(file), external_invoice_number = externalNumber });
 
         public async Task<List<BlOrder>> GetOrdersAsync(GetOrdersRequest req) =>
             Lista<BlOrder>(await WywolajAsync("getOrders", req).ConfigureAwait(false), "orders");

@@ -141,7 +141,7 @@ namespace IntegrationClients.Easyship
             }
         }
 
-        /// <summary>Wpis ApiLogEntry jako jedna linia dla LogHook (tokeny z odpowiedzi logowania zamaskowane).</summary>
+        /// <summary>Wpis ApiLogEntry jako jedna linia dla LogHook.</summary>
         private sealed class LogDoHooka : ILogSink
         {
             private readonly EasyshipClient _klient;
@@ -150,7 +150,7 @@ namespace IntegrationClients.Easyship
             public void Log(ApiLogEntry e) => _klient.LogHook?.Invoke("Easyship " + e.Operation + ": "
                 + (e.StatusCode?.ToString() ?? "brak odpowiedzi") + ", " + e.ElapsedMs + " ms"
                 + (e.Error == null ? "" : ", błąd: " + e.Error) + " | " + Przytnij(e.Request) + " | "
-                + Przytnij(OdpowiedzApi.BezTokenow(e.Response)), e.Error == null ? 4 : 2);
+                + Przytnij(e.Response), e.Error == null ? 4 : 2);
 
             private static string Przytnij(string s) => s == null || s.Length <= 2000 ? s : s.Substring(0, 2000) + "...";
         }

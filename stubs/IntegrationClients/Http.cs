@@ -7,6 +7,8 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace IntegrationClients.Http
 {
@@ -45,7 +47,7 @@ namespace IntegrationClients.Http
 
     public static class SecretMasker
     {
-        public const string Maska = "***";
+        private const string Maska = "***";
 
         /// <summary>Zastępuje w tekście każde wystąpienie każdego podanego sekretu maską.</summary>
         public static string Apply(string text, IEnumerable<string> secrets)
@@ -84,8 +86,9 @@ namespace IntegrationClients.Http
         {
             if (limit != null) await limit.CzekajAsync().ConfigureAwait(false);
             var czas = Stopwatch.StartNew();
-            int status;
-            string tresc;
+            int status = 0;
+            string tresc = null;
+            Exception wyjatek = null;
             try
             {
                 using (var odpowiedz = await http.SendAsync(zadanie).ConfigureAwait(false))
@@ -96,26 +99,44 @@ namespace IntegrationClients.Http
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
             {
-                Zapisz(log, sekrety, operacja, null, czas.ElapsedMilliseconds, trescZadania, null, ex.Message);
-                throw new ApiTransportException(operacja + ": " + SecretMasker.Apply(ex.Message, sekrety), ex);
+                wyjatek = ex;
             }
-            Zapisz(log, sekrety, operacja, status, czas.ElapsedMilliseconds, trescZadania, tresc,
-                status >= 400 ? "HTTP " + status : null);
-            return (status, tresc);
-        }
-
-        public static void Zapisz(ILogSink log, IEnumerable<string> sekrety, string operacja, int? status, long ms,
-            string zadanie, string odpowiedz, string blad)
-        {
             log?.Log(new ApiLogEntry
             {
                 Operation = operacja,
-                StatusCode = status,
-                ElapsedMs = ms,
-                Request = SecretMasker.Apply(zadanie, sekrety),
-                Response = SecretMasker.Apply(odpowiedz, sekrety),
-                Error = SecretMasker.Apply(blad, sekrety),
+                StatusCode = wyjatek == null ? status : (int?)null,
+                ElapsedMs = czas.ElapsedMilliseconds,
+                Request = SecretMasker.Apply(trescZadania, sekrety),
+                Response = SecretMasker.Apply(tresc, sekrety),
+                Error = SecretMasker.Apply(wyjatek?.Message ?? (status >= 400 ? "HTTP " + status : null), sekrety),
             });
+            if (wyjatek != null) throw new ApiTransportException(operacja + ": " + SecretMasker.Apply(wyjatek.Message, sekrety), wyjatek);
+            return (status, tresc);
+        }
+    }
+
+    /// <summary>Odczyt odpowiedzi klientów REST (Apilo, Easyship): treść JSON i komunikat błędu.</summary>
+    internal static class OdpowiedzApi
+    {
+        public static T Czytaj<T>(string tresc, string operacja, JsonSerializerSettings ustawienia)
+        {
+            if (string.IsNullOrWhiteSpace(tresc)) return default;
+            try { return JsonConvert.DeserializeObject<T>(tresc, ustawienia); }
+            catch (JsonException ex) { throw new ApiTransportException(operacja + ": nieczytelna odpowiedź (" + ex.Message + ")", ex); }
+        }
+
+        /// <summary>Komunikat z treści błędu: pole message/Message/error/title, inaczej początek treści.</summary>
+        public static string Komunikat(string tresc)
+        {
+            if (string.IsNullOrWhiteSpace(tresc)) return null;
+            try
+            {
+                if (JToken.Parse(tresc) is JObject j)
+                    foreach (var pole in new[] { "message", "error", "title" })
+                        if (j.GetValue(pole, StringComparison.OrdinalIgnoreCase) is JValue v && v.Value != null) return v.ToString();
+            }
+            catch (JsonException) { }
+            return tresc.Length > 300 ? tresc.Substring(0, 300) : tresc;
         }
     }
 

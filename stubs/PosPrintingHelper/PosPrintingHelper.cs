@@ -3,7 +3,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 
 namespace PosPrintingHelper
 {
@@ -14,18 +13,9 @@ namespace PosPrintingHelper
         private const string Polskie = "ąćęłńóśźżĄĆĘŁŃÓŚŹŻ";
         private const string Lacinskie = "acelnoszzACELNOSZZ";
 
-        /// <summary>Zamienia polskie litery na łacińskie odpowiedniki (null → null).</summary>
-        public static string usunPolskieZnaki(string tekst)
-        {
-            if (tekst == null) return null;
-            var sb = new StringBuilder(tekst);
-            for (int i = 0; i < sb.Length; i++)
-            {
-                int p = Polskie.IndexOf(sb[i]);
-                if (p >= 0) sb[i] = Lacinskie[p];
-            }
-            return sb.ToString();
-        }
+        /// <summary>Zamienia polskie litery na łacińskie odpowiedniki.</summary>
+        public static string usunPolskieZnaki(string tekst) =>
+            string.Concat(tekst.Select(c => Polskie.IndexOf(c) is var p && p >= 0 ? Lacinskie[p] : c));
     }
 
     public static class RawPrinterHelper
@@ -37,8 +27,7 @@ namespace PosPrintingHelper
         public static bool SendFileToPrinter(string printerName, string filePath, int copies)
         {
             if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath)) return false;
-            string nazwa = new string((printerName ?? "").Select(c => "\\/:*?\"<>|".IndexOf(c) >= 0 || char.IsControl(c) ? '_' : c).ToArray());
-            string katalog = Path.Combine(KatalogKolejki, nazwa == "" ? "_" : nazwa);
+            string katalog = Path.Combine(KatalogKolejki, string.Concat(printerName.Select(c => "\\/:*?\"<>|".IndexOf(c) >= 0 || char.IsControl(c) ? '_' : c)));
             Directory.CreateDirectory(katalog);
             string znacznik = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + "_" + Guid.NewGuid().ToString("N").Substring(0, 8);
             for (int i = 1; i <= Math.Max(1, copies); i++)

@@ -1,34 +1,23 @@
 // Zastępczy serwer Apilo REST (stand-in for the Apilo service) pod /apilo/rest/: tokeny OAuth za kod autoryzacji
-// i refresh token, słowniki, zamówienia (filtr, sortowanie, strony), statusy, notatki, przesyłki, pliki i dokumenty.
+// i refresh token, słowniki, zamówienia (filtr, strony wg updatedAt), statusy, notatki, przesyłki, pliki i dokumenty.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Serwisy
 {
     public static class Apilo
     {
-        private static readonly string[] Slowniki = { "status", "payment", "carrier", "carrier-account", "platform", "documents" };
-
         public static void Mapuj(WebApplication app, JObject seed)
         {
             var s = new Stan(seed);
             const string P = "/apilo/rest";
-            app.Use(async (c, next) =>
-            {
-                bool wazny;
-                lock (s) wazny = !c.Request.Path.StartsWithSegments(P + "/api") || s.DostepWazny(c);
-                if (wazny) await next();
-                else await JsonHttp.Odpowiedz(c, JsonHttp.Blad(401, "Unauthorized: brak albo nieważny token dostępu"));
-            });
+            JsonHttp.WymagajTokenu(app, P + "/api", s, s.Access, "Unauthorized: brak albo nieważny token dostępu");
             app.MapPost(P + "/auth/token/", JsonHttp.Obsluga(s, s.Token));
             app.MapGet(P + "/api/whoami/", JsonHttp.Obsluga(s, (c, j) => (200, new JObject { ["content"] = new JArray(s.Konto) })));
             app.MapGet(P + "/api/orders/{slownik}/map/", JsonHttp.Obsluga(s, (c, j) =>
@@ -45,10 +34,10 @@ namespace Serwisy
 
         private sealed class Stan
         {
+            private static readonly TimeSpan WaznoscAccess = TimeSpan.FromDays(21), WaznoscRefresh = TimeSpan.FromDays(60);
             private readonly string _clientId, _clientSecret;
-            private readonly TimeSpan _waznoscAccess, _waznoscRefresh;
             private readonly HashSet<string> _kody;
-            private readonly Dictionary<string, DateTimeOffset> _access = new Dictionary<string, DateTimeOffset>();
+            public readonly Dictionary<string, DateTimeOffset> Access = new Dictionary<string, DateTimeOffset>();
             private readonly Dictionary<string, DateTimeOffset> _refresh = new Dictionary<string, DateTimeOffset>();
             private readonly List<JObject> _zamowienia;
             private readonly Dictionary<string, List<JObject>> _przesylki = new Dictionary<string, List<JObject>>();
@@ -56,17 +45,15 @@ namespace Serwisy
             private readonly HashSet<string> _pliki = new HashSet<string>();
             private int _ostatnieId;
             public readonly JObject Konto;
-            public readonly Dictionary<string, JArray> Slowniki = new Dictionary<string, JArray>();
+            public readonly Dictionary<string, JArray> Slowniki;
 
             public Stan(JObject seed)
             {
                 _clientId = (string)seed["clientId"] ?? "";
                 _clientSecret = (string)seed["clientSecret"] ?? "";
                 _kody = new HashSet<string>(seed["kodyAutoryzacji"]?.Values<string>() ?? Enumerable.Empty<string>());
-                _waznoscAccess = TimeSpan.FromSeconds((double?)seed["waznoscAccessSek"] ?? 21 * 86400);
-                _waznoscRefresh = TimeSpan.FromSeconds((double?)seed["waznoscRefreshSek"] ?? 60 * 86400);
                 Konto = (JObject)seed["konto"] ?? new JObject();
-                foreach (var nazwa in Apilo.Slowniki) Slowniki[nazwa] = (JArray)seed["slowniki"]?[nazwa] ?? new JArray();
+                Slowniki = ((JObject)seed["slowniki"] ?? new JObject()).Properties().ToDictionary(p => p.Name, p => (JArray)p.Value);
                 _zamowienia = seed["zamowienia"]?.Children<JObject>().ToList() ?? new List<JObject>();
                 var start = DateTimeOffset.UtcNow.AddMinutes(-_zamowienia.Count);
                 for (int i = 0; i < _zamowienia.Count; i++)
@@ -81,13 +68,6 @@ namespace Serwisy
             }
 
             private static string Data(DateTimeOffset d) => d.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
-
-            public bool DostepWazny(HttpContext c)
-            {
-                string naglowek = c.Request.Headers.Authorization;
-                return naglowek != null && naglowek.StartsWith("Bearer ")
-                       && _access.TryGetValue(naglowek.Substring(7).Trim(), out var wygasa) && wygasa > DateTimeOffset.UtcNow;
-            }
 
             /// <summary>POST auth/token/: Basic clientId:clientSecret, {grantType, token}.</summary>
             public (int, JToken) Token(HttpContext c, JToken j)
@@ -109,16 +89,16 @@ namespace Serwisy
                 }
                 else return JsonHttp.Blad(400, "Nieznany grantType: " + rodzaj);
                 string access = Guid.NewGuid().ToString("N"), refresh = Guid.NewGuid().ToString("N");
-                _access[access] = teraz + _waznoscAccess;
-                _refresh[refresh] = teraz + _waznoscRefresh;
+                Access[access] = teraz + WaznoscAccess;
+                _refresh[refresh] = teraz + WaznoscRefresh;
                 return (201, new JObject
                 {
-                    ["accessToken"] = access, ["accessTokenExpireAt"] = Data(teraz + _waznoscAccess),
-                    ["refreshToken"] = refresh, ["refreshTokenExpireAt"] = Data(teraz + _waznoscRefresh),
+                    ["accessToken"] = access, ["accessTokenExpireAt"] = Data(teraz + WaznoscAccess),
+                    ["refreshToken"] = refresh, ["refreshTokenExpireAt"] = Data(teraz + WaznoscRefresh),
                 });
             }
 
-            /// <summary>GET api/orders/?orderStatus&amp;updatedAfter&amp;sort&amp;offset&amp;limit</summary>
+            /// <summary>GET api/orders/?orderStatus&amp;updatedAfter&amp;offset&amp;limit, rosnąco wg updatedAt (jak sort=updatedAtAsc klienta).</summary>
             public (int, JToken) Lista(HttpContext c, JToken j)
             {
                 var q = c.Request.Query;
@@ -134,20 +114,10 @@ namespace Serwisy
                         return JsonHttp.Blad(400, "updatedAfter: data ISO 8601");
                     l = l.Where(o => o["updatedAt"].ToObject<DateTimeOffset>() > po);
                 }
-                string sort = q["sort"].FirstOrDefault() ?? "orderedAtAsc";
-                string pole = sort.EndsWith("Desc") ? sort.Substring(0, sort.Length - 4) : sort.EndsWith("Asc") ? sort.Substring(0, sort.Length - 3) : "";
-                if (pole != "orderedAt" && pole != "createdAt" && pole != "updatedAt") return JsonHttp.Blad(400, "Nieznane sortowanie: " + sort);
-                Func<JObject, DateTimeOffset> klucz = o => o[pole].ToObject<DateTimeOffset>();
-                l = sort.EndsWith("Desc") ? l.OrderByDescending(klucz).ThenBy(o => (string)o["id"]) : l.OrderBy(klucz).ThenBy(o => (string)o["id"]);
-                var wszystkie = l.ToList();
+                var wszystkie = l.OrderBy(o => o["updatedAt"].ToObject<DateTimeOffset>()).ThenBy(o => (string)o["id"]).ToList();
                 int offset = int.TryParse(q["offset"], out int of) ? Math.Max(0, of) : 0;
                 int limit = int.TryParse(q["limit"], out int li) ? Math.Clamp(li, 1, 512) : 128;
-                var strona = wszystkie.Skip(offset).Take(limit).ToList();
-                return (200, new JObject
-                {
-                    ["orders"] = new JArray(strona), ["totalCount"] = wszystkie.Count,
-                    ["currentOffset"] = offset, ["pageResultCount"] = strona.Count,
-                });
+                return (200, new JObject { ["orders"] = new JArray(wszystkie.Skip(offset).Take(limit)), ["totalCount"] = wszystkie.Count });
             }
 
             /// <summary>Zamówienie z trasy; null gdy jest, inaczej odpowiedź 404.</summary>
@@ -197,12 +167,8 @@ namespace Serwisy
                 if (string.IsNullOrWhiteSpace((string)j?["tracking"])) return JsonHttp.Blad(400, "Wymagane: tracking");
                 if (przewoznik != null && !WSlowniku(Slowniki["carrier-account"], przewoznik))
                     return JsonHttp.Blad(400, "Nieznany carrierProviderId: " + przewoznik);
-                var sh = new JObject
-                {
-                    ["id"] = ++_ostatnieId, ["idExternal"] = j["idExternal"], ["tracking"] = j["tracking"],
-                    ["carrierProviderId"] = przewoznik, ["postDate"] = j["postDate"] ?? Data(DateTimeOffset.UtcNow),
-                    ["media"] = (string)j["media"] ?? Guid.NewGuid().ToString(),
-                };
+                var sh = (JObject)j.DeepClone();
+                sh["id"] = ++_ostatnieId;
                 Przesylki((string)o["id"]).Add(sh);
                 Zmieniono(o);
                 return (201, sh);
@@ -214,12 +180,7 @@ namespace Serwisy
                 if (bajty.Length == 0) return JsonHttp.Blad(400, "Pusty plik");
                 string uuid = Guid.NewGuid().ToString();
                 _pliki.Add(uuid);
-                return (201, new JObject
-                {
-                    ["uuid"] = uuid, ["name"] = c.Request.GetTypedHeaders().ContentDisposition?.FileName.Value?.Trim('"'),
-                    ["type"] = c.Request.ContentType, ["size"] = bajty.Length,
-                    ["expiresAt"] = Data(DateTimeOffset.UtcNow.AddDays(1)),
-                });
+                return (201, new JObject { ["uuid"] = uuid });
             }
 
             public (int, JToken) DodajDokument(HttpContext c, JToken j)
@@ -243,47 +204,4 @@ namespace Serwisy
         }
     }
 
-    /// <summary>Wspólna obsługa żądań JSON usług zastępczych: odczyt treści, blokada stanu, odpowiedź.</summary>
-    internal static class JsonHttp
-    {
-        /// <summary>Klucz HttpContext.Items z surową treścią żądania (byte[]).</summary>
-        public const string Bajty = "tresc";
-
-        public static (int, JToken) Blad(int status, string komunikat) => (status, new JObject { ["message"] = komunikat });
-
-        public static string Trasa(HttpContext c, string nazwa) => Convert.ToString(c.Request.RouteValues[nazwa]);
-
-        /// <summary>Czyta treść (JSON, gdy jest), wywołuje obsługę pod blokadą stanu i wysyła jej wynik.</summary>
-        public static RequestDelegate Obsluga(object stan, Func<HttpContext, JToken, (int, JToken)> obsluga) => async c =>
-        {
-            var pamiec = new MemoryStream();
-            await c.Request.Body.CopyToAsync(pamiec);
-            c.Items[Bajty] = pamiec.ToArray();
-            JToken tresc = null;
-            if (pamiec.Length > 0 && (c.Request.ContentType ?? "").Contains("json"))
-            {
-                try
-                {
-                    using var czytnik = new JsonTextReader(new StreamReader(new MemoryStream(pamiec.ToArray()))) { DateParseHandling = DateParseHandling.None };
-                    tresc = JToken.ReadFrom(czytnik);
-                }
-                catch (JsonException ex)
-                {
-                    await Odpowiedz(c, Blad(400, "Nieprawidłowy JSON: " + ex.Message));
-                    return;
-                }
-            }
-            (int, JToken) wynik;
-            lock (stan) wynik = obsluga(c, tresc);
-            await Odpowiedz(c, wynik);
-        };
-
-        public static Task Odpowiedz(HttpContext c, (int Status, JToken Tresc) wynik)
-        {
-            c.Response.StatusCode = wynik.Status;
-            if (wynik.Tresc == null) return Task.CompletedTask;
-            c.Response.ContentType = "application/json; charset=utf-8";
-            return c.Response.WriteAsync(wynik.Tresc.ToString(Formatting.None));
-        }
-    }
 }

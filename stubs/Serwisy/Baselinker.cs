@@ -1,5 +1,5 @@
 // Zastępczy serwer API Baselinker (stand-in for the Baselinker service) pod /baselinker/connector.php: stan w pamięci
-// z sekcji "baselinker" pliku seed — zamówienia (filtr, strony), dziennik, statusy, pola, faktury i pliki, paczki, katalog.
+// z sekcji "baselinker" pliku seed — zamówienia (filtr, strony), dziennik, statusy, pola, faktury (plik base64), paczki, katalog.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,12 +33,11 @@ namespace Serwisy
         private sealed class Stan
         {
             private const int ZamowienNaStrone = 100, WpisowNaStrone = 100, ProduktowNaStrone = 1000;
-            private const int LogFaktura = 7, LogPaczka = 9, LogEdycja = 16, LogStatus = 18;
+            private const int LogFaktura = 7, LogEdycja = 16, LogStatus = 18;
 
             private readonly string _token;
             private readonly JObject _seed;
             private readonly List<JObject> _zamowienia, _paczki, _dziennik, _faktury, _katalogi;
-            private readonly Dictionary<long, byte[]> _pliki = new Dictionary<long, byte[]>();
             private readonly Dictionary<string, Func<JObject, JObject>> _metody;
 
             public Stan(JObject seed)
@@ -53,7 +52,7 @@ namespace Serwisy
                 // Czasy w seed są z chwili "czas_seed"; przesunięcie do chwili startu utrzymuje dane "świeże".
                 long przesun = seed["czas_seed"] == null ? 0 : Teraz - (long)seed["czas_seed"];
                 foreach (var (lista, pola) in new[] { (_zamowienia, new[] { "date_add", "date_confirmed", "date_in_status" }),
-                    (_dziennik, new[] { "date" }), (_paczki, new[] { "tracking_status_date" }), (_faktury, new[] { "date_add" }) })
+                    (_dziennik, new[] { "date" }), (_paczki, new[] { "tracking_status_date" }) })
                     foreach (var o in lista)
                         foreach (var p in pola)
                             if (L(o, p) > 0) o[p] = L(o, p) + przesun;
@@ -79,7 +78,7 @@ namespace Serwisy
                         return new JObject
                         {
                             ["logs"] = new JArray(_dziennik
-                                .Where(w => L(w, "log_id") > (N(p, "last_log_id") ?? 0) && Pasuje(p, "order_id", w)
+                                .Where(w => L(w, "log_id") > (N(p, "last_log_id") ?? 0)
                                     && (typy == null || typy.Count == 0 || typy.Contains(L(w, "log_type"))))
                                 .OrderBy(w => L(w, "log_id")).Take(WpisowNaStrone)),
                         };
@@ -101,16 +100,12 @@ namespace Serwisy
                     },
                     ["getInvoices"] = p => new JObject
                     {
-                        ["invoices"] = new JArray(_faktury.Where(f => Pasuje(p, "order_id", f) && Pasuje(p, "invoice_id", f)).OrderBy(f => L(f, "invoice_id"))),
+                        ["invoices"] = new JArray(_faktury.Where(f => Pasuje(p, "order_id", f)).OrderBy(f => L(f, "invoice_id"))),
                     },
                     ["addInvoice"] = p =>
                     {
                         long zamowienie = L(Zamowienie(p), "order_id"), id = NoweId(_faktury, "invoice_id");
-                        _faktury.Add(new JObject
-                        {
-                            ["invoice_id"] = id, ["order_id"] = zamowienie, ["series_id"] = N(p, "series_id") ?? 0,
-                            ["number"] = "FV " + id + "/" + DateTime.UtcNow.Year, ["date_add"] = Teraz,
-                        });
+                        _faktury.Add(new JObject { ["invoice_id"] = id, ["order_id"] = zamowienie });
                         Zapisz(LogFaktura, zamowienie, id);
                         return new JObject { ["invoice_id"] = id };
                     },
@@ -120,7 +115,7 @@ namespace Serwisy
                         var faktura = _faktury.FirstOrDefault(f => L(f, "invoice_id") == id)
                             ?? throw new BladBl("ERROR_INVOICE_NOT_FOUND", "Invoice " + id + " not found");
                         string plik = (string)p["file"] ?? "";
-                        try { _pliki[id] = plik.StartsWith("data:") ? Convert.FromBase64String(plik.Substring(5)) : throw new FormatException(); }
+                        try { Convert.FromBase64String(plik.StartsWith("data:") ? plik.Substring(5) : throw new FormatException()); }
                         catch (FormatException) { throw new BladBl("ERROR_FILE", "The file must be base64 with the \"data:\" prefix"); }
                         faktura["external_invoice_number"] = (string)p["external_invoice_number"] ?? "";
                         return new JObject();
@@ -133,11 +128,9 @@ namespace Serwisy
                     ["getInventoryProductsList"] = p =>
                     {
                         int strona = (int)Math.Max(1, N(p, "page") ?? 1);
-                        bool warianty = p.Value<bool?>("include_variants") ?? false;
                         return new JObject
                         {
-                            ["products"] = new JObject(Produkty(p)
-                                .Where(x => warianty || L(x, "parent_id") == 0).OrderBy(x => L(x, "id"))
+                            ["products"] = new JObject(Produkty(p).OrderBy(x => L(x, "id"))
                                 .Skip((strona - 1) * ProduktowNaStrone).Take(ProduktowNaStrone)
                                 .Select(x => new JProperty(L(x, "id").ToString(), x))),
                         };
@@ -180,31 +173,16 @@ namespace Serwisy
                 }
             }
 
-            /// <summary>Zmiana pól zamówienia (tylko pól, które zamówienie ma); delivery_package_nr zakłada paczkę.</summary>
+            /// <summary>Zmiana pól zamówienia (poza identyfikatorem, statusem, produktami i datami) z wpisem w dzienniku.</summary>
             private JObject UstawPola(JObject p)
             {
                 var o = Zamowienie(p);
-                long id = L(o, "order_id");
                 var niezmienne = new[] { "order_id", "order_status_id", "products", "date_add", "date_confirmed", "date_in_status" };
                 var pola = p.Properties().Where(x => x.Name != "order_id").ToList();
-                foreach (var pole in pola)
-                    if (niezmienne.Contains(pole.Name) || o[pole.Name] == null)
-                        throw new BladBl("ERROR_UNKNOWN_FIELD", "Field " + pole.Name + " cannot be set");
+                if (pola.FirstOrDefault(x => niezmienne.Contains(x.Name)) is { } zle)
+                    throw new BladBl("ERROR_UNKNOWN_FIELD", "Field " + zle.Name + " cannot be set");
                 foreach (var pole in pola) o[pole.Name] = pole.Value.DeepClone();
-                Zapisz(LogEdycja, id, 0);
-                string nr = (string)p["delivery_package_nr"];
-                if (!string.IsNullOrEmpty(nr) && !_paczki.Any(x => L(x, "order_id") == id && (string)x["courier_package_nr"] == nr))
-                {
-                    long paczka = NoweId(_paczki, "package_id");
-                    string modul = (string)o["delivery_package_module"] ?? "";
-                    _paczki.Add(new JObject
-                    {
-                        ["package_id"] = paczka, ["order_id"] = id, ["courier_package_nr"] = nr, ["courier_inner_number"] = "",
-                        ["courier_code"] = modul, ["courier_other_name"] = modul, ["tracking_status"] = 0,
-                        ["tracking_status_date"] = Teraz, ["tracking_delivery_days"] = 0,
-                    });
-                    Zapisz(LogPaczka, id, paczka);
-                }
+                Zapisz(LogEdycja, L(o, "order_id"), 0);
                 return new JObject();
             }
 
@@ -213,7 +191,6 @@ namespace Serwisy
             {
                 var produkty = Produkty(p);
                 var ostrzezenia = new JObject();
-                int licznik = 0;
                 foreach (var wpis in (p["products"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
                 {
                     var produkt = produkty.FirstOrDefault(x => L(x, "id").ToString() == wpis.Name);
@@ -223,9 +200,8 @@ namespace Serwisy
                     if (blad != null) { ostrzezenia[wpis.Name] = blad; continue; }
                     var cel = produkt[pole] as JObject ?? (JObject)(produkt[pole] = new JObject());
                     foreach (var w in wartosci) cel[w.Name] = w.Value.DeepClone();
-                    licznik++;
                 }
-                return new JObject { ["counter"] = licznik, ["warnings"] = ostrzezenia };
+                return new JObject { ["warnings"] = ostrzezenia };
             }
 
             private JObject Zamowienie(JObject p)

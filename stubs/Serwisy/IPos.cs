@@ -19,7 +19,7 @@ namespace Serwisy
                 string grupa = JsonHttp.Trasa(c, "grupa"), definicja = JsonHttp.Trasa(c, "definicja");
                 return (200, new JArray(dokumenty
                     .Where(d => string.Equals((string)d["group"], grupa, StringComparison.OrdinalIgnoreCase) && (int?)d["remote_id"] == 0
-                                && (definicja == "" || definicja == (string)d["definition"]?["_id"] || definicja == (string)d["definition"]?["remote_id"]))
+                                && (definicja == "" || definicja == (string)d["definition"]?["_id"]))
                     .Select(d => { var k = (JObject)d.DeepClone(); k.Remove("lines"); return k; })));
             });
             app.MapGet("/ipos/toexport/{grupa}", doEksportu);

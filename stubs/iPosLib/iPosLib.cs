@@ -10,7 +10,6 @@ namespace iPosLib
     /// <summary>Odwołanie do obiektu iPos (klient, płatność, definicja) z jego id w ERP.</summary>
     public class RemoteRef
     {
-        public string _id;
         public int remote_id;
     }
 
