@@ -68,7 +68,7 @@ public sealed class SerwerSql : IDisposable
     sealed class Skrypt(string sciezka) : IWyjscie
     {
         public void Wynik(string[] nazwy, Typ[] typy, List<object[]> wiersze) { }
-        public void Zrobione(long? ile, ushort polecenie) { }
+        public void Zrobione(long ile, ushort polecenie) { }
         public void Blad(int numer, string tekst) => throw new InvalidOperationException($"{sciezka}: błąd {numer}: {tekst}");
     }
 
@@ -84,11 +84,7 @@ public sealed class SerwerSql : IDisposable
                 case "--db": db = args[i + 1]; break;
                 case "--script": skrypty.Add(args[i + 1]); break;
             }
-        using var serwer = Start(port, db, skrypty.ToArray());
-        Console.WriteLine($"SerwerSql: 127.0.0.1,{serwer.Port}");
-        var koniec = new ManualResetEventSlim();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; koniec.Set(); };
-        using var sygnal = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; koniec.Set(); });
-        koniec.Wait();
+        Console.WriteLine($"SerwerSql: 127.0.0.1,{Start(port, db, skrypty.ToArray()).Port}");
+        Thread.Sleep(Timeout.Infinite); // do zatrzymania procesu (Ctrl+C, SIGTERM)
     }
 }

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using SQLitePCL;
+using static SerwerSql.Silnik;
 
 namespace SerwerSql;
 
@@ -18,42 +19,42 @@ sealed class BladSql(int numer, string tekst) : Exception(tekst)
 interface IWyjscie
 {
     void Wynik(string[] nazwy, Typ[] typy, List<object[]> wiersze);
-    void Zrobione(long? ile, ushort polecenie);
+    void Zrobione(long ile, ushort polecenie);
     void Blad(int numer, string tekst);
 }
 
-/// <summary>Typ w nazewnictwie T-SQL: nazwa, długość znaków (-1 = max), precyzja i skala.</summary>
+/// <summary>Typ w nazewnictwie T-SQL: nazwa, długość znaków (-1 = max), precyzja i skala (liczby całkowite: cyfry).</summary>
 sealed record Typ(string Nazwa, int Dlugosc = 0, byte Precyzja = 0, byte Skala = 0)
 {
-    public static readonly Typ Int = new("int"), BigInt = new("bigint"), Bit = new("bit"), Float = new("float"),
+    public static readonly Typ Int = new("int", 0, 10), BigInt = new("bigint", 0, 19), TinyInt = new("tinyint", 0, 3), Bit = new("bit", 0, 1),
         DataCzas = new("datetime"), DataCzas2 = new("datetime2"), Tekst = new("nvarchar", 4000), TekstMax = new("nvarchar", -1),
-        Binarny = new("varbinary", -1), Guid = new("uniqueidentifier"), Identyfikator = new("decimal", 0, 38, 0);
-    static readonly string[] Kolejnosc = { "datetime2", "datetime", "smalldatetime", "date", "float", "real", "decimal", "money", "smallmoney", "bigint", "int", "smallint", "tinyint", "bit" };
+        Identyfikator = new("decimal", 0, 38, 0);
+    static readonly string[] Kolejnosc = { "datetime2", "datetime", "decimal", "bigint", "int", "tinyint", "bit" };
 
-    public bool Tekstowy => Nazwa is "nvarchar" or "varchar" or "nchar" or "char" or "text" or "ntext" or "xml" or "time" or "datetimeoffset";
-    public bool Liczbowy => Array.IndexOf(Kolejnosc, Nazwa) is >= 4 and < 14;
-    public bool Data => Nazwa is "datetime" or "datetime2" or "date" or "smalldatetime";
+    public bool Tekstowy => Nazwa is "nvarchar" or "varchar";
+    public bool Liczbowy => Nazwa == "decimal" || Bajty > 0;
+    public bool Data => Nazwa is "datetime" or "datetime2";
+    /// <summary>Rozmiar liczby całkowitej w bajtach (0 = inny typ).</summary>
+    public int Bajty => Nazwa switch { "bigint" => 8, "int" => 4, "tinyint" or "bit" => 1, _ => 0 };
 
     /// <summary>Typ z tekstu: "nvarchar(100)", "decimal(18,4)", "varchar(max)", "INTEGER" (deklaracja SQLite).</summary>
     public static Typ Z(string tekst)
     {
         var m = Regex.Match(tekst ?? "", @"^\s*\[?(\w+)\]?\s*(?:\(\s*(-?\w+)\s*(?:,\s*(\d+)\s*)?\))?");
         if (!m.Success) return null;
-        var n = m.Groups[1].Value.ToLowerInvariant();
-        string a = m.Groups[2].Value.ToLowerInvariant(), b = m.Groups[3].Value;
-        n = n switch { "integer" => "int", "numeric" => "decimal", "sysname" => "nvarchar", "rowversion" or "timestamp" => "varbinary", _ => n };
-        if (n == "decimal") return new(n, 0, a == "" ? (byte)18 : byte.Parse(a), b == "" ? (byte)0 : byte.Parse(b));
-        if (n is "money" or "smallmoney") return new(n, 0, 19, 4);
-        if (n is "nvarchar" or "varchar" or "nchar" or "char" or "varbinary" or "binary")
-            return new(n, a is "max" or "-1" ? -1 : a == "" ? (m.Groups[1].Value.ToLowerInvariant() == "sysname" ? 128 : n.EndsWith("binary") ? 8000 : 1) : int.Parse(a));
-        if (n is "text" or "ntext" or "image" or "xml") return new(n == "image" ? "varbinary" : n, -1);
-        return new(n);
+        string n = m.Groups[1].Value.ToLowerInvariant(), a = m.Groups[2].Value.ToLowerInvariant(), b = m.Groups[3].Value;
+        return n switch
+        {
+            "decimal" => new(n, 0, a == "" ? (byte)18 : byte.Parse(a), b == "" ? (byte)0 : byte.Parse(b)),
+            "nvarchar" or "varchar" => new(n, a is "max" or "-1" ? -1 : a == "" ? 1 : int.Parse(a)),
+            "int" or "integer" => Int, "bigint" => BigInt, "tinyint" => TinyInt, "bit" => Bit, "datetime" => DataCzas, "datetime2" => DataCzas2, _ => new(n)
+        };
     }
 
     /// <summary>Deklaracja kolumny w SQLite (max zapisywane jako -1).</summary>
     public string Deklaracja => Nazwa + (Nazwa == "decimal" ? $"({Precyzja},{Skala})" : Dlugosc != 0 ? $"({Dlugosc})" : "");
 
-    /// <summary>Typ wyniku działania arytmetycznego (pierwszeństwo typów SQL Server); tekst + tekst to tekst.</summary>
+    /// <summary>Typ wyniku wyrażenia z dwóch gałęzi (pierwszeństwo typów SQL Server); tekst + tekst to tekst.</summary>
     public static Typ Wyzszy(Typ a, Typ b)
     {
         if (a == null || b == null) return a ?? b;
@@ -79,12 +80,8 @@ sealed class Sesja
     public Dictionary<string, Zmienna> Zmienne = new(StringComparer.OrdinalIgnoreCase);
     public long Tx, RowCount;
     public long? Tozsamosc;
-    public bool NoCount, FmtOnly;
     public IWyjscie Wyjscie;
 }
-
-/// <summary>Sygnał instrukcji RETURN w procedurze.</summary>
-sealed class Powrot : Exception;
 
 /// <summary>Silnik: baza SQLite, katalog typów kolumn, procedury i funkcje ze skryptów.</summary>
 sealed class Silnik : IDisposable
@@ -92,7 +89,6 @@ sealed class Silnik : IDisposable
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     readonly SqliteConnection pol;
     readonly sqlite3 db;
-    readonly Dictionary<string, TSqlScript> sparsowane = new();
     public readonly Dictionary<string, Dictionary<string, Typ>> Kolumny = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, string> tozsamosci = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, ProcedureStatementBody> procedury = new(StringComparer.OrdinalIgnoreCase);
@@ -128,92 +124,55 @@ sealed class Silnik : IDisposable
 
     public void Dispose() => pol.Dispose();
 
-    static string Q(string nazwa) => "\"" + nazwa.Replace("\"", "\"\"") + "\"";
+    public static string Q(string nazwa) => "\"" + nazwa.Replace("\"", "\"\"") + "\"";
     static bool Pusta(object o) => o is null or DBNull;
+    static string S(object o) => Convert.ToString(o, Inv);
 
     // ---------------------------------------------------------------- funkcje T-SQL zarejestrowane w SQLite
     void Funkcje_()
     {
         pol.CreateCollation("PL", (a, b) => string.Compare(a.TrimEnd(' '), b.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
         pol.CreateFunction("__tx", () => biezaca?.Tx ?? 0L);
-        pol.CreateFunction("getdate", () => Tekst(DateTime.Now));
-        pol.CreateFunction("sysdatetime", () => Tekst(DateTime.Now));
-        pol.CreateFunction("getutcdate", () => Tekst(DateTime.UtcNow));
+        foreach (var n in new[] { "getdate", "sysdatetime" }) pol.CreateFunction(n, () => Tekst(DateTime.Now));
         pol.CreateFunction("sysutcdatetime", () => Tekst(DateTime.UtcNow));
-        pol.CreateFunction("newid", () => System.Guid.NewGuid().ToString().ToUpperInvariant());
-        pol.CreateFunction("dateadd", (string j, object n, object d) => Pusta(n) || Pusta(d) ? null : Tekst(DodajCzas(j, Convert.ToInt64(n, Inv), Czas(d))));
-        pol.CreateFunction("datediff", (string j, object a, object b) => Pusta(a) || Pusta(b) ? (object)null : RoznicaCzasu(j, Czas(a), Czas(b)));
-        pol.CreateFunction("datepart", (string j, object d) => Pusta(d) ? (object)null : CzescCzasu(j, Czas(d)));
-        pol.CreateFunction("rzutuj_date", (object d, string t) => Pusta(d) ? null : t == "date" ? Czas(d).ToString("yyyy-MM-dd", Inv) : Tekst(Czas(d)));
-        pol.CreateFunction("len", (object s) => Pusta(s) ? (object)null : (long)Convert.ToString(s, Inv).TrimEnd(' ').Length);
-        pol.CreateFunction("lewy", (object s, long n) => Pusta(s) ? null : new string(Convert.ToString(s, Inv).Take((int)n).ToArray()));
-        pol.CreateFunction("prawy", (object s, long n) => Pusta(s) ? null : new string(Convert.ToString(s, Inv).TakeLast((int)n).ToArray()));
-        pol.CreateFunction("upper", (object s) => Pusta(s) ? null : Convert.ToString(s, Inv).ToUpperInvariant());
-        pol.CreateFunction("lower", (object s) => Pusta(s) ? null : Convert.ToString(s, Inv).ToLowerInvariant());
-        pol.CreateFunction("charindex", (object a, object b) => Pusta(a) || Pusta(b) ? (object)null
-            : (long)Convert.ToString(b, Inv).IndexOf(Convert.ToString(a, Inv), StringComparison.OrdinalIgnoreCase) + 1);
+        pol.CreateFunction("dateadd", (string j, object n, object d) => Pusta(n) || Pusta(d) ? null : Tekst(Czas(d).AddTicks(Convert.ToInt64(n, Inv) * Tyk(j))));
+        pol.CreateFunction("datediff", (string j, object a, object b) => Pusta(a) || Pusta(b) ? (object)null : Czas(b).Ticks / Tyk(j) - Czas(a).Ticks / Tyk(j));
+        pol.CreateFunction("rzutuj_date", (object d) => Pusta(d) ? null : Tekst(Czas(d)));
+        pol.CreateFunction("len", (object s) => Pusta(s) ? (object)null : (long)S(s).TrimEnd(' ').Length);
+        pol.CreateFunction("upper", (object s) => Pusta(s) ? null : S(s).ToUpperInvariant());
+        // REPLACE bez rozróżniania wielkości liter, jak przy kolacji CI.
+        pol.CreateFunction("replace", (object s, object a, object b) => Pusta(s) || Pusta(a) || Pusta(b) ? null
+            : S(a) == "" ? S(s) : S(s).Replace(S(a), S(b), StringComparison.OrdinalIgnoreCase));
     }
 
     public static string Tekst(DateTime d) => d.ToString("yyyy-MM-dd HH:mm:ss.fffffff", Inv);
     static DateTime Czas(object o) => o is string s ? DateTime.Parse(s, Inv) : throw new BladSql(241, "Conversion failed when converting date and/or time from character string.");
 
-    static string Jednostka(string j) => j.ToLowerInvariant() switch
+    /// <summary>Tyknięcia jednostki DATEADD/DATEDIFF; DATEDIFF liczy przekroczone granice jednostki, jak SQL Server.</summary>
+    static long Tyk(string j) => j.ToLowerInvariant() switch
     {
-        "yy" or "yyyy" => "year", "qq" or "q" => "quarter", "mm" or "m" => "month", "dy" or "y" or "dayofyear" => "dayofyear",
-        "dd" or "d" => "day", "wk" or "ww" => "week", "dw" or "w" => "weekday", "hh" => "hour", "mi" or "n" => "minute",
-        "ss" or "s" => "second", "ms" => "millisecond", var x => x
-    };
-
-    static DateTime DodajCzas(string j, long n, DateTime d) => Jednostka(j) switch
-    {
-        "year" => d.AddYears((int)n), "quarter" => d.AddMonths((int)n * 3), "month" => d.AddMonths((int)n),
-        "week" => d.AddDays(7 * n), "hour" => d.AddHours(n), "minute" => d.AddMinutes(n), "second" => d.AddSeconds(n),
-        "millisecond" => d.AddMilliseconds(n), _ => d.AddDays(n)
-    };
-
-    // DATEDIFF liczy przekroczone granice jednostki, jak SQL Server.
-    static long RoznicaCzasu(string j, DateTime a, DateTime b)
-    {
-        long Obetnij(DateTime d, long t) => d.Ticks / t;
-        return Jednostka(j) switch
-        {
-            "year" => b.Year - a.Year, "quarter" => (b.Year - a.Year) * 4 + (b.Month - 1) / 3 - (a.Month - 1) / 3,
-            "month" => (b.Year - a.Year) * 12 + b.Month - a.Month, "week" => (b.Date.AddDays(-(int)b.DayOfWeek) - a.Date.AddDays(-(int)a.DayOfWeek)).Days / 7,
-            "hour" => Obetnij(b, TimeSpan.TicksPerHour) - Obetnij(a, TimeSpan.TicksPerHour),
-            "minute" => Obetnij(b, TimeSpan.TicksPerMinute) - Obetnij(a, TimeSpan.TicksPerMinute),
-            "second" => Obetnij(b, TimeSpan.TicksPerSecond) - Obetnij(a, TimeSpan.TicksPerSecond),
-            "millisecond" => Obetnij(b, TimeSpan.TicksPerMillisecond) - Obetnij(a, TimeSpan.TicksPerMillisecond),
-            _ => (b.Date - a.Date).Days
-        };
-    }
-
-    static long CzescCzasu(string j, DateTime d) => Jednostka(j) switch
-    {
-        "year" => d.Year, "quarter" => (d.Month - 1) / 3 + 1, "month" => d.Month, "dayofyear" => d.DayOfYear, "weekday" => (int)d.DayOfWeek + 1,
-        "hour" => d.Hour, "minute" => d.Minute, "second" => d.Second, "millisecond" => d.Millisecond, _ => d.Day
+        "day" or "dd" or "d" => TimeSpan.TicksPerDay, "hour" or "hh" => TimeSpan.TicksPerHour, "minute" or "mi" or "n" => TimeSpan.TicksPerMinute,
+        "second" or "ss" or "s" => TimeSpan.TicksPerSecond, _ => throw new BladSql(50000, "Nieobsługiwana jednostka czasu " + j)
     };
 
     // ---------------------------------------------------------------- wartości
-    /// <summary>Wartość SQLite (long, double, string, byte[]) → wartość .NET typu kolumny.</summary>
+    /// <summary>Wartość SQLite (long, double, string) → wartość .NET typu kolumny.</summary>
     public static object Konwertuj(object v, Typ t)
     {
         if (Pusta(v)) return null;
         try
         {
-            long L() => v switch { long l => l, double d => (long)d, bool b => b ? 1 : 0, _ => (long)decimal.Parse(Convert.ToString(v, Inv).Trim(), NumberStyles.Float, Inv) };
+            decimal D() => v switch { long l => l, double d => (decimal)d, _ => decimal.Parse(S(v).Trim(), NumberStyles.Float, Inv) };
             return t.Nazwa switch
             {
-                "int" => checked((int)L()), "bigint" => L(), "smallint" => checked((short)L()), "tinyint" => checked((byte)L()),
-                "bit" => v is string s ? s.Trim() is "1" || s.Trim().Equals("true", StringComparison.OrdinalIgnoreCase) : L() != 0,
-                "decimal" or "money" or "smallmoney" => Math.Round(v switch { long l => l, double d => (decimal)d, _ => decimal.Parse(Convert.ToString(v, Inv).Trim(), NumberStyles.Float, Inv) }, t.Skala),
-                "float" or "real" => Convert.ToDouble(v, Inv),
-                "datetime" or "datetime2" or "date" or "smalldatetime" => v is DateTime d ? d : Czas(v),
-                "uniqueidentifier" => v is byte[] g ? new Guid(g) : v is Guid ? v : System.Guid.Parse(v.ToString()),
-                "varbinary" or "binary" => v as byte[] ?? System.Text.Encoding.UTF8.GetBytes(Convert.ToString(v, Inv)),
-                _ => v switch { byte[] b => System.Text.Encoding.UTF8.GetString(b), double d => d.ToString("R", Inv), DateTime d => Tekst(d), _ => Convert.ToString(v, Inv) }
+                "int" => (int)D(), "bigint" => (long)D(), "tinyint" => (byte)D(),
+                "bit" => v is string s ? s.Trim() is "1" || s.Trim().Equals("true", StringComparison.OrdinalIgnoreCase) : D() != 0,
+                "decimal" => Math.Round(D(), Math.Min(t.Skala, (byte)28)),
+                "datetime" or "datetime2" => Czas(v),
+                _ => S(v)
             };
         }
-        catch (Exception e) when (e is FormatException or OverflowException or InvalidCastException)
+        catch (Exception e) when (e is FormatException or OverflowException)
         {
             throw new BladSql(245, $"Conversion failed when converting the value '{v}' to data type {t.Nazwa}.");
         }
@@ -225,26 +184,16 @@ sealed class Silnik : IDisposable
         if (t != null) v = Konwertuj(v, t);
         return v switch
         {
-            null or DBNull => null, bool b => b ? 1L : 0L, byte or short or int or long => Convert.ToInt64(v), decimal m => (double)m,
-            float f => (double)f, DateTime d => t?.Nazwa == "date" ? d.ToString("yyyy-MM-dd", Inv) : Tekst(d),
-            Guid g => g.ToString().ToUpperInvariant(), _ => v
+            null or DBNull => null, bool b => b ? 1L : 0L, byte or int or long => Convert.ToInt64(v), decimal m => (double)m, DateTime d => Tekst(d), _ => v
         };
     }
 
     // ---------------------------------------------------------------- SQLite
-    static BladSql Mapuj(string m)
-    {
-        var g = Regex.Match(m, @"^no such (table|column): (.+)$");
-        if (g.Success) return g.Groups[1].Value == "table" ? new BladSql(208, $"Invalid object name '{g.Groups[2].Value}'.") : new BladSql(207, $"Invalid column name '{g.Groups[2].Value}'.");
-        if (m.StartsWith("UNIQUE constraint failed")) return new BladSql(2627, "Violation of UNIQUE KEY constraint. Cannot insert duplicate key (" + m + ").");
-        if (m.StartsWith("CHECK constraint failed: ")) return new BladSql(2628, $"String or binary data would be truncated in table '{m[25..].Split('.')[0]}', column '{m[25..].Split('.')[^1]}'.");
-        if (m.StartsWith("NOT NULL constraint failed")) return new BladSql(515, "Cannot insert the value NULL into column (" + m[28..] + "); column does not allow nulls.");
-        return new BladSql(50000, m);
-    }
+    BladSql BladSqlite() => new(50000, raw.sqlite3_errmsg(db).utf8_to_string());
 
     sqlite3_stmt Przygotuj(string sql)
     {
-        if (raw.sqlite3_prepare_v2(db, sql, out var st) != raw.SQLITE_OK) throw Mapuj(raw.sqlite3_errmsg(db).utf8_to_string());
+        if (raw.sqlite3_prepare_v2(db, sql, out var st) != raw.SQLITE_OK) throw BladSqlite();
         for (int i = 1; i <= raw.sqlite3_bind_parameter_count(st); i++)
         {
             var n = raw.sqlite3_bind_parameter_name(st, i).utf8_to_string();
@@ -252,7 +201,7 @@ sealed class Silnik : IDisposable
             _ = z.Wartosc switch
             {
                 long l => raw.sqlite3_bind_int64(st, i, l), double d => raw.sqlite3_bind_double(st, i, d), string s => raw.sqlite3_bind_text(st, i, s),
-                byte[] b => raw.sqlite3_bind_blob(st, i, b), _ => raw.sqlite3_bind_null(st, i)
+                _ => raw.sqlite3_bind_null(st, i)
             };
         }
         return st;
@@ -269,11 +218,11 @@ sealed class Silnik : IDisposable
                 w[i] = raw.sqlite3_column_type(st, i) switch
                 {
                     raw.SQLITE_INTEGER => raw.sqlite3_column_int64(st, i), raw.SQLITE_FLOAT => raw.sqlite3_column_double(st, i),
-                    raw.SQLITE_TEXT => raw.sqlite3_column_text(st, i).utf8_to_string(), raw.SQLITE_BLOB => raw.sqlite3_column_blob(st, i).ToArray(), _ => null
+                    raw.SQLITE_TEXT => raw.sqlite3_column_text(st, i).utf8_to_string(), _ => null
                 };
             wiersze.Add(w);
         }
-        if (rc != raw.SQLITE_DONE) throw Mapuj(raw.sqlite3_errmsg(db).utf8_to_string());
+        if (rc != raw.SQLITE_DONE) throw BladSqlite();
         return wiersze;
     }
 
@@ -288,11 +237,9 @@ sealed class Silnik : IDisposable
     // ---------------------------------------------------------------- wsady
     TSqlScript Parsuj(string sql)
     {
-        if (sparsowane.TryGetValue(sql, out var s)) return s;
         var f = (TSqlScript)new TSql160Parser(true).Parse(new StringReader(sql), out var bledy);
         if (bledy.Count > 0) throw new BladSql(102, $"Incorrect syntax near line {bledy[0].Line}: {bledy[0].Message}");
-        if (sparsowane.Count > 2000) sparsowane.Clear();
-        return sparsowane[sql] = f;
+        return f;
     }
 
     /// <summary>Wykonuje wsad (albo skrypt z GO) w sesji; parametry RPC stają się zmiennymi wsadu.</summary>
@@ -311,9 +258,7 @@ sealed class Silnik : IDisposable
                     foreach (var st in b.Statements) Instr(st);
                 }
             }
-            catch (BladSql e) { w.Blad(e.Numer, e.Message); }
-            catch (Powrot) { }
-            catch (Exception e) { w.Blad(50000, e.Message); }
+            catch (Exception e) { w.Blad((e as BladSql)?.Numer ?? 50000, e.Message); }
             finally { biezaca = null; }
         }
     }
@@ -329,21 +274,11 @@ sealed class Silnik : IDisposable
                 if (Equals(Skalar("CASE WHEN " + new Tlumacz(this, s, i.Predicate).E(i.Predicate) + " THEN 1 ELSE 0 END"), 1L)) Instr(i.ThenStatement);
                 else if (i.ElseStatement != null) Instr(i.ElseStatement);
                 break;
-            case BeginEndBlockStatement b: foreach (var x in b.StatementList.Statements) Instr(x); break;
             case DeclareVariableStatement d:
                 foreach (var e in d.Declarations) s.Zmienne[e.VariableName.Value] = new Zmienna(TypZ(e.DataType), e.Value == null ? null : Wartosc(e.Value, TypZ(e.DataType)));
                 break;
-            case SetVariableStatement v:
-                if (!s.Zmienne.TryGetValue(v.Variable.Name, out var z)) throw new BladSql(137, $"Must declare the scalar variable \"{v.Variable.Name}\".");
-                z.Wartosc = Wartosc(v.Expression, z.Typ);
-                s.RowCount = 1;
-                break;
-            case PredicateSetStatement p:
-                if (p.Options.HasFlag(SetOptions.NoCount)) s.NoCount = p.IsOn;
-                if (p.Options.HasFlag(SetOptions.FmtOnly)) s.FmtOnly = p.IsOn;
-                break;
-            case SetIdentityInsertStatement or CreateSchemaStatement or SetTransactionIsolationLevelStatement or PrintStatement: break;
-            case ReturnStatement: throw new Powrot();
+            // SET FMTONLY od SqlClient (CommandBehavior.SchemaOnly) otacza tylko SELECT TOP 0, który i tak nie daje wierszy.
+            case PredicateSetStatement or CreateSchemaStatement: break;
             case ExecuteStatement e: Wywolaj(e); break;
             default: Zarejestruj(st, true); break;
         }
@@ -359,31 +294,14 @@ sealed class Silnik : IDisposable
 
     void Zapytanie(SelectStatement sel)
     {
-        var s = biezaca;
-        var t = new Tlumacz(this, s, sel);
+        var t = new Tlumacz(this, biezaca, sel);
         using var st = Przygotuj(t.E(sel));
-        if (sel.QueryExpression is QuerySpecification q && q.SelectElements.All(e => e is SelectSetVariable))
-        {
-            var w = Czytaj(st).LastOrDefault();
-            for (int i = 0; w != null && i < w.Length; i++)
-            {
-                var z = s.Zmienne[((SelectSetVariable)q.SelectElements[i]).Variable.Name];
-                z.Wartosc = Przechowaj(w[i], z.Typ);
-            }
-            return;
-        }
-        Wynik(st, Pierwsza(sel.QueryExpression)?.SelectElements, t, 0xC1);
+        Wynik(st, (sel.QueryExpression as QuerySpecification)?.SelectElements, t, 0xC1);
     }
-
-    static QuerySpecification Pierwsza(QueryExpression q) => q switch
-    {
-        QuerySpecification s => s, BinaryQueryExpression b => Pierwsza(b.FirstQueryExpression), QueryParenthesisExpression p => Pierwsza(p.QueryExpression), _ => null
-    };
 
     void Zmiana(TSqlStatement st)
     {
         var s = biezaca;
-        if (s.FmtOnly) return;
         var t = new Tlumacz(this, s, st);
         using var p = Przygotuj(t.E(st));
         var wyj = (st as InsertStatement)?.InsertSpecification.OutputClause;
@@ -392,7 +310,7 @@ sealed class Silnik : IDisposable
         s.RowCount = raw.sqlite3_changes(db);
         if (st is InsertStatement i && i.InsertSpecification.Target is NamedTableReference n && tozsamosci.ContainsKey(n.SchemaObject.BaseIdentifier.Value))
             s.Tozsamosc = raw.sqlite3_last_insert_rowid(db);
-        s.Wyjscie.Zrobione(s.NoCount ? null : s.RowCount, st switch { InsertStatement => 0xC3, DeleteStatement => 0xC4, _ => 0xC5 });
+        s.Wyjscie.Zrobione(s.RowCount, st switch { InsertStatement => 0xC3, DeleteStatement => 0xC4, _ => 0xC5 });
     }
 
     /// <summary>Czyta wynik i wysyła go z typami SQL Server: typ deklarowany, wywnioskowany z wyrażenia albo z wartości.</summary>
@@ -406,20 +324,17 @@ sealed class Silnik : IDisposable
         for (int i = 0; i < n; i++)
         {
             nazwy[i] = raw.sqlite3_column_name(st, i).utf8_to_string();
-            var dekl = raw.sqlite3_column_decltype(st, i).utf8_to_string();
-            typy[i] = (dekl == "INTEGER" ? Kolumny.GetValueOrDefault(raw.sqlite3_column_table_name(st, i).utf8_to_string() ?? "")?.GetValueOrDefault(raw.sqlite3_column_origin_name(st, i).utf8_to_string() ?? "") : null)
-                ?? Typ.Z(dekl)
-                ?? (wyrazenia ? t.Typuj(((SelectScalarExpression)elementy[i]).Expression) : null) ?? t.TypKolumny(null, nazwy[i]);
-            if (wyrazenia && ((SelectScalarExpression)elementy[i]).ColumnName == null && ((SelectScalarExpression)elementy[i]).Expression is not ColumnReferenceExpression)
-                nazwy[i] = "";
+            var x = wyrazenia ? (SelectScalarExpression)elementy[i] : null;
+            typy[i] = Typ.Z(raw.sqlite3_column_decltype(st, i).utf8_to_string()) ?? (x != null ? t.Typuj(x.Expression) : null) ?? t.TypKolumny(null, nazwy[i]);
+            if (x is { ColumnName: null, Expression: not ColumnReferenceExpression }) nazwy[i] = "";
         }
-        var wiersze = s.FmtOnly && polecenie == 0xC1 ? [] : Czytaj(st);
+        var wiersze = Czytaj(st);
         for (int i = 0; i < n; i++)
         {
             var v = wiersze.Select(w => w[i]).FirstOrDefault(x => x != null);
             typy[i] ??= v switch
             {
-                long l => l is >= int.MinValue and <= int.MaxValue ? Typ.Int : Typ.BigInt, double => Typ.Float, byte[] => Typ.Binarny,
+                long l => l is >= int.MinValue and <= int.MaxValue ? Typ.Int : Typ.BigInt, double => new Typ("decimal", 0, 38, 10),
                 string => wiersze.Any(w => (w[i] as string)?.Length > 4000) ? Typ.TekstMax : Typ.Tekst, _ => Typ.Int
             };
             foreach (var w in wiersze) w[i] = Konwertuj(w[i], typy[i]);
@@ -428,31 +343,24 @@ sealed class Silnik : IDisposable
         if (polecenie == 0xC1)
         {
             s.RowCount = wiersze.Count;
-            s.Wyjscie.Zrobione(s.NoCount ? null : wiersze.Count, polecenie);
+            s.Wyjscie.Zrobione(wiersze.Count, polecenie);
         }
     }
 
+    /// <summary>EXEC procedury ze skryptu z argumentami pozycyjnymi.</summary>
     void Wywolaj(ExecuteStatement e)
     {
         var s = biezaca;
-        if (e.ExecuteSpecification.ExecutableEntity is not ExecutableProcedureReference r || r.ProcedureReference.ProcedureReference == null)
-            throw new BladSql(50000, "Obsługiwane jest tylko EXEC procedury.");
-        var nazwa = r.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value;
+        var r = e.ExecuteSpecification.ExecutableEntity as ExecutableProcedureReference;
+        var nazwa = r?.ProcedureReference.ProcedureReference?.Name.BaseIdentifier.Value ?? throw new BladSql(50000, "Obsługiwane jest tylko EXEC procedury.");
         if (!procedury.TryGetValue(nazwa, out var p)) throw new BladSql(2812, $"Could not find stored procedure '{nazwa}'.");
         var nowe = new Dictionary<string, Zmienna>(StringComparer.OrdinalIgnoreCase);
         for (int i = 0; i < p.Parameters.Count; i++)
-        {
-            var par = p.Parameters[i];
-            var typ = TypZ(par.DataType);
-            var arg = r.Parameters.FirstOrDefault(a => a.Variable != null && a.Variable.Name.Equals(par.VariableName.Value, StringComparison.OrdinalIgnoreCase))
-                ?? (i < r.Parameters.Count && r.Parameters[i].Variable == null ? r.Parameters[i] : null);
-            nowe[par.VariableName.Value] = new Zmienna(typ, arg != null ? Wartosc(arg.ParameterValue, typ) : par.Value != null ? Wartosc(par.Value, typ) : null);
-        }
-        var (stare, noCount) = (s.Zmienne, s.NoCount);
+            nowe[p.Parameters[i].VariableName.Value] = new Zmienna(TypZ(p.Parameters[i].DataType), i < r.Parameters.Count ? Wartosc(r.Parameters[i].ParameterValue, TypZ(p.Parameters[i].DataType)) : null);
+        var stare = s.Zmienne;
         s.Zmienne = nowe;
         try { foreach (var x in p.StatementList.Statements) Instr(x); }
-        catch (Powrot) { }
-        finally { (s.Zmienne, s.NoCount) = (stare, noCount); }
+        finally { s.Zmienne = stare; }
     }
 
     /// <summary>Funkcja skalarna ze skryptu wstawiana w miejsce wywołania (treść: BEGIN RETURN wyrażenie END).</summary>
@@ -488,7 +396,7 @@ sealed class Silnik : IDisposable
                 }
                 using (var p = Przygotuj($"SELECT * FROM {Q(nazwa)} LIMIT 0"))
                 {
-                    var el = Pierwsza(v.SelectStatement.QueryExpression).SelectElements;
+                    var el = ((QuerySpecification)v.SelectStatement.QueryExpression).SelectElements;
                     var kol = Kolumny[nazwa] = new(StringComparer.OrdinalIgnoreCase);
                     for (int i = 0; i < raw.sqlite3_column_count(p); i++)
                         kol[raw.sqlite3_column_name(p, i).utf8_to_string()] = Typ.Z(raw.sqlite3_column_decltype(p, i).utf8_to_string())
@@ -508,7 +416,6 @@ sealed class Silnik : IDisposable
         var kol = new Dictionary<string, Typ>(StringComparer.OrdinalIgnoreCase);
         var czesci = new List<string>();
         string tozsamosc = null;
-        long start = 1;
         var tl = new Tlumacz(this, biezaca, t);
         foreach (var c in t.Definition.ColumnDefinitions)
         {
@@ -517,7 +424,6 @@ sealed class Silnik : IDisposable
             if (c.IdentityOptions != null)
             {
                 tozsamosc = c.ColumnIdentifier.Value;
-                if (c.IdentityOptions.IdentitySeed != null) start = Convert.ToInt64(Skalar(tl.E(c.IdentityOptions.IdentitySeed)));
                 czesci.Add(d + "INTEGER PRIMARY KEY AUTOINCREMENT");
                 continue;
             }
@@ -531,7 +437,6 @@ sealed class Silnik : IDisposable
         foreach (var k in t.Definition.TableConstraints.OfType<UniqueConstraintDefinition>())
             czesci.Add((k.IsPrimaryKey && tozsamosc == null ? "PRIMARY KEY (" : "UNIQUE (") + string.Join(", ", k.Columns.Select(c => Q(c.Column.MultiPartIdentifier.Identifiers[^1].Value))) + ")");
         Uruchom($"CREATE TABLE {Q(nazwa)} ({string.Join(", ", czesci)})");
-        if (tozsamosc != null && start != 1) Uruchom($"INSERT INTO sqlite_sequence (name, seq) VALUES ('{nazwa}', {start - 1})");
         Kolumny[nazwa] = kol;
         if (tozsamosc != null) tozsamosci[nazwa] = tozsamosc;
         Wyzwalacze(nazwa);
@@ -571,11 +476,10 @@ sealed class Silnik : IDisposable
         }
     }
 
-    /// <summary>Reset połączenia z puli albo jego zamknięcie: wycofanie transakcji i opcji sesji.</summary>
+    /// <summary>Reset połączenia z puli albo jego zamknięcie: wycofanie transakcji i stanu sesji.</summary>
     public void Resetuj(Sesja s, bool zTransakcja)
     {
         if (zTransakcja) Zakoncz(s, false);
-        s.NoCount = s.FmtOnly = false;
         s.Tozsamosc = null;
     }
 }
@@ -601,8 +505,6 @@ sealed class Tlumacz : TSqlFragmentVisitor
         f.Accept(this);
     }
 
-    static string Q(string n) => "\"" + n.Replace("\"", "\"\"") + "\"";
-
     public override void Visit(TSqlFragment f)
     {
         if (f is NamedTableReference n) zakres.Add((n.Alias?.Value, n.SchemaObject.BaseIdentifier.Value));
@@ -620,18 +522,14 @@ sealed class Tlumacz : TSqlFragmentVisitor
         TopRowFilter or OutputClause => () => "",
         QuerySpecification q when q.TopRowFilter != null => () => T(q) + " LIMIT " + E(q.TopRowFilter.Expression),
         InsertSpecification i when i.OutputClause != null => () => T(i) + " RETURNING " + string.Join(", ", i.OutputClause.SelectColumns.Select(Zwrot)),
-        UpdateSpecification u when u.FromClause != null => () => AktualizacjaZ(u),
-        AssignmentSetClause a when a.Column != null => () => Q(a.Column.MultiPartIdentifier.Identifiers[^1].Value) + " = " + E(a.NewValue),
-        SelectSetVariable v => () => E(v.Expression),
-        LeftFunctionCall l => () => "lewy(" + string.Join(", ", l.Parameters.Select(E)) + ")",
-        RightFunctionCall r => () => "prawy(" + string.Join(", ", r.Parameters.Select(E)) + ")",
         FunctionCall c => Funkcja(c),
         ParameterlessCall { ParameterlessCallType: ParameterlessCallType.CurrentTimestamp } => () => "getdate()",
-        CastCall c => () => Rzutuj(E(c.Parameter), Silnik.TypZ(c.DataType), Typuj(c.Parameter)),
-        ConvertCall c => () => Rzutuj(E(c.Parameter), Silnik.TypZ(c.DataType), Typuj(c.Parameter)),
+        CastCall c => () => Rzutuj(E(c.Parameter), TypZ(c.DataType), Typuj(c.Parameter)),
         BinaryExpression { BinaryExpressionType: BinaryExpressionType.Add } b => () => Typuj(b)?.Tekstowy == true ? "(" + E(b.FirstExpression) + " || " + E(b.SecondExpression) + ")" : T(b),
+        // SQLite dzieli liczby całkowite (decimal bez części ułamkowej zapisuje jako integer) z obcięciem; typ sprawdzany
+        // dopiero przy tłumaczeniu, gdy tabele z FROM są już znane.
+        BinaryExpression { BinaryExpressionType: BinaryExpressionType.Divide } b => () => Typuj(b)?.Nazwa == "decimal" ? "(CAST(" + E(b.FirstExpression) + " AS REAL) / " + E(b.SecondExpression) + ")" : T(b),
         BooleanComparisonExpression b => () => Porownanie(b),
-        ColumnReferenceExpression c when c.MultiPartIdentifier?.Count > 2 => () => string.Join(".", c.MultiPartIdentifier.Identifiers.TakeLast(2).Select(x => Q(x.Value))),
         _ => null
     };
 
@@ -640,7 +538,7 @@ sealed class Tlumacz : TSqlFragmentVisitor
     {
         Typ x = Typuj(b.FirstExpression), y = Typuj(b.SecondExpression);
         string l = E(b.FirstExpression), p = E(b.SecondExpression);
-        if (x?.Data == true || y?.Data == true) (l, p) = ($"rzutuj_date({l}, 'datetime2')", $"rzutuj_date({p}, 'datetime2')");
+        if (x?.Data == true || y?.Data == true) (l, p) = ($"rzutuj_date({l})", $"rzutuj_date({p})");
         if (x?.Tekstowy == true && y?.Liczbowy == true) l = $"CAST({l} AS NUMERIC)";
         if (y?.Tekstowy == true && x?.Liczbowy == true) p = $"CAST({p} AS NUMERIC)";
         return l + Zakres(b.FirstExpression.LastTokenIndex + 1, b.SecondExpression.FirstTokenIndex - 1) + "(" + p + ") COLLATE PL";
@@ -654,51 +552,23 @@ sealed class Tlumacz : TSqlFragmentVisitor
         return n switch
         {
             "ISNULL" => () => "ifnull(" + A(0) + ")",
-            "DATEADD" or "DATEDIFF" or "DATEPART" => () => n.ToLowerInvariant() + "('" + T(c.Parameters[0]).Trim() + "', " + A(1) + ")",
+            "DATEADD" or "DATEDIFF" => () => n.ToLowerInvariant() + "('" + T(c.Parameters[0]).Trim() + "', " + A(1) + ")",
             "SCOPE_IDENTITY" => () => ses.Tozsamosc?.ToString() ?? "NULL",
-            "SUBSTRING" => () => "substr(" + A(0) + ")",
             _ => null
         };
     }
 
     /// <summary>Rzutowanie; decimal na tekst z jego skalą, jak w SQL Server (118.00, nie 118).</summary>
-    static string Rzutuj(string x, Typ t, Typ z) => t.Nazwa switch
-    {
-        "int" or "bigint" or "smallint" or "tinyint" or "bit" => $"CAST({x} AS INTEGER)",
-        "decimal" or "money" or "smallmoney" => $"round(CAST({x} AS REAL), {t.Skala})",
-        "float" or "real" => $"CAST({x} AS REAL)",
-        "datetime" or "datetime2" or "date" or "smalldatetime" => $"rzutuj_date({x}, '{t.Nazwa}')",
-        "varbinary" or "binary" => $"CAST({x} AS BLOB)",
-        _ => z?.Nazwa is "decimal" or "money" ? Rzutuj($"printf('%.{z.Skala}f', {x})", t, null)
-            : t.Dlugosc > 0 ? $"substr(CAST({x} AS TEXT), 1, {t.Dlugosc})" : $"CAST({x} AS TEXT)"
-    };
+    static string Rzutuj(string x, Typ t, Typ z) =>
+        t.Bajty > 0 ? $"CAST({x} AS INTEGER)"
+        : t.Nazwa == "decimal" ? $"round(CAST({x} AS REAL), {t.Skala})"
+        : t.Data ? $"rzutuj_date({x})"
+        : z?.Nazwa == "decimal" ? Rzutuj($"printf('%.{z.Skala}f', {x})", t, null)
+        : t.Dlugosc > 0 ? $"substr(CAST({x} AS TEXT), 1, {t.Dlugosc})" : $"CAST({x} AS TEXT)";
 
     string Zwrot(SelectElement e) => e is SelectScalarExpression { Expression: ColumnReferenceExpression c } x
         ? (c.ColumnType == ColumnType.Wildcard ? "*" : Q(c.MultiPartIdentifier.Identifiers[^1].Value)) + (x.ColumnName == null ? "" : " AS " + Q(x.ColumnName.Value))
         : E(e);
-
-    /// <summary>UPDATE cel SET … FROM … w postaci T-SQL, gdy cel jest w FROM: cel wychodzi z FROM, warunek jego złączenia idzie do WHERE.</summary>
-    string AktualizacjaZ(UpdateSpecification u)
-    {
-        var cel = ((NamedTableReference)u.Target).SchemaObject.BaseIdentifier.Value;
-        var refs = u.FromClause.TableReferences;
-        TableReference x = refs[0];
-        QualifiedJoin j = null;
-        while (x is QualifiedJoin q) { j = q; x = q.FirstTableReference; }
-        if (x is not NamedTableReference r || !cel.Equals(r.Alias?.Value, StringComparison.OrdinalIgnoreCase) && !cel.Equals(r.SchemaObject.BaseIdentifier.Value, StringComparison.OrdinalIgnoreCase))
-            return T(u);
-        var warunki = new List<string>();
-        if (j != null)
-        {
-            if (!edycje.TryGetValue(j.FirstTokenIndex, out var l)) edycje[j.FirstTokenIndex] = l = new();
-            l.Insert(0, (j, () => E(j.SecondTableReference)));
-            warunki.Add("(" + E(j.SearchCondition) + ")");
-        }
-        if (u.WhereClause != null) warunki.Add("(" + E(u.WhereClause.SearchCondition) + ")");
-        var z = (j != null ? refs : refs.Skip(1)).Select(E).ToList();
-        return "UPDATE " + E(r.SchemaObject) + (r.Alias != null ? " AS " + Q(r.Alias.Value) : "") + " SET " + string.Join(", ", u.SetClauses.Select(E))
-            + (z.Count > 0 ? " FROM " + string.Join(", ", z) : "") + (warunki.Count > 0 ? " WHERE " + string.Join(" AND ", warunki) : "");
-    }
 
     /// <summary>Tekst fragmentu po tłumaczeniu (z jego własną edycją).</summary>
     public string E(TSqlFragment f)
@@ -730,7 +600,6 @@ sealed class Tlumacz : TSqlFragmentVisitor
             {
                 TSqlTokenType.SingleLineComment or TSqlTokenType.MultilineComment or TSqlTokenType.Semicolon => " ",
                 TSqlTokenType.QuotedIdentifier when t.Text[0] == '[' => Q(t.Text[1..^1].Replace("]]", "]")),
-                TSqlTokenType.UnicodeStringLiteral => t.Text[1..],
                 TSqlTokenType.Variable => Zmienna(t.Text),
                 _ => t.Text
             });
@@ -738,16 +607,9 @@ sealed class Tlumacz : TSqlFragmentVisitor
         return sb.ToString();
     }
 
-    string Zmienna(string n)
-    {
-        if (podst != null && podst.TryGetValue(n, out var p)) return p;
-        if (!n.StartsWith("@@")) return n;
-        return n.ToUpperInvariant() switch
-        {
-            "@@ROWCOUNT" => ses.RowCount.ToString(), "@@IDENTITY" => ses.Tozsamosc?.ToString() ?? "NULL", "@@TRANCOUNT" => ses.Tx > 0 ? "1" : "0",
-            "@@ERROR" => "0", "@@SPID" => "51", _ => throw new BladSql(50000, "Nieobsługiwana zmienna " + n)
-        };
-    }
+    string Zmienna(string n) => podst != null && podst.TryGetValue(n, out var p) ? p
+        : !n.StartsWith("@@") ? n
+        : n.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase) ? ses.RowCount.ToString() : throw new BladSql(50000, "Nieobsługiwana zmienna " + n);
 
     // ---------------------------------------------------------------- typy wyrażeń (jak w SQL Server)
     public Typ TypKolumny(string kwalifikator, string kolumna)
@@ -763,55 +625,56 @@ sealed class Tlumacz : TSqlFragmentVisitor
     public Typ Typuj(ScalarExpression e) => e switch
     {
         ColumnReferenceExpression { MultiPartIdentifier: not null } c => TypKolumny(c.MultiPartIdentifier.Count > 1 ? c.MultiPartIdentifier.Identifiers[^2].Value : null, c.MultiPartIdentifier.Identifiers[^1].Value),
-        IntegerLiteral l => long.TryParse(l.Value, out var v) && v is >= int.MinValue and <= int.MaxValue ? Typ.Int : Typ.BigInt,
-        NumericLiteral l => new Typ("decimal", 0, 38, (byte)(l.Value.Contains('.') ? l.Value.Length - l.Value.IndexOf('.') - 1 : 0)),
-        RealLiteral => Typ.Float,
+        IntegerLiteral l => (long.TryParse(l.Value, out var v) && v is >= int.MinValue and <= int.MaxValue ? Typ.Int : Typ.BigInt) with { Precyzja = (byte)l.Value.Length },
+        NumericLiteral l => l.Value.IndexOf('.') is var k and >= 0 ? new Typ("decimal", 0, (byte)(l.Value.Length - 1), (byte)(l.Value.Length - k - 1)) : new Typ("decimal", 0, (byte)l.Value.Length),
         StringLiteral s => new Typ(s.IsNational ? "nvarchar" : "varchar", Math.Max(1, s.Value.Length)),
         VariableReference v => sil.Zmienna(v.Name)?.Typ,
         GlobalVariableExpression => Typ.Int,
         ParenthesisExpression p => Typuj(p.Expression),
-        UnaryExpression u => Typuj(u.Expression),
         BinaryExpression b => Dzialanie(b),
-        CastCall c => Silnik.TypZ(c.DataType),
-        ConvertCall c => Silnik.TypZ(c.DataType),
-        CoalesceExpression c => c.Expressions.Select(Typuj).Aggregate(Typ.Wyzszy),
-        NullIfExpression n => Typuj(n.FirstExpression),
-        IIfCall i => Typ.Wyzszy(Typuj(i.ThenExpression), Typuj(i.ElseExpression)),
+        CastCall c => TypZ(c.DataType),
         SearchedCaseExpression s => s.WhenClauses.Select(w => Typuj(w.ThenExpression)).Append(Typuj(s.ElseExpression)).Aggregate(Typ.Wyzszy),
-        SimpleCaseExpression s => s.WhenClauses.Select(w => Typuj(w.ThenExpression)).Append(Typuj(s.ElseExpression)).Aggregate(Typ.Wyzszy),
         ScalarSubquery q => Typuj((q.QueryExpression as QuerySpecification)?.SelectElements[0] is SelectScalarExpression x ? x.Expression : null),
         ParameterlessCall => Typ.DataCzas,
-        LeftFunctionCall or RightFunctionCall => Typ.Tekst,
         FunctionCall f => TypFunkcji(f),
         _ => null
     };
 
-    /// <summary>Typ działania; sklejenie tekstów ma sumę długości.</summary>
+    /// <summary>Typ działania: sklejenie tekstów ma sumę długości; decimal z precyzją i skalą wg reguł SQL Server
+    /// (np. 118.00 / 3 → skala 6), liczby całkowite jako decimal o precyzji swoich cyfr.</summary>
     Typ Dzialanie(BinaryExpression b)
     {
         Typ x = Typuj(b.FirstExpression), y = Typuj(b.SecondExpression), t = Typ.Wyzszy(x, y);
-        return x?.Tekstowy == true && y?.Tekstowy == true ? t with { Dlugosc = t.Dlugosc == -1 || x.Dlugosc + y.Dlugosc > 4000 ? -1 : x.Dlugosc + y.Dlugosc } : t;
+        if (x?.Tekstowy == true && y?.Tekstowy == true) return t with { Dlugosc = t.Dlugosc == -1 || x.Dlugosc + y.Dlugosc > 4000 ? -1 : x.Dlugosc + y.Dlugosc };
+        if (t?.Nazwa != "decimal" || x?.Liczbowy != true || y?.Liczbowy != true) return t;
+        int c1 = x.Precyzja - x.Skala, c2 = y.Precyzja - y.Skala; // cyfry przed przecinkiem
+        var (c, s) = b.BinaryExpressionType switch
+        {
+            BinaryExpressionType.Multiply => (c1 + c2 + 1, x.Skala + y.Skala),
+            BinaryExpressionType.Divide => (c1 + y.Skala, Math.Max(6, x.Skala + y.Precyzja + 1)),
+            _ => (Math.Max(c1, c2) + 1, Math.Max(x.Skala, y.Skala))
+        };
+        if (c + s > 38) s = c < 32 ? 38 - c : Math.Min(s, 6);
+        return new Typ("decimal", 0, (byte)Math.Min(38, c + s), (byte)s);
     }
 
     Typ TypFunkcji(FunctionCall f)
     {
         Typ P(int i) => i < f.Parameters.Count ? Typuj(f.Parameters[i]) : null;
         var n = f.FunctionName.Value.ToUpperInvariant();
-        if (sil.Funkcje.TryGetValue(n, out var u)) return (u.ReturnType as ScalarFunctionReturnType) is { } r ? Silnik.TypZ(r.DataType) : null;
+        if (sil.Funkcje.TryGetValue(n, out var u)) return (u.ReturnType as ScalarFunctionReturnType) is { } r ? TypZ(r.DataType) : null;
         return n switch
         {
             "ISNULL" => P(0) ?? P(1),
-            "COUNT" or "DATEDIFF" or "DATEPART" or "LEN" or "CHARINDEX" or "DATALENGTH" => Typ.Int,
-            "COUNT_BIG" => Typ.BigInt,
-            "SUM" or "AVG" => P(0) switch { { Nazwa: "int" or "smallint" or "tinyint" } => Typ.Int, { Nazwa: "decimal" } d => new Typ("decimal", 0, 38, d.Skala), var t => t },
-            "MIN" or "MAX" or "ABS" or "ROUND" or "FLOOR" or "CEILING" => P(0),
-            "GETDATE" or "GETUTCDATE" => Typ.DataCzas,
+            "COUNT" or "DATEDIFF" or "LEN" => Typ.Int,
+            "SUM" => P(0) switch { { Nazwa: "int" or "tinyint" } => Typ.Int, { Nazwa: "decimal" } d => d with { Precyzja = 38 }, var t => t },
+            "MIN" or "MAX" => P(0),
+            "GETDATE" => Typ.DataCzas,
             "SYSDATETIME" or "SYSUTCDATETIME" => Typ.DataCzas2,
             "DATEADD" => P(2) is { Data: true } d ? d : Typ.DataCzas,
             "SCOPE_IDENTITY" => Typ.Identyfikator,
-            "NEWID" => Typ.Guid,
-            "SUBSTRING" or "UPPER" or "LOWER" or "LTRIM" or "RTRIM" or "TRIM" or "REPLACE" or "REPLICATE" or "STUFF" => P(0) is { Tekstowy: true } t ? t : Typ.Tekst,
-            "CONCAT" or "FORMAT" => Typ.Tekst,
+            "UPPER" or "REPLACE" => P(0) is { Tekstowy: true } t ? t : Typ.Tekst,
+            "CONCAT" => Typ.Tekst,
             _ => null
         };
     }

@@ -1,5 +1,5 @@
 // Zastępczy serwer SQL (stand-in for SQL Server): protokół TDS 7.4 jednego połączenia klienta, bez szyfrowania.
-// PRELOGIN, LOGIN7, wsady SQL, RPC sp_executesql, żądania transakcji, ATTENTION, reset połączenia z puli.
+// PRELOGIN, LOGIN7, wsady SQL, RPC sp_executesql, żądania transakcji, reset połączenia z puli.
 using System.Net.Sockets;
 using System.Numerics;
 using System.Text;
@@ -15,7 +15,7 @@ sealed class PolaczenieTds(TcpClient klient, Silnik silnik) : IWyjscie
     readonly Sesja sesja = new();
     readonly MemoryStream bufor = new();
     int rozmiarPakietu = 4096;
-    bool rpc;
+    byte koniec = 0xFD; // token DONE instrukcji: DONE we wsadzie, DONEINPROC w RPC
 
     static PolaczenieTds()
     {
@@ -41,8 +41,6 @@ sealed class PolaczenieTds(TcpClient klient, Silnik silnik) : IWyjscie
                     case 0x01: Wsad(dane); break;
                     case 0x03: Rpc(dane); break;
                     case 0x0E: Transakcja(dane); break;
-                    case 0x06: Done(0xFD, 0x20, 0, 0); break;
-                    default: Blad(50000, "Nieobsługiwany typ pakietu " + typ); Done(0xFD, 0x02, 0, 0); break;
                 }
                 Wyslij();
             }
@@ -151,7 +149,7 @@ sealed class PolaczenieTds(TcpClient klient, Silnik silnik) : IWyjscie
         }
     }
 
-    public void Zrobione(long? ile, ushort polecenie) => Done(rpc ? (byte)0xFF : (byte)0xFD, 0x01 | (ile.HasValue ? 0x10 : 0), polecenie, ile ?? 0);
+    public void Zrobione(long ile, ushort polecenie) => Done(koniec, 0x01 | 0x10, polecenie, ile);
 
     public void Blad(int numer, string tekst)
     {
@@ -166,81 +164,63 @@ sealed class PolaczenieTds(TcpClient klient, Silnik silnik) : IWyjscie
             BTekst("");
             I32(1);
         });
-        Done(rpc ? (byte)0xFF : (byte)0xFD, 0x01 | 0x02, 0, 0);
+        Done(koniec, 0x01 | 0x02, 0, 0);
     }
 
     static int DlugoscDecimal(int p) => p <= 9 ? 5 : p <= 19 ? 9 : p <= 28 ? 13 : 17;
+    static bool Plp(Typ t) => t.Dlugosc is <= 0 or > 4000;
 
     void TypInfo(Typ t)
     {
         switch (t.Nazwa)
         {
-            case "int" or "bigint" or "smallint" or "tinyint": U8(0x26); U8(t.Nazwa switch { "bigint" => 8, "smallint" => 2, "tinyint" => 1, _ => 4 }); break;
-            case "bit": U8(0x68); U8(1); break;
-            case "decimal" or "money" or "smallmoney": U8(0x6A); U8(DlugoscDecimal(t.Precyzja)); U8(t.Precyzja); U8(t.Skala); break;
-            case "float" or "real": U8(0x6D); U8(8); break;
-            case "datetime" or "smalldatetime": U8(0x6F); U8(8); break;
+            case "decimal": U8(0x6A); U8(DlugoscDecimal(t.Precyzja)); U8(t.Precyzja); U8(t.Skala); break;
+            case "datetime": U8(0x6F); U8(8); break;
             case "datetime2": U8(0x2A); U8(7); break;
-            case "date": U8(0x28); break;
-            case "uniqueidentifier": U8(0x24); U8(16); break;
-            case "varbinary" or "binary": U8(0xA5); U16(t.Dlugosc is > 0 and <= 8000 ? t.Dlugosc : 0xFFFF); break;
-            default: U8(0xE7); U16(t.Dlugosc is > 0 and <= 4000 ? t.Dlugosc * 2 : 0xFFFF); bufor.Write(Kolacja); break;
+            case var _ when t.Bajty > 0: U8(t.Nazwa == "bit" ? 0x68 : 0x26); U8(t.Bajty); break;
+            default: U8(0xE7); U16(Plp(t) ? 0xFFFF : t.Dlugosc * 2); bufor.Write(Kolacja); break;
         }
     }
 
     void Wartosc(Typ t, object v)
     {
-        switch (t.Nazwa)
+        if (t.Nazwa is "decimal" or "datetime" or "datetime2" || t.Bajty > 0)
         {
-            case "int" or "bigint" or "smallint" or "tinyint" or "bit":
-                int n = t.Nazwa switch { "bigint" => 8, "smallint" => 2, "int" => 4, _ => 1 };
-                U8(v == null ? 0 : n);
-                if (v != null) bufor.Write(BitConverter.GetBytes(v is bool b ? (b ? 1L : 0L) : Convert.ToInt64(v)), 0, n);
-                break;
-            case "decimal" or "money" or "smallmoney":
-                if (v == null) { U8(0); break; }
-                int d = DlugoscDecimal(t.Precyzja);
-                var m = (decimal)v;
-                var liczba = new BigInteger(Math.Abs(m) * (decimal)Math.Pow(10, t.Skala));
-                U8(d);
-                U8(m < 0 ? 0 : 1);
-                var bajty = new byte[d - 1];
-                liczba.TryWriteBytes(bajty, out _, isUnsigned: true);
-                bufor.Write(bajty);
-                break;
-            case "float" or "real":
-                U8(v == null ? 0 : 8);
-                if (v != null) bufor.Write(BitConverter.GetBytes((double)v));
-                break;
-            case "datetime" or "smalldatetime":
-                if (v == null) { U8(0); break; }
-                var c = (DateTime)v;
-                int dni = (c.Date - new DateTime(1900, 1, 1)).Days;
-                long tyk = (long)Math.Round(c.TimeOfDay.Ticks * 300.0 / TimeSpan.TicksPerSecond);
-                if (tyk >= 25920000) { dni++; tyk = 0; }
-                U8(8); I32(dni); I32((int)tyk);
-                break;
-            case "datetime2" or "date":
-                if (v == null) { U8(0); break; }
-                var dt = (DateTime)v;
-                U8(t.Nazwa == "date" ? 3 : 8);
-                if (t.Nazwa == "datetime2") bufor.Write(BitConverter.GetBytes(dt.TimeOfDay.Ticks), 0, 5);
-                bufor.Write(BitConverter.GetBytes((dt.Date - DateTime.MinValue).Days), 0, 3);
-                break;
-            case "uniqueidentifier":
-                U8(v == null ? 0 : 16);
-                if (v != null) bufor.Write(((Guid)v).ToByteArray());
-                break;
-            default:
-                var dane = v == null ? null : v as byte[] ?? Encoding.Unicode.GetBytes((string)v);
-                bool plp = t.Nazwa is "varbinary" or "binary" ? t.Dlugosc is <= 0 or > 8000 : t.Dlugosc is <= 0 or > 4000;
-                if (!plp) { U16(dane == null ? 0xFFFF : dane.Length); if (dane != null) bufor.Write(dane); break; }
-                if (dane == null) { U64(ulong.MaxValue); break; }
-                U64((ulong)dane.Length);
-                if (dane.Length > 0) { I32(dane.Length); bufor.Write(dane); }
-                I32(0);
-                break;
+            byte[] b = v == null ? [] : t.Nazwa switch
+            {
+                "decimal" => Decimal(t, (decimal)v),
+                "datetime" => DataCzas((DateTime)v),
+                "datetime2" => [.. BitConverter.GetBytes(((DateTime)v).TimeOfDay.Ticks)[..5], .. BitConverter.GetBytes((((DateTime)v).Date - DateTime.MinValue).Days)[..3]],
+                _ => BitConverter.GetBytes(v is bool p ? (p ? 1L : 0L) : Convert.ToInt64(v))[..t.Bajty]
+            };
+            U8(b.Length);
+            bufor.Write(b);
+            return;
         }
+        var dane = v == null ? null : Encoding.Unicode.GetBytes((string)v);
+        if (!Plp(t)) { U16(dane == null ? 0xFFFF : dane.Length); if (dane != null) bufor.Write(dane); return; }
+        if (dane == null) { U64(ulong.MaxValue); return; }
+        U64((ulong)dane.Length);
+        if (dane.Length > 0) { I32(dane.Length); bufor.Write(dane); }
+        I32(0);
+    }
+
+    /// <summary>Decimal: znak (1 = dodatnia) i wartość bez przecinka w skali kolumny.</summary>
+    static byte[] Decimal(Typ t, decimal m)
+    {
+        var b = new byte[DlugoscDecimal(t.Precyzja)];
+        b[0] = (byte)(m < 0 ? 0 : 1);
+        BigInteger.Parse(Math.Abs(m).ToString("F" + t.Skala, System.Globalization.CultureInfo.InvariantCulture).Replace(".", "")).TryWriteBytes(b.AsSpan(1), out _, isUnsigned: true);
+        return b;
+    }
+
+    /// <summary>Datetime: dni od 1900-01-01 i trzechsetne części sekundy.</summary>
+    static byte[] DataCzas(DateTime c)
+    {
+        int dni = (c.Date - new DateTime(1900, 1, 1)).Days;
+        long tyk = (long)Math.Round(c.TimeOfDay.Ticks * 300.0 / TimeSpan.TicksPerSecond);
+        if (tyk >= 25920000) { dni++; tyk = 0; }
+        return [.. BitConverter.GetBytes(dni), .. BitConverter.GetBytes((int)tyk)];
     }
 
     // ---------------------------------------------------------------- żądania
@@ -281,25 +261,21 @@ sealed class PolaczenieTds(TcpClient klient, Silnik silnik) : IWyjscie
 
     void Wsad(byte[] d)
     {
-        rpc = false;
+        koniec = 0xFD;
         var r = Czytnik(d);
         silnik.Wykonaj(sesja, Encoding.Unicode.GetString(d, (int)r.BaseStream.Position, d.Length - (int)r.BaseStream.Position), this);
         Done(0xFD, 0, 0, 0);
     }
 
+    /// <summary>RPC sp_executesql (SqlClient przy poleceniu z parametrami): tekst, deklaracje, wartości parametrów.</summary>
     void Rpc(byte[] d)
     {
-        rpc = true;
+        koniec = 0xFF;
         var r = Czytnik(d);
-        int dl = r.ReadUInt16();
-        string proc = dl == 0xFFFF ? (r.ReadUInt16() == 10 ? "sp_executesql" : "?") : Encoding.Unicode.GetString(r.ReadBytes(dl * 2));
-        r.ReadUInt16();
+        r.ReadBytes(6); // 0xFFFF, numer procedury (10 = sp_executesql), opcje
         var par = new List<(string, Typ, object)>();
         while (r.BaseStream.Position < d.Length) par.Add(Parametr(r));
-        if (!proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || par.Count == 0)
-            Blad(2812, $"Could not find stored procedure '{proc}'.");
-        else
-            silnik.Wykonaj(sesja, (string)par[0].Item3, this, par.Skip(2));
+        silnik.Wykonaj(sesja, (string)par[0].Item3, this, par.Skip(2));
         U8(0x79); I32(0);
         Done(0xFE, 0, 0, 0);
     }
@@ -309,100 +285,40 @@ sealed class PolaczenieTds(TcpClient klient, Silnik silnik) : IWyjscie
         var nazwa = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
         r.ReadByte(); // status
         byte typ = r.ReadByte();
-        switch (typ)
+        if (typ is 0xE7 or 0xA7) // nvarchar, varchar; max jako PLP w kawałkach
         {
-            case 0x26 or 0x68:
+            int max = r.ReadUInt16();
+            r.ReadBytes(5);
+            byte[] t;
+            if (max != 0xFFFF) t = r.ReadUInt16() is var n and not 0xFFFF ? r.ReadBytes(n) : null;
+            else if (r.ReadUInt64() == ulong.MaxValue) t = null;
+            else
             {
-                int n = r.ReadByte(), dl = r.ReadByte();
-                object v = dl switch { 0 => null, 1 => (long)r.ReadByte(), 2 => (long)r.ReadInt16(), 4 => (long)r.ReadInt32(), _ => r.ReadInt64() };
-                if (typ == 0x68) return (nazwa, Typ.Bit, v == null ? null : (long)v != 0);
-                return (nazwa, n switch { 1 => new Typ("tinyint"), 2 => new Typ("smallint"), 8 => Typ.BigInt, _ => Typ.Int }, v);
+                var ms = new MemoryStream();
+                for (int k; (k = r.ReadInt32()) != 0;) ms.Write(r.ReadBytes(k));
+                t = ms.ToArray();
             }
-            case 0x6A or 0x6C:
-            {
-                r.ReadByte();
-                byte p = r.ReadByte(), s = r.ReadByte();
-                int dl = r.ReadByte();
-                if (dl == 0) return (nazwa, new Typ("decimal", 0, p, s), null);
-                bool dodatnia = r.ReadByte() == 1;
-                var m = (decimal)new BigInteger(r.ReadBytes(dl - 1), isUnsigned: true) / (decimal)Math.Pow(10, s);
-                return (nazwa, new Typ("decimal", 0, p, s), dodatnia ? m : -m);
-            }
-            case 0x6D:
-            {
-                r.ReadByte();
-                int dl = r.ReadByte();
-                return (nazwa, Typ.Float, dl == 0 ? null : dl == 4 ? (double)r.ReadSingle() : r.ReadDouble());
-            }
-            case 0x6E:
-            {
-                r.ReadByte();
-                int dl = r.ReadByte();
-                object v = dl == 0 ? null : dl == 4 ? r.ReadInt32() / 10000m : ((long)r.ReadInt32() << 32 | r.ReadUInt32()) / 10000m;
-                return (nazwa, new Typ("money", 0, 19, 4), v);
-            }
-            case 0x6F:
-            {
-                r.ReadByte();
-                int dl = r.ReadByte();
-                object v = dl == 0 ? null : dl == 4 ? new DateTime(1900, 1, 1).AddDays(r.ReadUInt16()).AddMinutes(r.ReadUInt16())
-                    : new DateTime(1900, 1, 1).AddDays(r.ReadInt32()).AddTicks((long)Math.Round(r.ReadUInt32() * (TimeSpan.TicksPerSecond / 300.0)));
-                return (nazwa, Typ.DataCzas, v);
-            }
-            case 0x28 or 0x2A or 0x2B:
-            {
-                int skala = typ == 0x28 ? 0 : r.ReadByte(), dl = r.ReadByte();
-                if (dl == 0) return (nazwa, typ == 0x28 ? new Typ("date") : Typ.DataCzas2, null);
-                long czas = 0;
-                if (typ != 0x28)
-                {
-                    var b = r.ReadBytes(skala <= 2 ? 3 : skala <= 4 ? 4 : 5);
-                    for (int i = b.Length - 1; i >= 0; i--) czas = czas << 8 | b[i];
-                    czas *= (long)Math.Pow(10, 7 - skala);
-                }
-                var db = r.ReadBytes(3);
-                var v = DateTime.MinValue.AddDays(db[0] | db[1] << 8 | db[2] << 16).AddTicks(czas);
-                if (typ == 0x2B) v = v.AddMinutes(r.ReadInt16());
-                return (nazwa, typ == 0x28 ? new Typ("date") : Typ.DataCzas2, v);
-            }
-            case 0x24:
-            {
-                r.ReadByte();
-                int dl = r.ReadByte();
-                return (nazwa, Typ.Guid, dl == 0 ? null : new Guid(r.ReadBytes(16)));
-            }
-            case 0xE7 or 0xEF or 0xA7 or 0xAF or 0xA5 or 0xAD:
-            {
-                int max = r.ReadUInt16();
-                bool znaki = typ is not (0xA5 or 0xAD), unicode = typ is 0xE7 or 0xEF;
-                if (znaki) r.ReadBytes(5);
-                byte[] b;
-                if (max == 0xFFFF)
-                {
-                    ulong dl = r.ReadUInt64();
-                    var ms = new MemoryStream();
-                    if (dl != ulong.MaxValue)
-                        for (int k; (k = r.ReadInt32()) != 0;) ms.Write(r.ReadBytes(k));
-                    b = dl == ulong.MaxValue ? null : ms.ToArray();
-                }
-                else
-                {
-                    int dl = r.ReadUInt16();
-                    b = dl == 0xFFFF ? null : r.ReadBytes(dl);
-                }
-                var t = new Typ(unicode ? "nvarchar" : znaki ? "varchar" : "varbinary", max == 0xFFFF ? -1 : unicode ? max / 2 : max);
-                return (nazwa, t, b == null ? null : !znaki ? b : (unicode ? Encoding.Unicode : Ansi).GetString(b));
-            }
-            case 0x63 or 0x23 or 0x22:
-            {
-                r.ReadInt32();
-                if (typ != 0x22) r.ReadBytes(5);
-                int dl = r.ReadInt32();
-                var b = dl == -1 ? null : r.ReadBytes(dl);
-                return (nazwa, typ == 0x22 ? Typ.Binarny : Typ.TekstMax, b == null ? null : typ == 0x22 ? b : (typ == 0x63 ? Encoding.Unicode : Ansi).GetString(b));
-            }
-            default: throw new InvalidDataException($"Nieobsługiwany typ parametru 0x{typ:X2}");
+            var unicode = typ == 0xE7;
+            return (nazwa, new Typ(unicode ? "nvarchar" : "varchar", max == 0xFFFF ? -1 : unicode ? max / 2 : max), t == null ? null : (unicode ? Encoding.Unicode : Ansi).GetString(t));
         }
+        // Typy o stałej długości: bajt długości (datetime2: skala), decimal: precyzja i skala, potem wartość z bajtem długości.
+        byte info = r.ReadByte(), p = 0, s = 0;
+        if (typ is 0x6A or 0x6C) (p, s) = (r.ReadByte(), r.ReadByte());
+        var b = r.ReadBytes(r.ReadByte());
+        var typT = typ switch
+        {
+            0x26 => info switch { 1 => Typ.TinyInt, 8 => Typ.BigInt, _ => Typ.Int }, 0x68 => Typ.Bit, 0x6F => Typ.DataCzas, 0x2A => Typ.DataCzas2,
+            0x6A or 0x6C => new Typ("decimal", 0, p, s), _ => throw new InvalidDataException($"Nieobsługiwany typ parametru 0x{typ:X2}")
+        };
+        long L(int od, int n) => (long)new BigInteger(b.AsSpan(od, n), isUnsigned: true);
+        return (nazwa, typT, b.Length == 0 ? null : typ switch
+        {
+            0x26 => (long)(b.Length switch { 1 => b[0], 4 => BitConverter.ToInt32(b), _ => BitConverter.ToInt64(b) }),
+            0x68 => b[0] != 0,
+            0x6F => new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b)).AddTicks((long)Math.Round(BitConverter.ToUInt32(b, 4) * (TimeSpan.TicksPerSecond / 300.0))),
+            0x2A => DateTime.MinValue.AddDays(L(b.Length - 3, 3)).AddTicks(L(0, b.Length - 3) * (long)Math.Pow(10, 7 - info)),
+            _ => (b[0] == 1 ? 1 : -1) * (decimal)new BigInteger(b.AsSpan(1), isUnsigned: true) / (decimal)Math.Pow(10, s)
+        });
     }
 
     void Transakcja(byte[] d)
