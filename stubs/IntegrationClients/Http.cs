@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -81,6 +82,9 @@ namespace IntegrationClients.Http
     /// </summary>
     internal static class Wywolanie
     {
+        /// <summary>Tokeny wydane w odpowiedzi (accessToken, refreshToken, Token…) — do logu trafiają zamaskowane.</summary>
+        private static readonly Regex Tokeny = new Regex("(\"[a-z]*token\"\\s*:\\s*\")[^\"]*", RegexOptions.IgnoreCase);
+
         public static async Task<(int Status, string Body)> WyslijAsync(HttpClient http, HttpRequestMessage zadanie,
             string operacja, string trescZadania, ILogSink log, IEnumerable<string> sekrety, LimitNaMinute limit = null)
         {
@@ -107,7 +111,7 @@ namespace IntegrationClients.Http
                 StatusCode = wyjatek == null ? status : (int?)null,
                 ElapsedMs = czas.ElapsedMilliseconds,
                 Request = SecretMasker.Apply(trescZadania, sekrety),
-                Response = SecretMasker.Apply(tresc, sekrety),
+                Response = tresc == null ? null : Tokeny.Replace(SecretMasker.Apply(tresc, sekrety), "$1***"),
                 Error = SecretMasker.Apply(wyjatek?.Message ?? (status >= 400 ? "HTTP " + status : null), sekrety),
             });
             if (wyjatek != null) throw new ApiTransportException(operacja + ": " + SecretMasker.Apply(wyjatek.Message, sekrety), wyjatek);
