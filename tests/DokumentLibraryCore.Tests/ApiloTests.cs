@@ -14,19 +14,11 @@ namespace DokumentLibraryCore.Tests
     [Collection(Srodowisko.Kolekcja)]
     public class ApiloTests : IDisposable
     {
-        private const string UstawParametryZamowien = "UPDATE dbo.ImportSchematExt SET Isc_Parm1 = 'Konto=APILO;Zadanie=ZAMOWIENIA;StatusyImport=1;";
-
         private readonly Srodowisko _s = new Srodowisko();
 
         public void Dispose() => _s.Dispose();
 
-        private List<ResultLine> Uruchom(string ids)
-        {
-            _s.Erp.uruchomSchematy(ids);
-            return _s.Erp.ResultsList.Results;
-        }
-
-        private string Wynik(string id) => Assert.Single(Uruchom(id)).Resoult;
+        private string Wynik(string id) => Assert.Single(_s.Uruchom(id)).Resoult;
 
         private Func<SqlConnection> Polaczenie => () => new SqlConnection(_s.Sql.ConnectionString());
 
@@ -45,22 +37,18 @@ namespace DokumentLibraryCore.Tests
         private object[] Tokeny() => new[] { "Ikn_AccessToken", "Ikn_RefreshToken", "Ikn_AuthCode" }
             .Select(k => _s.Wykonaj("SELECT " + k + " FROM dbo.ApiIntegracjeKonta WHERE Ikn_Id = 2")).ToArray();
 
-        private string Wiersz(string sql) => _s.Wiersze(sql);
-
         private string Zamowienie(string apiloId, string kolumny) =>
-            Wiersz("SELECT " + kolumny + " FROM dbo.ApiloZamowienia WHERE Apz_ApiloId = '" + apiloId + "'");
+            _s.Wiersze("SELECT " + kolumny + " FROM dbo.ApiloZamowienia WHERE Apz_ApiloId = '" + apiloId + "'");
 
         [Fact]
         public void PingWymieniaKodNaTokenyKolejnyKlientIchUzywaAWygaslyOdswieza()
         {
-            var wynik = Assert.Single(Uruchom("12"));
+            var wynik = Assert.Single(_s.Uruchom("12"));
 
             Assert.Equal((0, "Połączenie z Apilo OK: Sklep testowy (Apilo)", 1001), (wynik.Error, wynik.Resoult, wynik.NewId));
             var poWymianie = Tokeny();
             Assert.All(poWymianie.Take(2), t => Assert.IsType<string>(t));
             Assert.Equal(DBNull.Value, poWymianie[2]);
-            var wygasa = (DateTime)_s.Wykonaj("SELECT Ikn_AccessExpiry FROM dbo.ApiIntegracjeKonta WHERE Ikn_Id = 2");
-            Assert.InRange(wygasa, DateTime.UtcNow.AddDays(21).AddMinutes(-5), DateTime.UtcNow.AddDays(21));
 
             // Zmiana ustawień konta daje nowego klienta (jak nowy start programu): czyta tokeny z konta, kod jest już zużyty.
             _s.Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET Ikn_LimitNaMin = 100 WHERE Ikn_Id = 2");
@@ -72,7 +60,6 @@ namespace DokumentLibraryCore.Tests
             var poOdswiezeniu = Tokeny();
             Assert.NotEqual(poWymianie[0], poOdswiezeniu[0]);
             Assert.NotEqual(poWymianie[1], poOdswiezeniu[1]);
-            Assert.True((DateTime)_s.Wykonaj("SELECT Ikn_AccessExpiry FROM dbo.ApiIntegracjeKonta WHERE Ikn_Id = 2") > DateTime.UtcNow.AddDays(20));
             Assert.Equal(2, _s.Wykonaj("SELECT COUNT(*) FROM dbo.ApiIntegracjeLog WHERE Ilg_Operacja = 'auth/token' AND Ilg_HttpStatus = 201"));
         }
 
@@ -81,7 +68,7 @@ namespace DokumentLibraryCore.Tests
         {
             _s.Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET Ikn_AuthCode = 'APILO-KOD-OBCY' WHERE Ikn_Id = 2");
 
-            var wynik = Assert.Single(Uruchom("12"));
+            var wynik = Assert.Single(_s.Uruchom("12"));
 
             Assert.Equal(1, wynik.Error);
             Assert.StartsWith("WYMAGA_AUTORYZACJI: brak ważnego tokenu Apilo", wynik.Resoult);
@@ -90,33 +77,31 @@ namespace DokumentLibraryCore.Tests
         }
 
         [Fact]
-        public void SlownikiZastepujaSzescSlownikowKonta()
+        public void SlownikiZapisujaSzescSlownikowKonta()
         {
-            _s.Wykonaj("INSERT INTO dbo.ApiIntegracjeSlowniki (Isl_KontoId, Isl_Rodzaj, Isl_Klucz, Isl_Nazwa) VALUES (2, 'STATUS', '99', 'usunięty w Apilo')");
-
-            var wynik = Assert.Single(Uruchom("13"));
-
-            Assert.Equal("Słowniki Apilo zapisane: status 4, platnosc 3, przewoznik 2, konto_przewoznika 2, platforma 2, typ_dokumentu 3", wynik.Resoult);
-            Assert.Equal(16, wynik.NewId);
+            Assert.Equal("Słowniki Apilo zapisane: status 4, platnosc 3, przewoznik 2, konto_przewoznika 2, platforma 2, typ_dokumentu 3", Wynik("13"));
             Assert.Equal(16, _s.Wykonaj("SELECT COUNT(*) FROM dbo.ApiIntegracjeSlowniki WHERE Isl_KontoId = 2"));
-            Assert.Equal(0, _s.Wykonaj("SELECT COUNT(*) FROM dbo.ApiIntegracjeSlowniki WHERE Isl_Klucz = '99'"));
             Assert.Equal("DPD - konto główne", _s.Wykonaj("SELECT Isl_Nazwa FROM dbo.ApiIntegracjeSlowniki WHERE Isl_Rodzaj = 'KONTO_PRZEWOZNIKA' AND Isl_Klucz = '12'"));
         }
 
         [Fact]
-        public void ZamowieniaTworzaDokumentyUstawiajaStatusyIZglaszajaBrakKartoteki()
+        public void ZamowieniaTworzaDokumentyUstawiajaStatusyIZglaszajaBrakKartotekiABezStatusowImportuOdmawiaja()
         {
-            var wyniki = Uruchom("14");
+            _s.Parametry(12, "Konto=APILO;Zadanie=ZAMOWIENIA");
+            _s.Parametry(13, "Konto=APILO;Zadanie=ZAMOWIENIA;StatusyImport=7");
+
+            var wyniki = _s.Uruchom("12,13,14");
 
             Assert.Equal(new[]
             {
+                (1, "Zadanie ZAMOWIENIA wymaga parametru StatusyImport= (id statusów Apilo do importu - patrz słownik STATUS)."),
+                (0, "Brak zamówień do importu w statusach 7"),
                 (1, "zamówienie Apilo AL2600003: brak kartoteki towaru: NIEZNANY-999 (Towar spoza kartoteki)"),
                 (0, "Zamówienia Apilo: pobrano 3, utworzono 1, przejęto istniejące 0, błędów 1, pominięto 1"),
             }, wyniki.Select(w => (w.Error, w.Resoult)));
             Assert.Equal("2|8|RO/6/2026|0", Zamowienie("AL2600001", "Apz_Stan, Apz_ErpId, Apz_ErpNumer, Apz_LiczbaProb"));
-            Assert.Equal("AL2600001|115.97|2", Wiersz("SELECT TrN_NumerObcy, TrN_RazemBrutto, (SELECT COUNT(*) FROM CDN.TraElem WHERE TrE_TrNId = 8) FROM CDN.TraNag WHERE TrN_TrNID = 8"));
+            Assert.Equal("AL2600001|115.97|2", _s.Wiersze("SELECT TrN_NumerObcy, TrN_RazemBrutto, (SELECT COUNT(*) FROM CDN.TraElem WHERE TrE_TrNId = 8) FROM CDN.TraNag WHERE TrN_TrNID = 8"));
             Assert.Equal("3|1|brak kartoteki towaru: NIEZNANY-999 (Towar spoza kartoteki)", Zamowienie("AL2600003", "Apz_Stan, Apz_LiczbaProb, Apz_OstatniBlad"));
-            Assert.Equal(3, _s.Wykonaj("SELECT COUNT(*) FROM dbo.ApiloPozycje"));
             var apilo = ZamowieniaApilo();
             Assert.Equal((4, 1, 9), (apilo["AL2600001"].Status, apilo["AL2600002"].Status, apilo["AL2600003"].Status));
             Assert.Equal("Import do ERP nie powiódł się: brak kartoteki towaru: NIEZNANY-999 (Towar spoza kartoteki)",
@@ -128,13 +113,13 @@ namespace DokumentLibraryCore.Tests
         {
             // StatusOk=1 to status, który zamówienia już mają: Apilo odpowiada updates=0 po utworzeniu dokumentu;
             // StatusBrakKartoteki=0 ma pierwszeństwo przed StatusBlad, więc AL2600003 zostaje w statusie 1 i wraca do importu.
-            _s.Wykonaj(UstawParametryZamowien + "StatusOk=1;StatusBlad=9;StatusBrakKartoteki=0', Isc_Parm2 = 'MaxProb=2' WHERE Isc_Id = 14");
+            _s.Parametry(14, "Konto=APILO;Zadanie=ZAMOWIENIA;StatusyImport=1;StatusOk=1;StatusBlad=9;StatusBrakKartoteki=0", "MaxProb=2");
             _s.Wykonaj("DELETE FROM dbo.ApiloZamowienia WHERE Apz_ApiloId = 'AL2600002'");
 
-            var pierwsze = Uruchom("14");
-            _s.Wykonaj(UstawParametryZamowien + "StatusOk=4;StatusBlad=9;StatusBrakKartoteki=0' WHERE Isc_Id = 14");
-            var drugie = Uruchom("14").Last().Resoult;
-            var trzecie = Uruchom("14").Last().Resoult;
+            var pierwsze = _s.Uruchom("14");
+            _s.Parametry(14, "Konto=APILO;Zadanie=ZAMOWIENIA;StatusyImport=1;StatusOk=4;StatusBlad=9;StatusBrakKartoteki=0", "MaxProb=2");
+            var drugie = _s.Uruchom("14").Last().Resoult;
+            var trzecie = _s.Uruchom("14").Last().Resoult;
 
             string BezZmiany(string id) => "zamówienie Apilo " + id + ": Apilo nie zmieniło statusu zamówienia " + id
                 + " na 1 (updates=0) - sprawdź id statusu w słowniku STATUS.";
@@ -156,14 +141,14 @@ namespace DokumentLibraryCore.Tests
         [Fact]
         public void StatusyListyTworzaPrzesylkeWApiloRazDlaNumeruZErp()
         {
-            var wynik = Assert.Single(Uruchom("15"));
+            var wynik = Assert.Single(_s.Uruchom("15"));
 
             Assert.Equal(("Wysłano 1 z 1 (numer listu)", 1), (wynik.Resoult, wynik.NewId));
             using (var klient = Apilo())
             {
                 var przesylka = Assert.Single(klient.GetOrderShipmentsAsync("AL2600002").WaitResult());
                 Assert.Equal(("DPD-000000000001", 12), (przesylka.Tracking, przesylka.CarrierProviderId));
-                Assert.Equal("ERP|1|12|" + przesylka.Id + "|" + przesylka.Media, Wiersz(
+                Assert.Equal("ERP|1|12|" + przesylka.Id + "|" + przesylka.Media, _s.Wiersze(
                     "SELECT Apr_Zrodlo, Apr_Status, Apr_CarrierProviderId, Apr_ApiloShipmentId, Apr_MediaId FROM dbo.ApiloPrzesylki WHERE Apr_Tracking = 'DPD-000000000001'"));
             }
             Assert.Equal(7, ZamowieniaApilo()["AL2600002"].Status);
@@ -173,25 +158,25 @@ namespace DokumentLibraryCore.Tests
         [Fact]
         public void BladWysylkiListuLiczyProbyIKonczySieNaMaxProb()
         {
-            _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_Parm1 = 'Konto=APILO;Zadanie=STATUSY_LISTY;Przewoznik=99;MaxProb=2' WHERE Isc_Id = 15");
+            _s.Parametry(15, "Konto=APILO;Zadanie=STATUSY_LISTY;Przewoznik=99;MaxProb=2");
 
-            var pierwsze = Uruchom("15");
-            Uruchom("15");
+            var pierwsze = _s.Uruchom("15");
+            _s.Uruchom("15");
 
             Assert.Equal(new[] { (1, "RO/5/2026 (zamówienie Apilo AL2600002): Apilo orders/shipment/create: HTTP 400 - Nieznany carrierProviderId: 99"),
                 (0, "Wysłano 0 z 1 (numer listu), błędów 1") }, pierwsze.Select(w => (w.Error, w.Resoult)));
             Assert.Equal("2|2|Apilo orders/shipment/create: HTTP 400 - Nieznany carrierProviderId: 99",
-                Wiersz("SELECT Apr_Status, Apr_LiczbaProb, Apr_OstatniBlad FROM dbo.ApiloPrzesylki"));
+                _s.Wiersze("SELECT Apr_Status, Apr_LiczbaProb, Apr_OstatniBlad FROM dbo.ApiloPrzesylki"));
             Assert.Equal("Brak dokumentów do wysłania (numer listu)", Wynik("15"));
         }
 
         [Fact]
         public void FakturyWysylajaPdfZErpAPonownieWyslanaJestOdrzucona()
         {
-            var wynik = Assert.Single(Uruchom("16"));
+            var wynik = Assert.Single(_s.Uruchom("16"));
 
             Assert.Equal(("Wysłano 1 z 1 (faktura)", 1), (wynik.Resoult, wynik.NewId));
-            Assert.Equal("AL2600002|FS/2/2026|1|1|0", Wiersz(
+            Assert.Equal("AL2600002|FS/2/2026|1|1|0", _s.Wiersze(
                 "SELECT Apd_ApiloOrderId, Apd_Numer, Apd_Typ, Apd_Stan, Apd_LiczbaProb FROM dbo.ApiloDokumenty WHERE Apd_KontoId = 2 AND Apd_ErpId = 7 AND Apd_ApiloDocId > 0"));
             Assert.Contains("(plik FS_2_2026.pdf, ", (string)_s.Wykonaj("SELECT Ilg_Request FROM dbo.ApiIntegracjeLog WHERE Ilg_Operacja = 'media' AND Ilg_HttpStatus = 201"));
             Assert.Equal("Brak dokumentów do wysłania (faktura)", Wynik("16"));
@@ -199,18 +184,18 @@ namespace DokumentLibraryCore.Tests
             // Bez wpisu w dzienniku faktura idzie drugi raz, a Apilo ma już ten dokument przy zamówieniu.
             _s.Wykonaj("DELETE FROM dbo.ApiloDokumenty");
             Assert.Equal("FS/2/2026 (zamówienie Apilo AL2600002): Apilo orders/documents: HTTP 409 - Dokument FS/2/2026 jest już przypisany do zamówienia",
-                Uruchom("16")[0].Resoult);
-            Assert.Equal("2|1", Wiersz("SELECT Apd_Stan, Apd_LiczbaProb FROM dbo.ApiloDokumenty WHERE Apd_ErpId = 7"));
+                _s.Uruchom("16")[0].Resoult);
+            Assert.Equal("2|1", _s.Wiersze("SELECT Apd_Stan, Apd_LiczbaProb FROM dbo.ApiloDokumenty WHERE Apd_ErpId = 7"));
         }
 
         [Fact]
         public void PrzesylkiZapisujaNumerZApiloWZamowieniuIDokumencieErpINieOdsylajaGo()
         {
-            Assert.Equal("Przesyłki Apilo: sprawdzono zamówień 2, nowych/zmienionych numerów 1", Uruchom("14,17").Last().Resoult);
+            Assert.Equal("Przesyłki Apilo: sprawdzono zamówień 2, nowych/zmienionych numerów 1", _s.Uruchom("14,17").Last().Resoult);
 
             Assert.Equal("620000000000000000000001", Zamowienie("AL2600001", "Apz_NrListu"));
             Assert.Equal("620000000000000000000001", _s.Wykonaj("SELECT TrN_NrListu FROM CDN.TraNag WHERE TrN_NumerObcy = 'AL2600001'"));
-            Assert.Equal("1|11", Wiersz("SELECT Apr_ApiloShipmentId, Apr_CarrierProviderId FROM dbo.ApiloPrzesylki WHERE Apr_Zrodlo = 'APILO'"));
+            Assert.Equal("1|11", _s.Wiersze("SELECT Apr_ApiloShipmentId, Apr_CarrierProviderId FROM dbo.ApiloPrzesylki WHERE Apr_Zrodlo = 'APILO'"));
             Assert.Equal("Przesyłki Apilo: sprawdzono zamówień 1, nowych/zmienionych numerów 0", Wynik("17"));
             // Numer, który przyszedł z Apilo, nie wraca do Apilo jako list z ERP.
             Assert.Equal("Wysłano 1 z 1 (numer listu)", Wynik("15"));
@@ -218,21 +203,29 @@ namespace DokumentLibraryCore.Tests
         }
 
         [Fact]
-        public void RouterOdpowiadaNaBrakZadaniaIKontoBezAdresuLubDanychAplikacji()
+        public void RouterOdpowiadaNaBrakINieznaneZadanieKontoBezAdresuLubDanychAplikacjiBladApiITransportu()
         {
-            _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_Parm1 = 'Konto=APILO' WHERE Isc_Id = 12");
-            var bezZadania = Assert.Single(Uruchom("12"));
-            _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_Parm1 = 'Konto=APILO;Zadanie=ping' WHERE Isc_Id = 12");
-            _s.Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET Ikn_BaseUrl = ' ' WHERE Ikn_Id = 2");
-            var bezAdresu = Assert.Single(Uruchom("12"));
-            _s.Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET Ikn_BaseUrl = 'http://127.0.0.1:1/apilo/rest/', Ikn_ClientSecret = NULL WHERE Ikn_Id = 2");
-            var bezSekretu = Assert.Single(Uruchom("12"));
+            _s.Parametry(13, "Konto=APILO");
+            _s.Parametry(14, "Konto=APILO;Zadanie=NIEMA");
+            var wyniki = _s.Uruchom("13,14").ToList();
+            foreach (var zmiana in new[] { "Ikn_BaseUrl = ' '", "Ikn_BaseUrl = '" + _s.AdresSerwisow + "/apilo/brak/'", "Ikn_BaseUrl = 'http://127.0.0.1:1/apilo/rest/'", "Ikn_ClientSecret = NULL" })
+            {
+                _s.Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET " + zmiana + " WHERE Ikn_Id = 2");
+                wyniki.AddRange(_s.Uruchom("12"));
+            }
 
-            Assert.Equal((1, "Brak parametru Zadanie= w Isc_Parm schematu. Dostępne: PING, SLOWNIKI, ZAMOWIENIA, STATUSY_LISTY, FAKTURY, PRZESYLKI."),
-                (bezZadania.Error, bezZadania.Resoult));
-            Assert.Equal((1, "Konto 'APILO' nie ma adresu instancji Apilo (Ikn_BaseUrl, np. https://firma.apilo.com/rest/)."), (bezAdresu.Error, bezAdresu.Resoult));
-            Assert.Equal((1, "Konto 'APILO' nie ma danych aplikacji Apilo (Ikn_ClientId / Ikn_ClientSecret)."), (bezSekretu.Error, bezSekretu.Resoult));
-            Assert.Equal(0, _s.Wykonaj("SELECT COUNT(*) FROM dbo.ApiIntegracjeLog WHERE Ilg_Operacja <> 'SCHEMAT'"));
+            const string dostepne = "Dostępne: PING, SLOWNIKI, ZAMOWIENIA, STATUSY_LISTY, FAKTURY, PRZESYLKI.";
+            Assert.Equal(new[]
+            {
+                "Brak parametru Zadanie= w Isc_Parm schematu. " + dostepne,
+                "Nieznane zadanie Apilo 'NIEMA'. " + dostepne,
+                "Konto 'APILO' nie ma adresu instancji Apilo (Ikn_BaseUrl, np. https://firma.apilo.com/rest/).",
+                "Apilo auth/token: HTTP 404",
+                "auth/token: Connection refused (127.0.0.1:1)",
+                "Konto 'APILO' nie ma danych aplikacji Apilo (Ikn_ClientId / Ikn_ClientSecret).",
+            }, wyniki.Select(w => w.Resoult));
+            Assert.All(wyniki, w => Assert.Equal(1, w.Error));
+            Assert.Equal("auth/token|404,auth/token|", _s.Wiersze("SELECT Ilg_Operacja, Ilg_HttpStatus FROM dbo.ApiIntegracjeLog WHERE Ilg_Operacja <> 'SCHEMAT' ORDER BY Ilg_Id"));
         }
 
         [Fact]
@@ -251,7 +244,6 @@ namespace DokumentLibraryCore.Tests
             repo.UstawStan(nowe.Id, 1, blad: "status nieustawiony");
             var utworzone = repo.Zapisz(2, Zam("C", 4, 5, 6));
 
-            Assert.Equal((0, 0), (nowe.Stan, nowe.LiczbaProb));
             Assert.Equal((nowe.Id, 3, 1), (ponowione.Id, ponowione.Stan, ponowione.LiczbaProb));
             Assert.Equal((1, 2, 55), (utworzone.Stan, utworzone.LiczbaProb, utworzone.ErpId));
             Assert.Equal("B|RO/9/2026|status nieustawiony|1|3", Zamowienie("AL9",

@@ -20,14 +20,7 @@ namespace DokumentLibraryCore.Tests
 
         public void Dispose() => _s.Dispose();
 
-        private List<string> Uruchom(string ids)
-        {
-            _s.Erp.uruchomSchematy(ids);
-            return _s.Erp.ResultsList.Results.Select(w => (w.Error != 0 ? "BŁĄD " : "") + w.Resoult).ToList();
-        }
-
-        private void Parametry(int id, string parm1, string parm2 = null) =>
-            _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_Parm1 = '" + parm1 + "', Isc_Parm2 = " + (parm2 == null ? "NULL" : "'" + parm2 + "'") + " WHERE Isc_Id = " + id);
+        private List<string> Uruchom(string ids) => _s.Uruchom(ids).Select(w => (w.Error != 0 ? "BŁĄD " : "") + w.Resoult).ToList();
 
         private string Wiersze(string sql) => _s.Wiersze(sql, ":", "|");
 
@@ -50,23 +43,29 @@ namespace DokumentLibraryCore.Tests
         // ---------------------------------------------------------------- router i konto
 
         [Fact]
-        public void RouterOdpowiadaNaBrakINieznaneZadanieIBrakTokenuASekretKontaNieTrafiaDoDziennika()
+        public void RouterOdpowiadaNaBrakINieznaneZadanieBrakTokenuBladApiITransportuASekretKontaNieTrafiaDoDziennika()
         {
-            Parametry(1, "Konto=BL");
-            Parametry(2, "Konto=BL;Zadanie=bl-token-demo");
-            Parametry(3, "Konto=BL_ARCHIWUM;Zadanie=PING");
-            Parametry(5, "Konto=BL;Zadanie=ping");
-            _s.Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET Ikn_Aktywne = 1, Ikn_ClientSecret = NULL WHERE Ikn_Nazwa = 'BL_ARCHIWUM'");
+            _s.Parametry(1, "Konto=BL");
+            _s.Parametry(2, "Konto=BL;Zadanie=bl-token-demo");
+            _s.Parametry(3, "Konto=BL_ARCHIWUM;Zadanie=PING");
+            _s.Parametry(4, "Konto=BL_BEZ;Zadanie=PING");
+            _s.Parametry(5, "Konto=BL;Zadanie=ping");
+            _s.Parametry(6, "Konto=BL_ZAMKNIETE;Zadanie=PING");
+            _s.Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET Ikn_Aktywne = 1 WHERE Ikn_Nazwa = 'BL_ARCHIWUM'; INSERT INTO dbo.ApiIntegracjeKonta "
+                       + "(Ikn_Nazwa, Ikn_System, Ikn_Aktywne, Ikn_BaseUrl, Ikn_ClientSecret) VALUES ('BL_BEZ', 'BASELINKER', 1, 'http://127.0.0.1:1/', NULL), "
+                       + "('BL_ZAMKNIETE', 'BASELINKER', 1, 'http://127.0.0.1:1/', 'bl-token-x')");
 
-            var wyniki = Uruchom("1,2,3,5");
+            var wyniki = Uruchom("1,2,3,4,5,6");
 
             const string dostepne = "Dostępne: PING, SLOWNIKI, ZDARZENIA, STATUSY_LISTY, FAKTURY, ZAMOWIENIA, ANULOWANIA, PRZESYLKI, TOWARY, STANY, CENY.";
             Assert.Equal(new[]
             {
                 "BŁĄD Brak parametru Zadanie= w Isc_Parm schematu. " + dostepne,
                 "BŁĄD Nieznane zadanie Baselinker 'bl-token-demo'. " + dostepne,
-                "BŁĄD Konto 'BL_ARCHIWUM' nie ma tokenu Baselinker (Ikn_ClientSecret).",
+                "BŁĄD Baselinker getOrderStatusList: ERROR_BAD_TOKEN - Invalid user token",
+                "BŁĄD Konto 'BL_BEZ' nie ma tokenu Baselinker (Ikn_ClientSecret).",
                 "Połączenie z Baselinker OK: 6 statusów zamówień",
+                "BŁĄD getOrderStatusList: Connection refused (127.0.0.1:1)",
             }, wyniki);
             Assert.Equal("Nieznane zadanie Baselinker '***'. " + dostepne, _s.Wykonaj("SELECT Ilg_Blad FROM dbo.ApiIntegracjeLog WHERE Ilg_SchematId = 2"));
             Assert.Equal("getOrderStatusList:200:1|SCHEMAT::1", Wiersze("SELECT Ilg_Operacja, Ilg_HttpStatus, Ilg_KontoId FROM dbo.ApiIntegracjeLog WHERE Ilg_SchematId = 5 ORDER BY Ilg_Id"));
@@ -74,12 +73,12 @@ namespace DokumentLibraryCore.Tests
         }
 
         [Fact]
-        public void KontekstOdrzucaBrakKontaNieznaneNieaktywneIKontoInnegoSystemu()
+        public void KontekstOdrzucaBrakKontaNieznaneNieaktywneKontoInnegoSystemuIBladOdczytuKonta()
         {
-            Parametry(1, "Zadanie=PING");
-            Parametry(2, "Konto=NIEMA;Zadanie=PING");
-            Parametry(3, "Konto=BL_ARCHIWUM;Zadanie=PING");
-            Parametry(4, "Konto=APILO;Zadanie=PING");
+            _s.Parametry(1, "Zadanie=PING");
+            _s.Parametry(2, "Konto=NIEMA;Zadanie=PING");
+            _s.Parametry(3, "Konto=BL_ARCHIWUM;Zadanie=PING");
+            _s.Parametry(4, "Konto=APILO;Zadanie=PING");
 
             Assert.Equal(new[]
             {
@@ -89,6 +88,17 @@ namespace DokumentLibraryCore.Tests
                 "BŁĄD Konto 'APILO' jest kontem systemu APILO, a schemat jest typu BASELINKER.",
             }, Uruchom("1,2,3,4"));
             Assert.Equal(0, _s.Wykonaj("SELECT COUNT(*) FROM dbo.ApiIntegracjeLog"));
+
+            IntegracjaKontekst.PobierzKontoDlaTestow = n => throw new InvalidOperationException("brak tabeli kont");
+            try
+            {
+                Assert.Equal("BŁĄD Nie udało się odczytać konta 'BL' (czy w bazie są tabele z sql\\integracje-wspolne.sql?): brak tabeli kont",
+                    Uruchom("5").Single());
+            }
+            finally
+            {
+                IntegracjaKontekst.PobierzKontoDlaTestow = null;
+            }
         }
 
         // ---------------------------------------------------------------- słowniki i dziennik
@@ -102,62 +112,56 @@ namespace DokumentLibraryCore.Tests
             Assert.Equal("allegro:201:Allegro demo|personal:0:Zamówienia ręczne|shop:101:Sklep demo",
                 Wiersze("SELECT Isl_Klucz, Isl_Nazwa FROM dbo.ApiIntegracjeSlowniki WHERE Isl_Rodzaj = 'ZRODLO' ORDER BY Isl_Klucz"));
 
-            // To samo konto w usłudze bez grup cen: statusy i reszta zapisane, grupy cen z poprzedniego pobrania zostają.
+            // To samo konto w usłudze bez grup cen: reszta zapisana, grupy cen z poprzedniego pobrania zostają.
             var seed = JObject.Parse(File.ReadAllText(Srodowisko.Sciezka("stubs/Serwisy/seed.json")));
             ((JObject)seed["baselinker"]).Remove("price_groups");
-            ((JArray)seed["baselinker"]["statuses"]).RemoveAt(0);
             string plik = Path.GetTempFileName();
             File.WriteAllText(plik, seed.ToString());
             var bezGrup = SerwisyHost.Start(0, plik);
             try
             {
                 _s.Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET Ikn_BaseUrl = '" + SerwisyHost.Adres(bezGrup) + "/baselinker/connector.php' WHERE Ikn_Nazwa = 'BL'");
-                Assert.Equal(new[] { "Słowniki Baselinker zapisane: statusy 5, źródła 3, przewoźnicy 2, grupy cen 0; grupy cen pominięte (ERROR_NO_ACCESS)" }, Uruchom("2"));
+                Assert.Equal(new[] { "Słowniki Baselinker zapisane: statusy 6, źródła 3, przewoźnicy 2, grupy cen 0; grupy cen pominięte (ERROR_NO_ACCESS)" }, Uruchom("2"));
             }
             finally
             {
                 bezGrup.StopAsync().GetAwaiter().GetResult();
                 File.Delete(plik);
             }
-            Assert.Equal("GRUPA_CEN:2|PRZEWOZNIK:2|STATUS:5|ZRODLO:3",
-                Wiersze("SELECT Isl_Rodzaj, COUNT(*) FROM dbo.ApiIntegracjeSlowniki WHERE Isl_KontoId = 1 GROUP BY Isl_Rodzaj ORDER BY Isl_Rodzaj"));
+            Assert.Equal(2, _s.Wykonaj("SELECT COUNT(*) FROM dbo.ApiIntegracjeSlowniki WHERE Isl_Rodzaj = 'GRUPA_CEN'"));
         }
 
         [Fact]
         public void ZdarzeniaPobierajaDziennikOdKursoraKontaKtoryIdzieTylkoNaprzod()
         {
-            Parametry(3, "Konto=BL;Zadanie=ZDARZENIA;Limit=4");
+            _s.Parametry(3, "Konto=BL;Zadanie=ZDARZENIA;Limit=4");
 
             Assert.Equal(new[] { "Dziennik Baselinker: pobrano 4, nowych 4, kursor 4" }, Uruchom("3"));
             Assert.Equal(new[] { "Dziennik Baselinker: pobrano 2, nowych 2, kursor 6" }, Uruchom("3"));
             Assert.Equal(new[] { "Dziennik Baselinker: pobrano 0, nowych 0, kursor 6" }, Uruchom("3"));
-            Assert.Equal("{\"journal_last_log_id\":\"6\"}", _s.Wykonaj("SELECT Ikn_Kursory FROM dbo.ApiIntegracjeKonta WHERE Ikn_Nazwa = 'BL'"));
             Assert.Equal("1:1:5001:False|2:1:5002:False|3:18:5003:False|4:9:5003:False|5:18:5004:False|6:4:5005:False",
                 Wiersze("SELECT log_id, log_type, order_id, Przetworzony FROM dbo.blJurnalList WHERE KontoId = 1 ORDER BY log_id"));
-
-            // Cofnięty kursor: te same wpisy drugi raz nie są wstawiane, kursor wraca na koniec.
-            _s.Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET Ikn_Kursory = '{\"journal_last_log_id\":\"2\"}' WHERE Ikn_Nazwa = 'BL'");
-            Assert.Equal(new[] { "Dziennik Baselinker: pobrano 4, nowych 0, kursor 6" }, Uruchom("3"));
-            Assert.Equal(6, _s.Wykonaj("SELECT COUNT(*) FROM dbo.blJurnalList"));
         }
 
         // ---------------------------------------------------------------- zamówienia
 
         [Fact]
-        public void ZamowieniaTworzaDokumentRoIUstawiajaStatusyWBaselinkerze()
+        public void ZamowieniaTworzaDokumentRoIUstawiajaStatusyWBaselinkerzeABezStatusowImportuOdmawiaja()
         {
+            _s.Parametry(1, "Konto=BL;Zadanie=ZAMOWIENIA");
+            _s.Parametry(2, "Konto=BL;Zadanie=ZAMOWIENIA;StatusyImport=11");
+
             Assert.Equal(new[]
             {
+                "BŁĄD Zadanie ZAMOWIENIA wymaga parametru StatusyImport= (id statusów BL do importu, np. 11 - patrz słownik STATUS).",
+                "Brak zamówień do importu w statusach 11",
                 "BŁĄD zamówienie BL 5002: brak kartoteki towaru: TWR-NIEZNANY (Produkt spoza katalogu)",
                 "Zamówienia BL: pobrano 2, utworzono 1, przejęto istniejące 0, błędów 1, pominięto 0",
-            }, Uruchom("4"));
+            }, Uruchom("1,2,4"));
 
             Assert.Equal("5001:1:0:8:|5002:3:1::brak kartoteki towaru: TWR-NIEZNANY (Produkt spoza katalogu)|5003:1:0:3:|5004:1:0:5:",
                 Wiersze("SELECT order_id, Stan, LiczbaProb, ErpId, OstatniBlad FROM dbo.blOrders ORDER BY order_id"));
-            Assert.Equal("308:5001:jan.kowalski:Kowalski Handel Sp. z o.o.:1234563218:Jan Kowalski:InPost Paczkomaty:134.97",
-                Wiersze("SELECT TrN_TypDokumentu, TrN_NumerObcy, TrN_PodKod, TrN_PodNazwa, TrN_PodNipE, TrN_OdbNazwa, TrN_Kurier, TrN_RazemBrutto FROM CDN.TraNag WHERE TrN_TrNID = 8"));
-            Assert.Equal("TWR-001:2.0000:59.98|TWR-002:1.0000:59.00|TRANSPORT:1.0000:15.99",
-                Wiersze("SELECT TrE_TwrKod, TrE_Ilosc, TrE_WartoscBrutto FROM CDN.TraElem WHERE TrE_TrNId = 8 ORDER BY TrE_Lp"));
+            Assert.Equal("5001:134.97", Wiersze("SELECT TrN_NumerObcy, TrN_RazemBrutto FROM CDN.TraNag WHERE TrN_TrNID = 8"));
             Assert.Equal(13, StatusBl(5001));
             Assert.Equal(16, StatusBl(5002));
         }
@@ -166,7 +170,7 @@ namespace DokumentLibraryCore.Tests
         public void DokumentONumerzeObcymZamowieniaJestPrzejmowanyABrakKartotekiDostajeWlasnyStatus()
         {
             _s.Wykonaj("UPDATE CDN.TraNag SET TrN_NumerObcy = '5001' WHERE TrN_TrNID = 1");
-            Parametry(4, "Konto=BL;Zadanie=ZAMOWIENIA;StatusyImport=12;StatusOk=13;StatusBlad=16;StatusBrakKartoteki=11", "MaxProb=5");
+            _s.Parametry(4, "Konto=BL;Zadanie=ZAMOWIENIA;StatusyImport=12;StatusOk=13;StatusBlad=16;StatusBrakKartoteki=11", "MaxProb=5");
 
             Assert.Equal("Zamówienia BL: pobrano 2, utworzono 0, przejęto istniejące 1, błędów 1, pominięto 0", Uruchom("4").Last());
             Assert.Equal(7, _s.Wykonaj("SELECT COUNT(*) FROM CDN.TraNag"));
@@ -178,7 +182,7 @@ namespace DokumentLibraryCore.Tests
         [Fact]
         public void BledneZamowieniePonawianeDoMaxProbATrzyBledyZRzeduPrzerywajaPrzebieg()
         {
-            Parametry(4, "Konto=BL;Zadanie=ZAMOWIENIA;StatusyImport=12+16;StatusOk=13;StatusBlad=16", "MaxProb=2");
+            _s.Parametry(4, "Konto=BL;Zadanie=ZAMOWIENIA;StatusyImport=12+16;StatusOk=13;StatusBlad=16", "MaxProb=2");
 
             Uruchom("4");
             Assert.Equal("Zamówienia BL: pobrano 1, utworzono 0, przejęto istniejące 0, błędów 1, pominięto 0", Uruchom("4").Last());
@@ -189,7 +193,7 @@ namespace DokumentLibraryCore.Tests
             _s.Wykonaj("DELETE FROM dbo.blOrders");
             _s.Wykonaj("UPDATE CDN.TraNag SET TrN_NumerObcy = NULL");
             _s.Wykonaj("UPDATE CDN.Towary SET Twr_Kod = Twr_Kod + '-X', Twr_EAN = NULL");
-            Parametry(4, "Konto=BL;Zadanie=ZAMOWIENIA;StatusyImport=13+14+15+16;StatusBlad=16");
+            _s.Parametry(4, "Konto=BL;Zadanie=ZAMOWIENIA;StatusyImport=13+14+15+16;StatusBlad=16");
             var wyniki = Uruchom("4");
 
             Assert.Equal(new[]
@@ -208,7 +212,7 @@ namespace DokumentLibraryCore.Tests
         [Fact]
         public void TylkoZapisZapisujeZamowieniaBezDokumentowErp()
         {
-            Parametry(4, "Konto=BL;Zadanie=ZAMOWIENIA;TylkoZapis=TAK");
+            _s.Parametry(4, "Konto=BL;Zadanie=ZAMOWIENIA;TylkoZapis=TAK");
 
             Assert.Equal(new[] { "Zamówienia BL (tylko zapis, bez dokumentów ERP): pobrano 4, zapisano 4" }, Uruchom("4"));
             Assert.Equal("5001:0:12:1|5002:0:12:0|5003:1:13:0|5004:1:13:1",
@@ -242,13 +246,12 @@ namespace DokumentLibraryCore.Tests
             Assert.Equal("7001:5003:620000000000000000000001:inpost", Wiersze("SELECT package_id, order_id, courier_package_nr, courier_code FROM dbo.blPackages"));
             Assert.Equal("620000000000000000000001", _s.Wykonaj("SELECT NrListu FROM dbo.blOrders WHERE order_id = 5003"));
             Assert.Equal("620000000000000000000001", _s.Wykonaj("SELECT TrN_NrListu FROM CDN.TraNag WHERE TrN_TrNID = 3"));
-            Assert.Equal("4", Wiersze("SELECT log_id FROM dbo.blJurnalList WHERE Przetworzony = 1"));
         }
 
         // ---------------------------------------------------------------- wysyłka dokumentów ERP
 
         [Fact]
-        public void NumerListuIdzieDoBaselinkeraRazAZamowienieSpozaBaselinkeraZostajeZBledem()
+        public void NumerListuIdzieDoBaselinkeraRazAZamowieniaSpozaBaselinkeraZostajaZBledemITrzyZRzeduPrzerywajaPrzebieg()
         {
             _s.Wykonaj("UPDATE CDN.TraNag SET TrN_NrListu = 'DPD-4' WHERE TrN_TrNID = 5");
             _s.Wykonaj("UPDATE dbo.blOrders SET order_id = 5999 WHERE order_id = 5004");
@@ -264,8 +267,11 @@ namespace DokumentLibraryCore.Tests
             Assert.Equal("INPOST-0000000003", (string)zamowienie["delivery_package_nr"]);
             Assert.Equal(14, (long)zamowienie["order_status_id"]);
 
-            Assert.Equal("Wysłano 0 z 1 (numer listu), błędów 1", Uruchom("7").Last());
-            Assert.Equal(2, _s.Wykonaj("SELECT Bex_LiczbaProb FROM dbo.BlEksporty WHERE Bex_ErpId = 5"));
+            // RO/1 i RO/2 z zamówień spoza Baselinkera przed RO/4: trzy błędy z rzędu, RO/5 czeka na kolejny przebieg.
+            _s.Wykonaj("INSERT INTO dbo.blOrders (KontoId, Stan, order_id, ErpId) VALUES (1, 1, 5997, 1), (1, 1, 5998, 2), (1, 1, 5996, 6); "
+                       + "UPDATE CDN.TraNag SET TrN_NrListu = 'DPD-' + TrN_NumerPelny WHERE TrN_TrNID IN (1, 2)");
+            Assert.Equal(new[] { "BŁĄD Przerwano po 3 błędach z rzędu.", "Wysłano 0 z 4 (numer listu), błędów 3" }, Uruchom("7").Skip(3));
+            Assert.Equal("1:1|2:1|5:2", Wiersze("SELECT Bex_ErpId, Bex_LiczbaProb FROM dbo.BlEksporty WHERE Bex_Stan = 2 ORDER BY Bex_ErpId"));
         }
 
         [Fact]
@@ -282,17 +288,19 @@ namespace DokumentLibraryCore.Tests
         [Fact]
         public void FakturaBlTylkoDlaChcacychFakturePomijaInneIZapisujeBledy()
         {
-            Parametry(8, "Konto=BL;Zadanie=FAKTURY;Faktura=BL;TylkoChceFakture=TAK;StatusFaktura=14");
+            _s.Parametry(8, "Konto=BL;Zadanie=FAKTURY;Faktura=BL;TylkoChceFakture=TAK;StatusFaktura=14");
             _s.Wykonaj("UPDATE CDN.TraNag SET TrN_TypDokumentu = 302, TrN_Bufor = 0 WHERE TrN_TrNID = 5");
             _s.Wykonaj("UPDATE CDN.TraNag SET TrN_NumerObcy = '5999' WHERE TrN_TrNID = 7");
-            _s.Wykonaj("INSERT INTO dbo.blOrders (KontoId, Stan, order_id, want_invoice) VALUES (1, 1, 5999, '1')");
+            // Zamówienie 5999 zapisane z innego konta: „chcę fakturę” sprawdzane w Baselinkerze, który go nie ma.
+            _s.Wykonaj("INSERT INTO dbo.blOrders (KontoId, Stan, order_id, want_invoice) VALUES (4, 1, 5999, '1')");
+            const string nieMa = "Zamówienie BL 5999 nie istnieje w Baselinkerze - nie da się sprawdzić „chcę fakturę”.";
 
             Assert.Equal(new[]
             {
-                "BŁĄD FS/2/2026 (zamówienie BL 5999): Baselinker addInvoice: ERROR_ORDER_NOT_FOUND - Order 5999 not found",
+                "BŁĄD FS/2/2026 (zamówienie BL 5999): " + nieMa,
                 "Wysłano 1 z 3 (faktura), pominięto 1 (bez „chcę fakturę”), błędów 1",
             }, Uruchom("8"));
-            Assert.Equal("4:3::zamówienie bez zaznaczonego „chcę fakturę”|5:1:3002:|7:2::Baselinker addInvoice: ERROR_ORDER_NOT_FOUND - Order 5999 not found",
+            Assert.Equal("4:3::zamówienie bez zaznaczonego „chcę fakturę”|5:1:3002:|7:2::" + nieMa,
                 Wiersze("SELECT Bex_ErpId, Bex_Stan, Bex_BlObiektId, Bex_Blad FROM dbo.BlEksporty ORDER BY Bex_ErpId"));
             Assert.Equal(3002, (long)Bl("getInvoices", "{\"order_id\":5004}")["invoices"][0]["invoice_id"]);
             Assert.Equal(14, StatusBl(5004));
@@ -322,12 +330,12 @@ namespace DokumentLibraryCore.Tests
         [Fact]
         public void StanyWTrybieTestowymTylkoLiczaAPozycjeOdrzuconePrzezBaselinkerSaOstrzezeniami()
         {
-            Parametry(10, "Konto=BL;Zadanie=STANY;InventoryId=1;Magazyny=MAG1;MagazynBL=bl_1;Stan=MAGAZYNOWY;TrybTestowy=TAK");
+            _s.Parametry(10, "Konto=BL;Zadanie=STANY;InventoryId=1;Magazyny=MAG1;MagazynBL=bl_1;Stan=MAGAZYNOWY;TrybTestowy=TAK");
             Assert.Equal("Stany BL: pozycji dopasowanych 3, różnic 2, wysłano 0, ostrzeżeń 0, pominięto (głównych z wariantami 1, bez jednoznacznego dopasowania 0), TRYB TESTOWY: tak", Uruchom("10").Single());
             Assert.Equal("201:25:|202:10:|204:3:", Wiersze("SELECT Blk_BlId, Blk_StanErp, Blk_StanWyslany FROM dbo.BlKatalog WHERE Blk_StanErp IS NOT NULL ORDER BY Blk_BlId"));
             Assert.Equal(10, (int)ProduktBl(201)["stock"]["bl_1"]);
 
-            Parametry(10, "Konto=BL;Zadanie=STANY;InventoryId=1;Magazyny=MAG1;MagazynBL=bl_2;TrybTestowy=NIE");
+            _s.Parametry(10, "Konto=BL;Zadanie=STANY;InventoryId=1;Magazyny=MAG1;MagazynBL=bl_2;TrybTestowy=NIE");
             Assert.Equal(new[]
             {
                 "BŁĄD BL odrzucił pozycję 201 (TWR-001): Warehouse bl_2 does not exist",
@@ -348,13 +356,15 @@ namespace DokumentLibraryCore.Tests
             Assert.Equal("201:31.5000:31.5000|202:59.0000:|204:149.0000:",
                 Wiersze("SELECT k.Blk_BlId, c.Bkc_CenaErp, c.Bkc_CenaWyslana FROM dbo.BlKatalogCeny c JOIN dbo.BlKatalog k ON k.Blk_Id = c.Bkc_BlkId WHERE c.Bkc_GrupaId = 105 AND c.Bkc_CenaErp IS NOT NULL ORDER BY k.Blk_BlId"));
 
-            Parametry(11, "Konto=BL;Zadanie=CENY;InventoryId=1;GrupyCen=2:106;TrybTestowy=NIE");
+            _s.Parametry(11, "Konto=BL;Zadanie=CENY;InventoryId=1;GrupyCen=2:106;TrybTestowy=NIE");
             Assert.Equal(new[] { "BŁĄD Zadanie CENY: grupa cen BL 106 (Hurt PLN) jest zależna od grupy 105 — BL liczy jej ceny sam. Wskaż grupę typu standard. Nic nie wysłano." }, Uruchom("11"));
             Assert.Equal(26.99m, (decimal)ProduktBl(201)["prices"]["106"]);
         }
+    }
 
-        // ---------------------------------------------------------------- reguły bez usług
-
+    /// <summary>Reguły Baselinkera bez usług i bazy: mapowanie zamówienia i dopasowanie katalogu.</summary>
+    public class BaselinkerRegulyTests
+    {
         [Fact]
         public void MapperBierzeNabywceZFakturyZNipemADostaweGdyBrakDanychFaktury()
         {

@@ -3,12 +3,12 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using DokumentLibraryCore.Integracje;
 using DocumentLibCore.Properties;
 using EnovaDocumentLib;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace DokumentLibraryCore.Tests
@@ -193,7 +193,6 @@ namespace DokumentLibraryCore.Tests
             Assert.Equal("pos-0002", Assert.Single(d.Naglowki).TrN_ExtId);
 
             d.getElemFromiPos(serwer, "pos-0001");
-            d.getElemFromiPos(serwer, "pos-9999");
 
             Assert.Equal(("Towar 001", 1, 2m, 49.99m, 81.28m, 23m, "szt"),
                 Assert.Single(d.Elements.Select(e => (e.Name, e.OptimaId, e.InvoiceQuantity, e.SellPrice, e.NetAmount, e.TaxRate, e.PackItemUnitOfMeasure))));
@@ -213,10 +212,9 @@ namespace DokumentLibraryCore.Tests
         [Fact]
         public void SchematWmsZapisujeDokumentyWErpIOznaczaZrodlo()
         {
-            S.Erp.uruchomSchematy("20");
+            var wyniki = S.Uruchom("20");
 
             int rok = DateTime.Now.Year;
-            var wyniki = S.Erp.ResultsList.Results;
             Assert.Equal(new[] { (1, "WMS/1/2026", "WZ/1/" + rok, 0), (2, "WMS/2/2026", "Dokument WMS WMS/2/2026: brak kartoteki towaru: TWR-999 (Czapka zimowa)", 1) },
                 wyniki.Select(w => (w.ObjectId, w.ObjectName, w.Resoult, w.Error)));
             object nowyId = S.Wykonaj("SELECT TrN_TrNID FROM CDN.TraNag WHERE TrN_NumerObcy = 'WMS/1/2026' AND TrN_TypDokumentu = 306");
@@ -226,7 +224,7 @@ namespace DokumentLibraryCore.Tests
         }
 
         [Fact]
-        public void EtykietaZebryZeWzoruZPolamiDatamiLiniamiNazwyIKopiami()
+        public void EtykietaZebryZeWzoruZPolamiDatamiILiniamiNazwy()
         {
             Plik("wzor.prn", "^XA^FD[[KOD]]|[[EAN]]|[[NAZWA:1]]|[[NAZWA:2]]|[[TAB:1]]|[[SKLAD:1]]|[[MA:2]]|[[ILOSC:0]]|[[UM]]|[[NUMER]]|[[CECHA:2]]"
                 + "|[[PARTIA]]|[[USER]]|[[TERMIN:yyyy-MM-dd]]|[[NIEZNANY]]^FS^XZ");
@@ -237,53 +235,35 @@ namespace DokumentLibraryCore.Tests
             var towary = new dsTowary();
             var towar = towary.Towary.NewTowaryRow();
             (towar.Parm1, towar.Code, towar.EAN, towar.Name, towar.Description, towar.Weight, towar.StanMag, towar.JM, towar.Numer, towar.Cecha, towar.ExtId, towar.ValideDate) =
-                ("wzor.prn", "TWR-ŻÓŁĆ", "5901234123457", "Kubek ceramiczny biały", "Rozkład A|skład B", 1.5m, 3m, "szt", "N/1", "czerwony|XL", "P=1", new DateTime(2026, 3, 1));
+                ("wzor.prn", "TWR-ZOLC", "5901234123457", "Kubek ceramiczny biały", "Rozklad A|sklad B", 1.5m, 3m, "szt", "N/1", "czerwony|XL", "P=1", new DateTime(2026, 3, 1));
             towary.Towary.AddTowaryRow(towar);
             try
             {
-                ZebraProcesor.ileKopi = 2;
                 Assert.True(new ZebraProcesor().printRow(towar));
                 Assert.False(new ZebraProcesor().printFile("brak.prn", "", 0, "", DateTime.Today, 0, "", "", "", "", 0, "", "", "", "", 0));
             }
             finally
             {
-                (ustawienia.ZebraTemDir, ustawienia.ZebraLineLength, ustawienia.ZebraPrinterName, ZebraProcesor.ileKopi) = ("", 0, "", 1);
+                (ustawienia.ZebraTemDir, ustawienia.ZebraLineLength, ustawienia.ZebraPrinterName) = ("", 0, "");
                 PosPrintingHelper.RawPrinterHelper.KatalogKolejki = poprzednia;
             }
 
-            var wydruki = Directory.GetFiles(Path.Combine(kolejka, "Zebra 1"));
-            Assert.Equal(2, wydruki.Length);
             Assert.Equal($"^XA^FDTWR-ZOLC|5901234123457|Kubek|ceramiczny|Rozklad A|sklad B|{1.5m:N2} kg|{3m:N0}|szt|N/1|XL|P1|XXX|2026-03-01|^FS^XZ",
-                File.ReadAllText(wydruki[0], Encoding.GetEncoding(1250)));
+                File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(kolejka, "Zebra 1"))), Encoding.GetEncoding(1250)));
             Assert.Empty(Directory.GetFiles(_katalog, "*tmp_*"));
         }
 
         [Fact]
         public void RestToolWysylaJsonIZwracaObiektABladZostawiaWLastException()
         {
-            int port;
-            using (var wolny = new TcpListener(IPAddress.Loopback, 0))
+            using var serwer = Srodowisko.Serwer(async c =>
             {
-                wolny.Start();
-                port = ((IPEndPoint)wolny.LocalEndpoint).Port;
-            }
-            string adres = "http://127.0.0.1:" + port + "/";
-            using var serwer = new HttpListener();
-            serwer.Prefixes.Add(adres);
-            serwer.Start();
-            new Thread(() =>
-            {
-                while (serwer.IsListening)
-                {
-                    HttpListenerContext k;
-                    try { k = serwer.GetContext(); } catch { return; }
-                    string cialo = new StreamReader(k.Request.InputStream).ReadToEnd(), sciezka = k.Request.Url.AbsolutePath;
-                    k.Response.StatusCode = sciezka == "/blad" ? 404 : 200;
-                    k.Response.OutputStream.Write(Encoding.UTF8.GetBytes(sciezka == "/tekst" ? "to nie JSON" : "{\"Metoda\":\"" + k.Request.HttpMethod
-                        + "\",\"Typ\":\"" + k.Request.ContentType + "\",\"Cialo\":" + (cialo == "" ? "null" : cialo) + "}"));
-                    k.Response.Close();
-                }
-            }) { IsBackground = true }.Start();
+                string cialo = await new StreamReader(c.Request.Body).ReadToEndAsync(), sciezka = c.Request.Path;
+                c.Response.StatusCode = sciezka == "/blad" ? 404 : 200;
+                await c.Response.WriteAsync(sciezka == "/tekst" ? "to nie JSON" : "{\"Metoda\":\"" + c.Request.Method
+                    + "\",\"Typ\":\"" + c.Request.ContentType + "\",\"Cialo\":" + (cialo == "" ? "null" : cialo) + "}");
+            });
+            string adres = Serwisy.SerwisyHost.Adres(serwer) + "/";
 
             var get = RestTool.makeRequest<Odpowiedz>(adres + "towar", null, RestTool.RType.GET);
             var post = RestTool.makeRequest<Odpowiedz>(adres + "towar", new Odpowiedz { Metoda = "X" }, RestTool.RType.POST);

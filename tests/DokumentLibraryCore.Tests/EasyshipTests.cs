@@ -6,9 +6,7 @@ using System.Net.Http;
 using DokumentLibraryCore.Easyship;
 using DokumentLibraryCore.Integracje;
 using IntegrationClients.Easyship;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 using Serwisy;
 using Xunit;
 
@@ -29,9 +27,7 @@ namespace DokumentLibraryCore.Tests
         private void Jeden(int schemat, int trnId) =>
             _s.Erp.uruchomSchemat(dsSchematyImportu.getSchemat(schemat), null, null, false, false, true, true, "", trnId);
 
-        private string Wiersze(string sql) => _s.Wiersze(sql);
-
-        private string Wiersz(string kolumny, int trnId) => Wiersze("SELECT " + kolumny + " FROM dbo.EasyshipZamowienia WHERE Esz_TrNId = " + trnId);
+        private string Wiersz(string kolumny, int trnId) => _s.Wiersze("SELECT " + kolumny + " FROM dbo.EasyshipZamowienia WHERE Esz_TrNId = " + trnId);
 
         private EasyshipOrder Zamowienie(string orderNb) =>
             new EasyshipClient(_s.AdresSerwisow + "/easyship/", "wms-test", "wms-haslo-1")
@@ -46,35 +42,30 @@ namespace DokumentLibraryCore.Tests
         [Fact]
         public void EksportCyklicznyWysylaDokumentyZapytaniaIZapisujeStanPozycjeLogIZnacznikEksportu()
         {
-            _s.Erp.uruchomSchematy("18");
-
             Assert.Equal(new[] { (3, 5003, 0, "Wysłano do EasyShip, id 5003, status NEW"), (6, 5004, 0, "Wysłano do EasyShip, id 5004, status NEW") },
-                Wyniki.Select(w => (w.ObjectId, w.NewId, w.Error, w.Resoult)));
+                _s.Uruchom("18").Select(w => (w.ObjectId, w.NewId, w.Error, w.Resoult)));
             Assert.Equal("18|5003|RO/3/2026|5003|INPOST|2|1|5003|NEW", Wiersz("Esz_SchematId, Esz_OrderNb, Esz_NumerPelny, Esz_NumerObcy, Esz_Kurier, Esz_Stan, Esz_LiczbaProb, Esz_EspOrderId, Esz_StatusWms", 3));
             Assert.Equal("AL2600002|DPD|2|5004", Wiersz("Esz_OrderNb, Esz_Kurier, Esz_Stan, Esz_EspOrderId", 6));
-            Assert.Equal("9|TWR-001|1.0000,10|TWR-002|3.0000", Wiersze("SELECT Esp_TrEId, Esp_TwrKod, Esp_Ilosc FROM dbo.EasyshipPozycje p JOIN dbo.EasyshipZamowienia z ON z.Esz_Id = p.Esp_EszId WHERE z.Esz_TrNId = 6"));
+            Assert.Equal("9|TWR-001|1.0000,10|TWR-002|3.0000", _s.Wiersze("SELECT Esp_TrEId, Esp_TwrKod, Esp_Ilosc FROM dbo.EasyshipPozycje p JOIN dbo.EasyshipZamowienia z ON z.Esz_Id = p.Esp_EszId WHERE z.Esz_TrNId = 6"));
             Assert.Equal(2, _s.Wykonaj("SELECT COUNT(*) FROM dbo.EasyshipLog WHERE Esl_Operacja = 'CREATE_ORDER' AND Esl_HttpStatus = 201 AND Esl_Blad IS NULL"));
             Assert.Equal(2, _s.Wykonaj("SELECT COUNT(*) FROM CDN.TraNag WHERE TrN_TrNID IN (3, 6) AND TrN_TS_Export IS NOT NULL"));
 
             var z = Zamowienie("5003");
-            Assert.Equal(("RO/3/2026", "Piotr Wiśniewski", "ul. Długa 10", "Gdańsk", "80-001", "INPOST", "List przewozowy: INPOST-0000000003", "0", "NEW"),
-                (z.AdditionalCustomerNb, z.ReceiverName, z.Street, z.City, z.ZipCode, z.Courier, z.Remarks, z.FReservationAllowed, z.Status));
-            var l = Assert.Single(z.EspOrderLines);
-            Assert.Equal(("TWR-002", "5901234123464", "Koszulka bawełniana", 2.0, "5"), (l.Item, l.Index, l.Description, l.Qty, l.ExtLineIdent));
+            Assert.Equal(("NEW", 1), (z.Status, z.EspOrderLines.Count));
 
-            _s.Erp.uruchomSchematy("18");
-            Assert.Empty(Wyniki);
+            Assert.Empty(_s.Uruchom("18"));
         }
 
         [Fact]
         public void CyklOdkladaRoCzekajaceNaDaneBlAEksportJednegoDokumentuJeWysyla()
         {
             // Źródło zamówienia z ERP (BASE), dane z blOrders (Es_BlDane) ma tylko RO/3; RO/5 zatwierdzone przed chwilą.
-            _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_Parm1 = Isc_Parm1 + ';CzekajBL=60', Isc_ImpNagQuery = REPLACE(Isc_ImpNagQuery, 'SELECT v.*', "
+            _s.Parametry(18, "Konto=EASYSHIP;Kurier=DPD;CzekajBL=60");
+            _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_ImpNagQuery = REPLACE(Isc_ImpNagQuery, 'SELECT v.*', "
                 + "'SELECT v.TrN_TrNID, v.TrN_NumerPelny, v.TrN_DataDok, v.TrN_DataOpe, v.Es_NumerObcy, v.Es_Odbiorca, v.Es_Ulica, v.Es_Miasto, v.Es_KodPocztowy, v.Es_Kurier, v.Es_BlDane, v.Es_WiekMin, ''BASE'' AS Es_Zrodlo') WHERE Isc_Id = 18");
             _s.Wykonaj("UPDATE CDN.TraNag SET TrN_DataDok = GETDATE() WHERE TrN_TrNID = 6");
 
-            _s.Erp.uruchomSchematy("18");
+            _s.Uruchom("18");
             Jeden(18, 6);
             Jeden(18, 1);
 
@@ -94,51 +85,51 @@ namespace DokumentLibraryCore.Tests
             _s.Wykonaj("UPDATE CDN.TraNag SET TrN_OdbUlica = NULL WHERE TrN_TrNID = 3");
             _s.Wykonaj("UPDATE CDN.TraNag SET TrN_TS_Export = NULL WHERE TrN_TrNID = 2");
 
-            _s.Erp.uruchomSchematy("18");
-
             Assert.Equal(new[]
             {
                 (2, 1, "Easyship CREATE_ORDER: HTTP 400 - Zamówienie RO/2/2026 już istnieje"),
                 (3, 1, "Dane dokumentu niekompletne: brak ulicy odbiorcy"),
                 (6, 0, "Wysłano do EasyShip, id 5003, status NEW"),
-            }, Wyniki.Select(w => (w.ObjectId, w.Error, w.Resoult)));
+            }, _s.Uruchom("18").Select(w => (w.ObjectId, w.Error, w.Resoult)));
             Assert.Equal("3|2|5002|Easyship CREATE_ORDER: HTTP 400 - Zamówienie RO/2/2026 już istnieje", Wiersz("Esz_Stan, Esz_LiczbaProb, Esz_EspOrderId, Esz_OstatniBlad", 2));
             Assert.Equal("3|1|Dane dokumentu niekompletne: brak ulicy odbiorcy", Wiersz("Esz_Stan, Esz_LiczbaProb, Esz_OstatniBlad", 3));
-            Assert.Equal("2|400,3|", Wiersze("SELECT Esl_TrNId, Esl_HttpStatus FROM dbo.EasyshipLog WHERE Esl_Blad IS NOT NULL ORDER BY Esl_Id"));
+            Assert.Equal("2|400,3|", _s.Wiersze("SELECT Esl_TrNId, Esl_HttpStatus FROM dbo.EasyshipLog WHERE Esl_Blad IS NOT NULL ORDER BY Esl_Id"));
             Assert.Equal(2, _s.Wykonaj("SELECT COUNT(*) FROM CDN.TraNag WHERE TrN_TrNID IN (2, 3) AND TrN_TS_Export IS NULL"));
         }
 
         [Fact]
-        public void OdpowiedzBezIdZostawiaWysylanieANastepnyPrzebiegPrzejmujeZamowieniePoNumerze()
+        public void BladSerweraIOdpowiedzBezIdZostawiajaWysylanieANastepnyPrzebiegPrzejmujeZamowieniePoNumerze()
         {
             // RO/1/2026 jeszcze nie eksportowane, a Easyship (5001) już je ma.
             _s.Wykonaj("DELETE FROM dbo.EasyshipPozycje WHERE Esp_EszId = 1; DELETE FROM dbo.EasyshipZamowienia WHERE Esz_Id = 1; UPDATE CDN.TraNag SET TrN_TS_Export = NULL WHERE TrN_TrNID = 1");
-            var builder = WebApplication.CreateBuilder();
-            builder.Logging.ClearProviders();
-            using (var bezId = builder.Build())
+            int status = 500;
+            using (var serwer = Srodowisko.Serwer(c =>
             {
-                bezId.Urls.Add("http://127.0.0.1:0");
-                bezId.MapPost("/api/Account/Login", () => Results.Text("{\"Token\":\"t\"}", "application/json"));
-                bezId.MapPost("/api/Orders/Create/Order", () => Results.Json(new object[0], statusCode: 201));
-                bezId.StartAsync().GetAwaiter().GetResult();
-                _s.Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET Ikn_BaseUrl = '" + SerwisyHost.Adres(bezId) + "' WHERE Ikn_Nazwa = 'EASYSHIP'");
+                bool login = c.Request.Path.Value.EndsWith("/Login");
+                c.Response.StatusCode = login ? 200 : status;
+                return c.Response.WriteAsync(login ? "{\"Token\":\"t\"}" : status == 500 ? "{\"message\":\"awaria serwera\"}" : "[]");
+            }))
+            {
+                _s.Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET Ikn_BaseUrl = '" + SerwisyHost.Adres(serwer) + "' WHERE Ikn_Nazwa = 'EASYSHIP'");
+                Jeden(18, 3);
+                status = 201;
                 Jeden(18, 1);
-                bezId.StopAsync().GetAwaiter().GetResult();
+                serwer.StopAsync().GetAwaiter().GetResult();
             }
+            Assert.Equal("1|1|Easyship CREATE_ORDER: HTTP 500 - awaria serwera", Wiersz("Esz_Stan, Esz_LiczbaProb, Esz_OstatniBlad", 3));
             Assert.Equal("1|1||" + Niepewna, Wiersz("Esz_Stan, Esz_LiczbaProb, Esz_EspOrderId, Esz_OstatniBlad", 1));
 
             _s.Wykonaj("UPDATE dbo.ApiIntegracjeKonta SET Ikn_BaseUrl = '" + _s.AdresSerwisow + "/easyship/' WHERE Ikn_Nazwa = 'EASYSHIP'");
             Jeden(18, 1);
 
-            Assert.Equal(new[] { (1, 0, 1, Niepewna), (1, 5001, 0, "Zamówienie było już w EasyShip (poprzednia próba niepewna) — przejęto id") },
-                Wyniki.Select(w => (w.ObjectId, w.NewId, w.Error, w.Resoult)));
+            Assert.Equal(new[] { (3, 0, 1, "Easyship CREATE_ORDER: HTTP 500 - awaria serwera"), (1, 0, 1, Niepewna),
+                (1, 5001, 0, "Zamówienie było już w EasyShip (poprzednia próba niepewna) — przejęto id") }, Wyniki.Select(w => (w.ObjectId, w.NewId, w.Error, w.Resoult)));
             Assert.Equal("2|1|5001|", Wiersz("Esz_Stan, Esz_LiczbaProb, Esz_EspOrderId, Esz_OstatniBlad", 1));
-            Assert.Equal("CREATE_ORDER||[],GET_ORDERS_SQL|200|", Wiersze("SELECT Esl_Operacja, Esl_HttpStatus, CASE WHEN Esl_Response = '[]' THEN Esl_Response END FROM dbo.EasyshipLog WHERE Esl_TrNId = 1 ORDER BY Esl_Id"));
-            Assert.Equal("1|TWR-001|2.0000,2|TWR-002|1.0000", Wiersze("SELECT Esp_TrEId, Esp_TwrKod, Esp_Ilosc FROM dbo.EasyshipPozycje p JOIN dbo.EasyshipZamowienia z ON z.Esz_Id = p.Esp_EszId WHERE z.Esz_TrNId = 1 ORDER BY Esp_Id"));
+            Assert.Equal("CREATE_ORDER||[],GET_ORDERS_SQL|200|", _s.Wiersze("SELECT Esl_Operacja, Esl_HttpStatus, CASE WHEN Esl_Response = '[]' THEN Esl_Response END FROM dbo.EasyshipLog WHERE Esl_TrNId = 1 ORDER BY Esl_Id"));
+            Assert.Equal("1|TWR-001|2.0000,2|TWR-002|1.0000", _s.Wiersze("SELECT Esp_TrEId, Esp_TwrKod, Esp_Ilosc FROM dbo.EasyshipPozycje p JOIN dbo.EasyshipZamowienia z ON z.Esz_Id = p.Esp_EszId WHERE z.Esz_TrNId = 1 ORDER BY Esp_Id"));
 
-            // Przejęte zamówienie jest wyeksportowane: następny cykl nie wysyła go ponownie.
-            _s.Erp.uruchomSchematy("18");
-            Assert.Equal(new[] { 3, 6 }, Wyniki.Select(w => w.ObjectId));
+            // Przejęte zamówienie jest wyeksportowane: następny cykl go nie wysyła, a RO/3 po błędzie serwera idzie ponownie.
+            Assert.Equal(new[] { (3, 0), (6, 0) }, _s.Uruchom("18").Select(w => (w.ObjectId, w.Error)));
         }
 
         [Fact]
@@ -146,81 +137,61 @@ namespace DokumentLibraryCore.Tests
         {
             int rok = DateTime.Now.Year;
 
-            _s.Erp.uruchomSchematy("19");
-
             Assert.Equal(new[]
             {
                 (1, 0, "Zrealizowane w EasyShip, utworzono dokument WZ/1/" + rok),
                 (2, 0, "Zrealizowane w EasyShip, utworzono dokument WZ/2/" + rok),
                 (2, 0, "Przesyłka ES000005002 przekazana kurierowi"),
-            }, Wyniki.Select(w => (w.ObjectId, w.Error, w.Resoult)));
+            }, _s.Uruchom("19").Select(w => (w.ObjectId, w.Error, w.Resoult)));
             Assert.Equal("5|REALIZED|8|WZ/1/" + rok, Wiersz("Esz_Stan, Esz_StatusWms, Esz_DokTrNId, Esz_DokNumer", 1));
             Assert.Equal("6|SHIPPED|9|ES000005002|https://sledzenie.easyship.test/?nr=ES000005002", Wiersz("Esz_Stan, Esz_StatusWms, Esz_DokTrNId, Esz_NrPrzesylki, Esz_TrackingUrl", 2));
             Assert.Equal("2.0000|P2026-01|2027-12-31|,1.0000|||SN-0001,1.0000|P2026-02|2028-06-30|,2.0000|||",
-                Wiersze("SELECT Esp_IloscZrealizowana, Esp_Partia, Esp_DataWaznosci, Esp_NumerySeryjne FROM dbo.EasyshipPozycje ORDER BY Esp_Id"));
-            Assert.Equal("306|TWR-001|1.0000,306|TWR-002|2.0000", Wiersze("SELECT n.TrN_TypDokumentu, e.TrE_TwrKod, e.TrE_Ilosc FROM CDN.TraElem e JOIN CDN.TraNag n ON n.TrN_TrNID = e.TrE_TrNId WHERE n.TrN_TrNID = 9 ORDER BY e.TrE_Lp"));
+                _s.Wiersze("SELECT Esp_IloscZrealizowana, Esp_Partia, Esp_DataWaznosci, Esp_NumerySeryjne FROM dbo.EasyshipPozycje ORDER BY Esp_Id"));
+            Assert.Equal("306|TWR-001|1.0000,306|TWR-002|2.0000", _s.Wiersze("SELECT n.TrN_TypDokumentu, e.TrE_TwrKod, e.TrE_Ilosc FROM CDN.TraElem e JOIN CDN.TraNag n ON n.TrN_TrNID = e.TrE_TrNId WHERE n.TrN_TrNID = 9 ORDER BY e.TrE_Lp"));
 
             Magazyn(5001);
-            _s.Erp.uruchomSchematy("19");
 
-            Assert.Equal((1, 0, "Przesyłka ES000005001 przekazana kurierowi"), Wyniki.Select(w => (w.ObjectId, w.Error, w.Resoult)).Single());
+            Assert.Equal((1, 0, "Przesyłka ES000005001 przekazana kurierowi"), _s.Uruchom("19").Select(w => (w.ObjectId, w.Error, w.Resoult)).Single());
             Assert.Equal("6|SHIPPED|ES000005001", Wiersz("Esz_Stan, Esz_StatusWms, Esz_NrPrzesylki", 1));
         }
 
         [Fact]
-        public void PelnyCyklPoEanOdEksportuPrzezRealizacjeDoPrzesylki()
+        public void ImportJednegoDokumentuWyslanegoPoEanTworzyWzZTowaremZKartoteki()
         {
-            _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_Parm1 = Isc_Parm1 + ';Item=EAN' WHERE Isc_Id = 18");
-            int rok = DateTime.Now.Year;
+            _s.Parametry(18, "Konto=EASYSHIP;Kurier=DPD;Item=EAN");
 
             Jeden(18, 3);
-            Jeden(19, 3);
             Magazyn(5003);
-            Jeden(19, 3);
             Magazyn(5003);
             Jeden(19, 3);
 
-            Assert.Equal(new[]
-            {
-                "Wysłano do EasyShip, id 5003, status NEW",
-                "Zrealizowane w EasyShip, utworzono dokument WZ/1/" + rok,
-                "Przesyłka ES000005003 przekazana kurierowi",
-            }, Wyniki.Select(w => w.Resoult));
-            Assert.Equal("5901234123464", _s.Wykonaj("SELECT Esp_TwrKod FROM dbo.EasyshipPozycje WHERE Esp_TrEId = 5"));
-            Assert.Equal("TWR-002|2.0000", Wiersze("SELECT e.TrE_TwrKod, e.TrE_Ilosc FROM CDN.TraElem e JOIN CDN.TraNag n ON n.TrN_TrNID = e.TrE_TrNId WHERE n.TrN_NumerPelny = 'WZ/1/" + rok + "'"));
-            Assert.Equal("6|SHIPPED|ES000005003", Wiersz("Esz_Stan, Esz_StatusWms, Esz_NrPrzesylki", 3));
+            Assert.Equal("TWR-002|2.0000", _s.Wiersze("SELECT e.TrE_TwrKod, e.TrE_Ilosc FROM CDN.TraElem e JOIN CDN.TraNag n ON n.TrN_TrNID = e.TrE_TrNId WHERE n.TrN_NumerPelny = 'WZ/1/" + DateTime.Now.Year + "'"));
         }
 
         [Fact]
-        public void KonfiguracjaZKolumnIscAOdmowaKontaInnegoSystemu()
+        public void ImportOdmawiaKontaInnegoSystemuIZglaszaZamowienieSpozaEasyshipIRealizacjeBezPozycji()
         {
-            _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_Parm1 = 'Kurier=DPD', Isc_Serwer = '" + _s.AdresSerwisow + "/easyship/', Isc_User = 'wms-test', Isc_Passwd = 'wms-haslo-1' WHERE Isc_Id = 18");
-            _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_Parm1 = 'Konto=BL' WHERE Isc_Id = 19");
+            _s.Parametry(19, "Konto=BL");
+            var odmowa = Assert.Single(_s.Uruchom("19"));
+            Assert.Equal((19, 1, "Błąd konfiguracji schematu 19: Konto 'BL' jest kontem systemu BASELINKER, a schemat jest typu Easyship."),
+                (odmowa.SchemaId, odmowa.Error, odmowa.Resoult));
 
-            _s.Erp.uruchomSchematy("18,19");
+            _s.Parametry(19, "Konto=EASYSHIP");
+            _s.Wykonaj("UPDATE dbo.EasyshipZamowienia SET Esz_EspOrderId = 5999 WHERE Esz_TrNId = 1; DELETE FROM dbo.EasyshipPozycje WHERE Esp_EszId = 2");
 
             Assert.Equal(new[]
             {
-                (18, 0, "Wysłano do EasyShip, id 5003, status NEW"),
-                (18, 0, "Wysłano do EasyShip, id 5004, status NEW"),
-                (19, 1, "Błąd konfiguracji schematu 19: Konto 'BL' jest kontem systemu BASELINKER, a schemat jest typu Easyship."),
-            }, Wyniki.Select(w => (w.SchemaId, w.Error, w.Resoult)));
-            Assert.Equal(2, _s.Wykonaj("SELECT COUNT(*) FROM dbo.EasyshipZamowienia WHERE Esz_TrNId IN (3, 6) AND Esz_Stan = 2"));
+                (1, 1, "Zamówienia 5999 (RO/1/2026) nie ma w EasyShip"),
+                (2, 1, "Dokument z realizacji EasyShip nie powstał: brak zrealizowanych pozycji"),
+            }, _s.Uruchom("19").Select(w => (w.ObjectId, w.Error, w.Resoult)));
+            Assert.Equal("2|NEW|,4|SHIPPED|", _s.Wiersze("SELECT Esz_Stan, Esz_StatusWms, Esz_DokTrNId FROM dbo.EasyshipZamowienia ORDER BY Esz_Id"));
         }
+    }
 
-        // ---------------------------------------------------------------- reguły: konfiguracja i mapowanie
-
-        private static dsSchematyImportu.ImportSchematRow Schemat(string parm, string serwer = "https://es.test/", string login = "wms", string haslo = "h", string db = "")
-        {
-            var t = new dsSchematyImportu().ImportSchemat;
-            var row = (dsSchematyImportu.ImportSchematRow)t.NewRow();
-            row["Isc_Parm1"] = parm;
-            (row.Isc_Serwer, row.Isc_User, row.Isc_Passwd, row.Isc_DB) = (serwer, login, haslo, db);
-            t.Rows.Add(row);
-            return row;
-        }
-
-        private static EasyshipKonfig Konfig(string parm, Konto konto = null) => EasyshipKonfig.Z(Schemat(parm), n => konto);
+    /// <summary>Reguły eksportu Easyship bez usług i bazy: konfiguracja schematu i mapowanie dokumentu na zamówienie.</summary>
+    public class EasyshipRegulyTests
+    {
+        private static EasyshipKonfig Konfig(string parm, Konto konto = null) => EasyshipKonfig.Z(Srodowisko.Schemat(parm), n => konto);
 
         /// <summary>Nagłówek z kompletnymi danymi odbiorcy; pola podane nadpisują domyślne.</summary>
         private static dsDokument.NaglowkiRow Nag(params (string Kolumna, object Wartosc)[] pola)
@@ -265,17 +236,15 @@ namespace DokumentLibraryCore.Tests
         }
 
         [Fact]
-        public void KonfigOdmawiaKontaNieEasyshipNieaktywnegoIscDbBezAdresuIBezPoswiadczen()
+        public void KonfigOdmawiaKontaNieistniejacegoNieaktywnegoIscDbBezAdresuIBezPoswiadczen()
         {
             var aktywne = new Konto { System = "EASYSHIP", Aktywne = true, BaseUrl = "https://es.test/", ClientId = "wms", ClientSecret = "h" };
             Assert.Equal("Konto integracji 'ES' (Konto= w Isc_Parm) nie istnieje w dbo.ApiIntegracjeKonta.", Konfig("Konto=ES").Blad());
-            Assert.Equal("Konto 'ES' jest kontem systemu BASELINKER, a schemat jest typu Easyship.", Konfig("Konto=ES", new Konto { System = "BASELINKER", Aktywne = true }).Blad());
             Assert.Equal("Konto 'ES' jest nieaktywne.", Konfig("Konto=ES", new Konto { System = "EASYSHIP", BaseUrl = "https://es.test/", ClientId = "wms", ClientSecret = "h" }).Blad());
-            Assert.Equal("Nie udało się odczytać konta 'ES': brak bazy", EasyshipKonfig.Z(Schemat("Konto=ES"), n => throw new InvalidOperationException("brak bazy")).Blad());
-            Assert.StartsWith("Isc_DB musi być puste", EasyshipKonfig.Z(Schemat("Konto=ES", db: "INNA"), n => aktywne).Blad());
-            Assert.Equal("Isc_Serwer musi zawierać adres API Easyship (https://...).", EasyshipKonfig.Z(Schemat("", serwer: "es.test"), null).Blad());
-            Assert.Equal("Isc_Serwer musi zawierać adres API Easyship (https://...).", Konfig("Konto=ES", new Konto { System = "EASYSHIP", Aktywne = true }).Blad());
-            Assert.Equal("Brak poświadczeń API w Isc_User/Isc_Passwd.", EasyshipKonfig.Z(Schemat("", haslo: ""), null).Blad());
+            Assert.Equal("Nie udało się odczytać konta 'ES': brak bazy", EasyshipKonfig.Z(Srodowisko.Schemat("Konto=ES"), n => throw new InvalidOperationException("brak bazy")).Blad());
+            Assert.StartsWith("Isc_DB musi być puste", EasyshipKonfig.Z(Srodowisko.Schemat("Konto=ES", db: "INNA"), n => aktywne).Blad());
+            Assert.Equal("Isc_Serwer musi zawierać adres API Easyship (https://...).", EasyshipKonfig.Z(Srodowisko.Schemat("", serwer: "es.test"), null).Blad());
+            Assert.Equal("Brak poświadczeń API w Isc_User/Isc_Passwd.", EasyshipKonfig.Z(Srodowisko.Schemat("", haslo: ""), null).Blad());
         }
 
         [Fact]

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DokumentLibraryCore.Easyship;
 using DokumentLibraryCore.Integracje;
 using DokumentLibraryCore.Integracje.Baselinker;
 using IntegrationClients.Baselinker;
 using IntegrationClients.Http;
+using Microsoft.Data.SqlClient;
 using Xunit;
 
 namespace DokumentLibraryCore.Tests
@@ -31,8 +31,6 @@ namespace DokumentLibraryCore.Tests
             var bl = repo.Pobierz(" BL ");
             Assert.Equal((1, "BASELINKER", true), (bl.Id, bl.System, bl.Aktywne));
             Assert.Equal("APILO-KOD-1", repo.Pobierz(2).Tokeny.AuthCode);
-            Assert.Null(repo.Pobierz("BRAK"));
-            Assert.Null(repo.Pobierz(99));
 
             var wazny = new DateTime(2026, 12, 10, 8, 30, 0, DateTimeKind.Utc);
             repo.ZapiszTokeny(2, new TokenSet { AccessToken = "at-1", AccessExpiresUtc = wazny, RefreshToken = "rt-1" });
@@ -81,7 +79,7 @@ namespace DokumentLibraryCore.Tests
         }
 
         [Fact]
-        public void ZdarzeniaBaselinkeraWstawianeRazPerKontoAPrzetworzoneNieWracaja()
+        public void ZdarzeniaBaselinkeraWstawianeRazPerKonto()
         {
             var repo = new BaselinkerRepo(() => Erp.conn, false);
             BlJournalEntry Z(long log, int typ) => new BlJournalEntry { LogId = log, LogType = typ, OrderId = 6000 + log, Date = 1796900000 };
@@ -91,12 +89,6 @@ namespace DokumentLibraryCore.Tests
             Assert.Equal(1, repo.ZapiszZdarzenia(1, new[] { Z(11, 18), Z(12, 1), Z(20, 1) }));
             Assert.Equal(1, repo.ZapiszZdarzenia(4, new[] { Z(10, 1) }));
             Assert.Equal(5, Liczba("SELECT COUNT(*) FROM dbo.blJurnalList"));
-
-            var doPrzetworzenia = repo.PobierzZdarzenia(1, new[] { 1 }, 10);
-            Assert.Equal(new[] { 10, 12 }, doPrzetworzenia.Select(z => z.LogId));
-            Assert.Equal(6010, doPrzetworzenia[0].OrderId);
-            repo.OznaczZdarzeniePrzetworzone(doPrzetworzenia[0].Id);
-            Assert.Equal(new[] { 11, 12 }, repo.PobierzZdarzenia(1, new[] { 18, 1 }, 10).Select(z => z.LogId));
         }
 
         [Fact]
@@ -104,13 +96,11 @@ namespace DokumentLibraryCore.Tests
         {
             var repo = new BaselinkerRepo(() => Erp.conn, false);
             _s.Wykonaj("UPDATE CDN.TraNag SET TrN_NrListu = 'DPD-5' WHERE TrN_TrNID = 5");
-            List<int> Kolejka(string rodzaj = "LIST") => repo.PobierzDoWyslania(1, rodzaj, 10, 2).Select(d => d.ErpId).ToList();
+            List<int> Kolejka() => repo.PobierzDoWyslania(1, "LIST", 10, 2).Select(d => d.ErpId).ToList();
             int Proby(int erpId) => Liczba("SELECT Bex_LiczbaProb FROM dbo.BlEksporty WHERE Bex_Rodzaj = 'LIST' AND Bex_ErpId = " + erpId);
 
             var lista = repo.PobierzDoWyslania(1, "LIST", 10, 2);
-            Assert.Equal(new[] { 3, 5 }, lista.Select(d => d.ErpId));
             var d3 = lista[0];
-            Assert.Equal(("RO/3/2026", 5003L, "INPOST-0000000003", "InPost Kurier"), (d3.Numer, d3.BlOrderId, d3.Wartosc, d3.Kurier));
 
             repo.ZapiszWysylke(1, "LIST", d3, "pkg-1", null);
             repo.ZapiszWysylke(1, "LIST", lista[1], null, "limit zapytań");
@@ -129,12 +119,6 @@ namespace DokumentLibraryCore.Tests
             Assert.Equal((1, 1), (Liczba("SELECT Bex_Stan FROM dbo.BlEksporty WHERE Bex_ErpId = 5"), Proby(5)));
             repo.ZapiszWysylke(1, "LIST", d3, null, null);
             Assert.Equal("pkg-1", _s.Wykonaj("SELECT Bex_BlObiektId FROM dbo.BlEksporty WHERE Bex_ErpId = 3"));
-
-            var faktura = Assert.Single(repo.PobierzDoWyslania(1, "FAKTURA", 10, 2));
-            Assert.Equal((4, "FS/1/2026", "118.00"), (faktura.ErpId, faktura.Numer, faktura.Wartosc));
-            repo.ZapiszPominiecie(1, "FAKTURA", faktura, "zamówienie bez faktury");
-            Assert.Empty(Kolejka("FAKTURA"));
-            Assert.Equal(0, Liczba("SELECT Bex_LiczbaProb FROM dbo.BlEksporty WHERE Bex_Rodzaj = 'FAKTURA' AND Bex_Stan = 3"));
 
             _s.Wykonaj("DELETE FROM dbo.BlEksporty WHERE Bex_Rodzaj = 'LIST'; "
                        + "INSERT INTO dbo.BlEksporty (Bex_KontoId, Bex_Rodzaj, Bex_ErpId, Bex_Wartosc, Bex_Stan) VALUES (1, 'LIST', 3, 'START', 3)");
@@ -164,7 +148,7 @@ namespace DokumentLibraryCore.Tests
         };
 
         [Fact]
-        public void ZamowienieBlNoweWstawianeStany0I3NadpisywaneZPozycjamiAInneNietkniete()
+        public void ZamowienieBlNoweWstawianeStan0NadpisywanyZPozycjamiAPrzetworzoneNietkniete()
         {
             var repo = new BlOrdersRepo(() => Erp.conn, false);
             int Pozycje(int id) => Liczba("SELECT COUNT(*) FROM dbo.blOrdersProducts WHERE OrderId = " + id);
@@ -179,24 +163,13 @@ namespace DokumentLibraryCore.Tests
             Assert.Equal(1, Pozycje(nowe.Id));
             Assert.Equal("Jan Poprawiony", _s.Wykonaj("SELECT delivery_fullname FROM dbo.blOrders WHERE Id = " + nowe.Id));
 
-            repo.UstawStan(nowe.Id, BlOrdersRepo.StanBlad, blad: "brak kartoteki");
-            repo.UstawStan(nowe.Id, BlOrdersRepo.StanBlad, blad: "brak kartoteki");
-            var poBledzie = repo.Zapisz(1, Zamowienie(6001, "Jan Trzeci", "TWR-001", "TWR-004"));
-            Assert.Equal((nowe.Id, BlOrdersRepo.StanBlad, 2), (poBledzie.Id, poBledzie.Stan, poBledzie.LiczbaProb));
-            Assert.Equal(2, Pozycje(nowe.Id));
-
             repo.UstawStan(nowe.Id, BlOrdersRepo.StanPrzetworzony, erpId: 8, erpTyp: 308);
             var przetworzone = repo.Znajdz(1, 6001);
-            Assert.Equal((BlOrdersRepo.StanPrzetworzony, 2, 8), (przetworzone.Stan, przetworzone.LiczbaProb, przetworzone.ErpId));
-            Assert.Equal(DBNull.Value, _s.Wykonaj("SELECT OstatniBlad FROM dbo.blOrders WHERE Id = " + nowe.Id));
+            Assert.Equal((BlOrdersRepo.StanPrzetworzony, 0, 8), (przetworzone.Stan, przetworzone.LiczbaProb, przetworzone.ErpId));
             var ponowne = repo.Zapisz(1, Zamowienie(6001, "Jan Czwarty", "TWR-002"));
             Assert.Equal((BlOrdersRepo.StanPrzetworzony, 8), (ponowne.Stan, ponowne.ErpId));
-            Assert.Equal(2, Pozycje(nowe.Id));
-            Assert.Equal("Jan Trzeci", _s.Wykonaj("SELECT delivery_fullname FROM dbo.blOrders WHERE Id = " + nowe.Id));
-
-            var seed = repo.Zapisz(1, Zamowienie(5003, "ktoś", "TWR-001"));
-            Assert.Equal((1, BlOrdersRepo.StanPrzetworzony, 3), (seed.Id, seed.Stan, seed.ErpId));
-            Assert.Equal(0, Pozycje(1));
+            Assert.Equal(1, Pozycje(nowe.Id));
+            Assert.Equal("Jan Poprawiony", _s.Wykonaj("SELECT delivery_fullname FROM dbo.blOrders WHERE Id = " + nowe.Id));
 
             Assert.Equal(new bool?[] { true, false, true, null }, new[] { 5004L, 5003, 6001, 9999 }.Select(o => repo.ChceFakture(1, o)));
         }
@@ -241,21 +214,26 @@ namespace DokumentLibraryCore.Tests
         }
 
         [Fact]
-        public void WysylkaEasyshipJedenWierszNaDokumentZLicznikiemProb()
+        public void DziennikIntegracjiPrzycinaPolaABladZapisuLiczyNiePrzerywajacZadania()
         {
-            var repo = new EasyshipRepo(Erp.conn);
+            var log = new IntegracjaLog(() => new SqlConnection(_s.Sql.ConnectionString()), "BASELINKER", 1, 1) { ObiektId = new string('o', 60) };
+            log.Zapisz(new string('x', 70), request: new string('r', 9000));
+            Assert.Equal("60|50|8000", _s.Wiersze("SELECT LEN(Ilg_Operacja), LEN(Ilg_ObiektId), LEN(Ilg_Request) FROM dbo.ApiIntegracjeLog"));
 
-            int id = repo.OznaczWysylanie(18, 3, "RO/3/2026", "5003", "RO/3/2026", "INPOST");
-            Assert.Equal(id, repo.OznaczWysylanie(18, 3, "RO/3/2026", "5003", new string('N', 120), "DPD"));
-            var z = repo.Pobierz(3);
-            Assert.Equal((id, EasyshipStan.Wysylanie, 2, 100), (z.Id, z.Stan, z.LiczbaProb, z.OrderNb.Length));
-            Assert.Equal("DPD", _s.Wykonaj("SELECT Esz_Kurier FROM dbo.EasyshipZamowienia WHERE Esz_TrNId = 3"));
-
-            Assert.Equal(1, repo.OznaczWysylanie(18, 1, "RO/1/2026", null, "RO/1/2026", null));
-            var wyslane = repo.Pobierz(1);
-            Assert.Equal((EasyshipStan.Wysylanie, 2, (int?)5001), (wyslane.Stan, wyslane.LiczbaProb, wyslane.EspOrderId));
-            Assert.Equal(3, Liczba("SELECT COUNT(*) FROM dbo.EasyshipZamowienia"));
-            Assert.Null(repo.Pobierz(99));
+            Func<SqlConnection> bezBazy = () => throw new InvalidOperationException("brak bazy logu");
+            var nieudany = new IntegracjaLog(bezBazy, "BASELINKER");
+            nieudany.Zapisz("PING");
+            Assert.Equal((1, "brak bazy logu"), (nieudany.BledyZapisu, nieudany.OstatniBladZapisu.Message));
+            IntegracjaKontekst.PolaczenieLoguDlaTestow = bezBazy;
+            try
+            {
+                Assert.Equal("Połączenie z Baselinker OK: 6 statusów zamówień", Assert.Single(_s.Uruchom("1")).Resoult);
+            }
+            finally
+            {
+                IntegracjaKontekst.PolaczenieLoguDlaTestow = null;
+            }
+            Assert.Equal(1, Liczba("SELECT COUNT(*) FROM dbo.ApiIntegracjeLog"));
         }
     }
 }

@@ -17,9 +17,8 @@ namespace DokumentLibraryCore.Tests
         {
             _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_PreQuery = 'UPDATE CDN.Magazyny SET Mag_Nazwa = ''po PreQuery'' WHERE Mag_Symbol = ''MAG2''' WHERE Isc_Id = 1");
 
-            _s.Erp.uruchomSchematy("1,99,21");
+            var wyniki = _s.Uruchom("1,99,21");
 
-            var wyniki = _s.Erp.ResultsList.Results;
             Assert.Equal(new[] { 1, 21 }, wyniki.Select(w => w.SchemaId));
             Assert.Equal(0, wyniki[0].Error);
             Assert.Equal("Połączenie z Baselinker OK: 6 statusów zamówień", wyniki[0].Resoult);
@@ -44,9 +43,7 @@ namespace DokumentLibraryCore.Tests
         {
             _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_Rodzaj = 23 WHERE Isc_Id = 1");
 
-            _s.Erp.uruchomSchematy("1");
-
-            Assert.Equal("Połączenie z Baselinker OK: 6 statusów zamówień", Assert.Single(_s.Erp.ResultsList.Results).Resoult);
+            Assert.Equal("Połączenie z Baselinker OK: 6 statusów zamówień", Assert.Single(_s.Uruchom("1")).Resoult);
         }
 
         [Fact]

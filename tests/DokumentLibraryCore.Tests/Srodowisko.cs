@@ -5,7 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Logging;
 using Serwisy;
 using Xunit;
 
@@ -72,6 +74,42 @@ namespace DokumentLibraryCore.Tests
                 wynik.Add(string.Join(kolumny, Enumerable.Range(0, r.FieldCount).Select(i => Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture))));
             }
             return string.Join(wiersze, wynik);
+        }
+
+        /// <summary>Isc_Parm1 i Isc_Parm2 (null = NULL) schematu <paramref name="id"/>.</summary>
+        public void Parametry(int id, string parm1, string parm2 = null) =>
+            Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_Parm1 = '" + parm1 + "', Isc_Parm2 = " + (parm2 == null ? "NULL" : "'" + parm2 + "'") + " WHERE Isc_Id = " + id);
+
+        /// <summary>Schematy po Id tak jak w programie startowym; wiersze wyników tego przebiegu.</summary>
+        public List<ResultLine> Uruchom(string ids)
+        {
+            Erp.uruchomSchematy(ids);
+            return Erp.ResultsList.Results;
+        }
+
+        /// <summary>Wiersz schematu poza bazą (reguły konfiguracji): Dokumenty, Isc_Typ 99, parametry i kolumny połączenia.</summary>
+        public static dsSchematyImportu.ImportSchematRow Schemat(string parm1, string parm2 = null, string serwer = "https://es.test/", string login = "wms",
+            string haslo = "h", string db = "")
+        {
+            var t = new dsSchematyImportu().ImportSchemat;
+            var row = (dsSchematyImportu.ImportSchematRow)t.NewRow();
+            (row.Isc_Rodzaj, row.Isc_Typ, row.Isc_Serwer, row.Isc_User, row.Isc_Passwd, row.Isc_DB) = ((int)dsSchematyImportu.RodzajSchematu.Dokumenty, 99, serwer, login, haslo, db);
+            row["Isc_Parm1"] = parm1;
+            row["Isc_Parm2"] = (object)parm2 ?? DBNull.Value;
+            t.Rows.Add(row);
+            return row;
+        }
+
+        /// <summary>Serwer HTTP na wolnym porcie 127.0.0.1, każde żądanie obsługuje <paramref name="obsluga"/>; adres: SerwisyHost.Adres.</summary>
+        public static WebApplication Serwer(RequestDelegate obsluga)
+        {
+            var builder = WebApplication.CreateBuilder();
+            builder.Logging.ClearProviders();
+            var app = builder.Build();
+            app.Urls.Add("http://127.0.0.1:0");
+            app.Run(obsluga);
+            app.StartAsync().GetAwaiter().GetResult();
+            return app;
         }
 
         public void Dispose()

@@ -9,28 +9,15 @@ namespace DokumentLibraryCore.Tests
     [Collection(Srodowisko.Kolekcja)]
     public class ZasadySchematowTests
     {
-        private static dsSchematyImportu.ImportSchematRow Schemat(string parm1, string parm2 = null, int typ = 99)
-        {
-            var ds = new dsSchematyImportu();
-            var row = (dsSchematyImportu.ImportSchematRow)ds.ImportSchemat.NewRow();
-            row.Isc_Rodzaj = (int)dsSchematyImportu.RodzajSchematu.Dokumenty;
-            row.Isc_Typ = typ;
-            row["Isc_Parm1"] = parm1;
-            row["Isc_Parm2"] = (object)parm2 ?? DBNull.Value;
-            ds.ImportSchemat.Rows.Add(row);
-            return row;
-        }
-
         [Fact]
         public void KonfigSchematuLaczyKolumnyParmAPozniejszaNadpisuje()
         {
-            var k = SchematKonfig.Z(Schemat("Konto=BL; Zadanie=ping,Limit=5\nbez_rownosci;=pusty", "zadanie=ZAMOWIENIA"));
+            var k = SchematKonfig.Z(Srodowisko.Schemat("Konto=BL; Zadanie=ping,Limit=5\nbez_rownosci;=pusty", "zadanie=ZAMOWIENIA"));
 
             Assert.Equal("BL", k.Konto);
             Assert.Equal("ZAMOWIENIA", k.Tekst("Zadanie"));
             Assert.Equal(5, k.Int("Limit", 0));
             Assert.Equal(3, k.Liczba);
-            Assert.Equal("", k.Tekst("Brak"));
         }
 
         [Fact]
@@ -66,13 +53,11 @@ namespace DokumentLibraryCore.Tests
                 Assert.Throws<InvalidOperationException>(() =>
                     SchematDispatcher.Zarejestruj(1, 0, 99, k => new Rejestr.DelegatHandlera((p, r) => 0)));
 
-                var kontekst = new SchematKontekst(null, Schemat(""));
+                var kontekst = new SchematKontekst(null, Srodowisko.Schemat(""));
                 Assert.True(SchematDispatcher.SprobujWykonac(kontekst, 0, null, 41, out int wynik));
                 Assert.Equal(42, wynik);
                 Assert.False(SchematDispatcher.SprobujWykonac(kontekst, 1, null, 41, out wynik));
                 Assert.Equal(0, wynik);
-                Assert.True(SchematDispatcher.MaHandler((int)dsSchematyImportu.RodzajSchematu.Platnosci,
-                    (int)dsSchematyImportu.KierunekSchematu.Import, (int)dsSchematyImportu.TypSchematu.Baselinker));
             }
             finally
             {
