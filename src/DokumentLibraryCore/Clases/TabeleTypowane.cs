@@ -10,9 +10,6 @@ namespace DokumentLibraryCore {
     /// </summary>
     public class TabelaTypowana<TRow> : TypedTableBase<TRow> where TRow : DataRow {
 
-        protected TabelaTypowana() {
-        }
-
         protected TabelaTypowana(string nazwa, params (string Nazwa, Type Typ, object Domyslna)[] kolumny) {
             TableName = nazwa;
             BeginInit();
