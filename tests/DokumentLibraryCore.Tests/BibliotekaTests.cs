@@ -54,7 +54,7 @@ namespace DokumentLibraryCore.Tests
         {
             string plik = Plik("pcm.txt", "NrDok:FV/7/2026\nData:15.01.2026\nNazwaWystawcy:Hurtownia Łódź\nNIPWystawcy:5250000000\n"
                 + "TerminPlatn:14\nMagazyn:MAG2\nIloscLinii:2\n"
-                + "Linia:Kod{5901234123457}Nazwa{Kubek żółty}Ilosc{2.5}Cena{n10.00}Vat{23}Jm{szt}\n"
+                + "Linia:Kod{5901234123457}Nazwa{Kubek żółty}Ilosc{2.5}Cena{n10.00}Vat{23}Jm{szt}Wartosc{b30.75}\n"
                 + "Linia:Kod{5901234123464}Nazwa{Koszulka}Ilosc{3}Cena{b12.30}Vat{23}Jm{kpl}CenaSp{n20.00}\n", Iso88592);
             var d = new dsDokument();
             var kultura = CultureInfo.CurrentCulture;
@@ -71,8 +71,8 @@ namespace DokumentLibraryCore.Tests
             Assert.Equal(dsDokument.Format.PCMarket, d.format);
             Assert.Equal(("FV/7/2026", new DateTime(2026, 1, 15), new DateTime(2026, 1, 15), "Hurtownia Łódź", "5250000000", 14, "MAG2"),
                 (d.InvoiceNumber, d.InvoiceDate, d.SalesDate, d.SellerName, d.SellerTaxID, d.InvoicePaymentTerms, d.InvoiceMag));
-            Assert.Equal(new[] { ("5901234123457", "5901234123457", "Kubek żółty", 2.5m, 10.00m, 23m, "szt", 0m), ("5901234123464", "5901234123464", "Koszulka", 3m, 10.00m, 23m, "kpl", 20.00m) },
-                d.Elements.Select(e => (e.EAN, e.Code, e.Name, e.InvoiceQuantity, e.InvoiceUnitNetPrice, e.TaxRate, e.UnitOfMeasure, e.SellPrice)));
+            Assert.Equal(new[] { ("5901234123457", "5901234123457", "Kubek żółty", 2.5m, 10.00m, 23m, "szt", 0m, 25.00m), ("5901234123464", "5901234123464", "Koszulka", 3m, 10.00m, 23m, "kpl", 20.00m, 0m) },
+                d.Elements.Select(e => (e.EAN, e.Code, e.Name, e.InvoiceQuantity, e.InvoiceUnitNetPrice, e.TaxRate, e.UnitOfMeasure, e.SellPrice, e.NetAmount)));
         }
 
         [Fact]
@@ -196,6 +196,8 @@ namespace DokumentLibraryCore.Tests
 
             Assert.Equal(("Towar 001", 1, 2m, 49.99m, 81.28m, 23m, "szt"),
                 Assert.Single(d.Elements.Select(e => (e.Name, e.OptimaId, e.InvoiceQuantity, e.SellPrice, e.NetAmount, e.TaxRate, e.PackItemUnitOfMeasure))));
+            d.getElemFromiPos(serwer, "pos-9999");
+            Assert.Empty(d.Elements);
         }
 
         [Fact]
@@ -227,15 +229,15 @@ namespace DokumentLibraryCore.Tests
         public void EtykietaZebryZeWzoruZPolamiDatamiILiniamiNazwy()
         {
             Plik("wzor.prn", "^XA^FD[[KOD]]|[[EAN]]|[[NAZWA:1]]|[[NAZWA:2]]|[[TAB:1]]|[[SKLAD:1]]|[[MA:2]]|[[ILOSC:0]]|[[UM]]|[[NUMER]]|[[CECHA:2]]"
-                + "|[[PARTIA]]|[[USER]]|[[TERMIN:yyyy-MM-dd]]|[[NIEZNANY]]^FS^XZ");
+                + "|[[PARTIA]]|[[USER]]|[[TERMIN:yyyy-MM-dd]]|[[CENA]]|[[NIEZNANY]]^FS^XZ");
             var ustawienia = Settings1.Default;
             string kolejka = Path.Combine(_katalog, "kolejka"), poprzednia = PosPrintingHelper.RawPrinterHelper.KatalogKolejki;
             PosPrintingHelper.RawPrinterHelper.KatalogKolejki = kolejka;
             (ustawienia.ZebraTemDir, ustawienia.ZebraLineLength, ustawienia.ZebraPrinterName) = (_katalog, 12, "Zebra 1");
             var towary = new dsTowary();
             var towar = towary.Towary.NewTowaryRow();
-            (towar.Parm1, towar.Code, towar.EAN, towar.Name, towar.Description, towar.Weight, towar.StanMag, towar.JM, towar.Numer, towar.Cecha, towar.ExtId, towar.ValideDate) =
-                ("wzor.prn", "TWR-ZOLC", "5901234123457", "Kubek ceramiczny biały", "Rozklad A|sklad B", 1.5m, 3m, "szt", "N/1", "czerwony|XL", "P=1", new DateTime(2026, 3, 1));
+            (towar.Parm1, towar.Code, towar.EAN, towar.Name, towar.Description, towar.Weight, towar.StanMag, towar.JM, towar.Numer, towar.Cecha, towar.ExtId, towar.ValideDate, towar.Price) =
+                ("wzor.prn", "TWR-ZOLC", "5901234123457", "Kubek ceramiczny biały", "Rozklad A|sklad B", 1.5m, 3m, "szt", "N/1", "czerwony|XL", "P=1", new DateTime(2026, 3, 1), 12.5m);
             towary.Towary.AddTowaryRow(towar);
             try
             {
@@ -248,7 +250,7 @@ namespace DokumentLibraryCore.Tests
                 PosPrintingHelper.RawPrinterHelper.KatalogKolejki = poprzednia;
             }
 
-            Assert.Equal($"^XA^FDTWR-ZOLC|5901234123457|Kubek|ceramiczny|Rozklad A|sklad B|{1.5m:N2} kg|{3m:N0}|szt|N/1|XL|P1|XXX|2026-03-01|^FS^XZ",
+            Assert.Equal($"^XA^FDTWR-ZOLC|5901234123457|Kubek|ceramiczny|Rozklad A|sklad B|{1.5m:N2} kg|{3m:N0}|szt|N/1|XL|P1|XXX|2026-03-01|{12.5m:N2}|^FS^XZ",
                 File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(kolejka, "Zebra 1"))), Encoding.GetEncoding(1250)));
             Assert.Empty(Directory.GetFiles(_katalog, "*tmp_*"));
         }

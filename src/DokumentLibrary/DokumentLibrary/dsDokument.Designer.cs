@@ -275,7 +275,7 @@ namespace DokumentLibraryCore {
                     row.InvoiceUnitNetPrice = row.InvoiceUnitNetPrice / ((100 + row.TaxRate) / 100);
                 }
             }
-            string stWartoscPoz = this.getParametrPCMLine("Cena", line);
+            string stWartoscPoz = this.getParametrPCMLine("Wartosc", line);
             if (stWartoscPoz != "") {
                 try {
                     row.NetAmount = decimal.Parse(stWartoscPoz.Substring(1, stWartoscPoz.Length - 1), System.Globalization.CultureInfo.GetCultureInfo("en-US"));
@@ -288,7 +288,7 @@ namespace DokumentLibraryCore {
                 }
             }
             string stCenaSp = this.getParametrPCMLine("CenaSp", line);
-            if (stWartoscPoz != "") {
+            if (stCenaSp != "") {
                 try {
                     row.SellPrice = decimal.Parse(stCenaSp.Substring(1, stCenaSp.Length - 1), System.Globalization.CultureInfo.GetCultureInfo("en-US"));
                 } catch {
@@ -671,11 +671,11 @@ namespace DokumentLibraryCore {
                 lines = iPosLib.LineInfo.getListForDocument(serwer, doc_id);
             } catch {
             }
+            this.Elements.Clear();
             if (lines.Count == 0) {
                 System.Diagnostics.Trace.WriteLine("Brak pozycji w dokumencie: " + doc_id, "iPos");
                 return;
             }
-            this.Elements.Clear();
             foreach (iPosLib.LineInfo line in lines) {
                 if (!line.storno && line.quantity > 0) {
                     var el = this.Elements.NewElementsRow();

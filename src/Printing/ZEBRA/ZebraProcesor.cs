@@ -153,6 +153,7 @@ namespace DokumentLibraryCore
                     sourceText = sourceText.Replace(PRM + ILOSC + ":1" + SRM, quantity.ToString("N1")); // ilość 1 miejsce po przecinku
                     sourceText = sourceText.Replace(PRM + ILOSC + ":0" + SRM, quantity.ToString("N0")); // ilość 0 miejsc po przecinku
                     sourceText = sourceText.Replace(PRM + ILOSC + SRM, quantity.ToString()); // ilość bez formatowania
+                    sourceText = sourceText.Replace(PRM + PRINCE + SRM, price.ToString("N2")); // cena 2 miejsca po przecinku
                     
 
                     sourceText = sourceText.Replace(PRM + UM + SRM, um);
