@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Start na zastępnikach: serwer SQL z danymi startowymi, usługi zewnętrzne, potem IntegratorDokumentu
-# ze schematami o podanych Id (np. 1,2). Porty: SQL_PORT (14330), SERWISY_PORT (5080).
+# ze schematami o podanych Id (np. 1,2) albo z jednym schematem dla dokumentu o podanym Id (np. 18 3). Porty: SQL_PORT (14330), SERWISY_PORT (5080).
 set -euo pipefail
 cd "$(dirname "$0")/../.."
 ids="${1:?Podaj Id schematów, np. 1,2}"
@@ -17,4 +17,4 @@ for port in "$sql_port" "$serwisy_port"; do
   for _ in $(seq 1 100); do (echo > "/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.2; done
 done
 dotnet run --no-build --project examples/IntegratorDokumentu -- \
-  "Data Source=127.0.0.1,$sql_port;Initial Catalog=firma;User ID=sa;Password=haslo" "$ids"
+  "Data Source=127.0.0.1,$sql_port;Initial Catalog=firma;User ID=sa;Password=haslo" "$ids" ${2:+"$2"}

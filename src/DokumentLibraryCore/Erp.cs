@@ -518,7 +518,7 @@ namespace DokumentLibraryCore
             if (remoteConn == null || remoteConn.State != System.Data.ConnectionState.Open
                 || remoteConn.Database != database)
             {
-                if (remoteConn != null)
+                if (remoteConn != null && !ReferenceEquals(remoteConn, conn))
                 {
                 
                     remoteConn.Close();

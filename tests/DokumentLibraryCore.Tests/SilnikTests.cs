@@ -16,6 +16,7 @@ namespace DokumentLibraryCore.Tests
         public void SchematyPoIdDajaWynikiAPomijajaBrakujaceId()
         {
             _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_PreQuery = 'UPDATE CDN.Magazyny SET Mag_Nazwa = ''po PreQuery'' WHERE Mag_Symbol = ''MAG2''' WHERE Isc_Id = 1");
+            _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_Kierunek = 1, Isc_Serwer = '127.0.0.1," + _s.Sql.Port + "', Isc_DB = 'zrodlo', Isc_User = 'sa', Isc_Passwd = 'x' WHERE Isc_Id = 21");
 
             var wyniki = _s.Uruchom("1,99,21");
 
@@ -26,6 +27,8 @@ namespace DokumentLibraryCore.Tests
             Assert.Contains("nie obsługuje komponentu 'kontrahenci'", wyniki[1].Resoult);
             Assert.Equal("po PreQuery", _s.Wykonaj("SELECT Mag_Nazwa FROM CDN.Magazyny WHERE Mag_Symbol = 'MAG2'"));
             Assert.Equal(2, _s.Wykonaj("SELECT COUNT(*) FROM dbo.ApiSynchronizations WHERE Status = 2"));
+            Assert.True(_s.Erp.PolaczSql());
+            Assert.Equal(21, Assert.Single(_s.Uruchom("21")).SchemaId);
         }
 
         [Fact]
