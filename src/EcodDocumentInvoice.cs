@@ -86,9 +86,10 @@ namespace DokumentLibraryCore
                     streamWriter.Close();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-               
+                Log.Message("Błąd podczas zapisu faktury ECOD " + ex);
+                throw;
             }
         }
 

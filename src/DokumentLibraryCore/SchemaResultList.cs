@@ -30,14 +30,14 @@ namespace DokumentLibraryCore
                 line.SchemaId = currSchema.Isc_Id;
                 line.SchemaName = currSchema.Isc_Name;
                 line.ObjectType = currSchema.Isc_Rodzaj;
-                line.ObjectId = ObjId;
-                line.ObjectElement = ObjElem;
-                line.ObjectName = ObjName;
-                line.Resoult = msg;
-                line.NewId = newId;
-                line.Error = err;
-                line.Info = info;
             }
+            line.ObjectId = ObjId;
+            line.ObjectElement = ObjElem;
+            line.ObjectName = ObjName;
+            line.Resoult = msg;
+            line.NewId = newId;
+            line.Error = err;
+            line.Info = info;
             Results.Add(line);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 
 namespace DokumentLibraryCore {
@@ -79,9 +80,33 @@ namespace DokumentLibraryCore {
             string query = schemat.Isc_ImpNagQuery;
             parms = ParmsParser(parms);
             if (parms != "") {
-                query += (query.IndexOf(" where ", StringComparison.OrdinalIgnoreCase) >= 0 ? " AND " : " WHERE ") + parms;
+                query = DolozWarunek(query, parms);
             }
             return query;
+        }
+
+        /// <summary>
+        /// Warunek dołożony na najwyższym poziomie zapytania (poza nawiasami i tekstami): AND do jego WHERE albo
+        /// nowe WHERE, przed GROUP BY / HAVING / ORDER BY.
+        /// </summary>
+        public static string DolozWarunek(string query, string warunek) {
+            int poziom = 0, koniec = query.Length;
+            bool where = false;
+            foreach (Match m in Regex.Matches(query, @"'[^']*'|\(|\)|\b(where|group\s+by|having|order\s+by)\b", RegexOptions.IgnoreCase)) {
+                if (m.Value == "(") {
+                    poziom++;
+                } else if (m.Value == ")") {
+                    poziom--;
+                } else if (poziom == 0 && m.Groups[1].Success) {
+                    if (!m.Value.Equals("where", StringComparison.OrdinalIgnoreCase)) {
+                        koniec = m.Index;
+                        break;
+                    }
+                    where = true;
+                }
+            }
+            return query.Substring(0, koniec).TrimEnd() + (where ? " AND " : " WHERE ") + warunek
+                + (koniec < query.Length ? " " + query.Substring(koniec) : "");
         }
 
         public static SqlDataAdapter getNagFromDB(ImportSchematRow schemat, string parms) {

@@ -33,7 +33,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
             foreach (var z in zdarzenia)
             {
                 var rek = z.OrderId == 0 ? null : repoZam.Znajdz(k.Konto.Id, z.OrderId);
-                if (rek == null || rek.ErpId <= 0 || rek.Stan == BlOrdersRepo.StanAnulowane || !juzRozpatrzone.Add(z.OrderId))
+                if (rek == null || rek.ErpId <= 0 || rek.Stan == BlOrdersRepo.StanAnulowane || juzRozpatrzone.Contains(z.OrderId))
                 { repo.OznaczZdarzeniePrzetworzone(z.Id); continue; }
 
                 bool anulowane = z.LogType == ZdarzenieUsuniecie;
@@ -50,6 +50,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                         : st.Anulowany ? $"dokument {st.Numer} jest już anulowany"
                         : $"dokument {st.Numer} WYMAGA RĘCZNEGO ANULOWANIA w ERP";
                     repoZam.UstawStan(rek.Id, BlOrdersRepo.StanAnulowane);
+                    juzRozpatrzone.Add(z.OrderId);
                     k.Wynik($"Zamówienie BL {z.OrderId} anulowane: {wzor}", st.Istnieje && !st.Anulowany ? 1 : 0, (int)z.OrderId);
                     wykryte++;
                 }

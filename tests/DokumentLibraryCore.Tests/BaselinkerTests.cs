@@ -236,6 +236,10 @@ namespace DokumentLibraryCore.Tests
             }, Uruchom("3,5"));
             Assert.Equal("5003:1|5004:4", Wiersze("SELECT order_id, Stan FROM dbo.blOrders ORDER BY order_id"));
             Assert.Equal("3|5|6", Wiersze("SELECT log_id FROM dbo.blJurnalList WHERE Przetworzony = 1 ORDER BY log_id"));
+            // W jednej partii zmiana statusu bez anulowania, a po niej usunięcie tego samego zamówienia.
+            _s.Wykonaj("INSERT INTO dbo.blJurnalList (log_id, log_type, order_id, KontoId) VALUES (7, 18, 5003, 1), (8, 4, 5003, 1)");
+            Assert.Equal(new[] { "BŁĄD Zamówienie BL 5003 anulowane: dokument RO/3/2026 WYMAGA RĘCZNEGO ANULOWANIA w ERP",
+                "Anulowania BL: zdarzeń 2, zgłoszono anulowań 1" }, Uruchom("5"));
             Assert.Equal(new[] { "Anulowania BL: zdarzeń 0, zgłoszono anulowań 0" }, Uruchom("5"));
         }
 

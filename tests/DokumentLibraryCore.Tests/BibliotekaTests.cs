@@ -140,7 +140,7 @@ namespace DokumentLibraryCore.Tests
         [Fact]
         public void FakturaEcodZJednostkamiMapowanymiWgKonfiguracji()
         {
-            string plik = Plik("ecod.xml", "<Document-Invoice><Invoice-Header><InvoiceNumber>FV/15/2026</InvoiceNumber><InvoiceDate>2026-01-15</InvoiceDate>"
+            string xml = "<Document-Invoice><Invoice-Header><InvoiceNumber>FV/15/2026</InvoiceNumber><InvoiceDate>2026-01-15</InvoiceDate>"
                 + "<SalesDate>2026-01-14</SalesDate><InvoiceCurrency>PLN</InvoiceCurrency><InvoicePaymentDueDate>2026-01-29</InvoicePaymentDueDate>"
                 + "<InvoicePaymentTerms>14</InvoicePaymentTerms></Invoice-Header><Invoice-Parties><Seller><ILN>5900000000001</ILN><TaxID>5250000000</TaxID>"
                 + "<Name>Hurtownia Łódź</Name><StreetAndNumber>Polna 1</StreetAndNumber><CityName>Łódź</CityName><PostalCode>90-001</PostalCode>"
@@ -149,7 +149,8 @@ namespace DokumentLibraryCore.Tests
                 + Linia(2, "5901234123464", "K2", "Ser", "1.5", "KGM", "", "20.00", "2.40", "30.00")
                 + "</Invoice-Lines><Invoice-Summary><TotalLines>2</TotalLines><TotalNetAmount>156.00</TotalNetAmount><TotalTaxAmount>31.38</TotalTaxAmount>"
                 + "<TotalGrossAmount>187.38</TotalGrossAmount><Tax-Summary><Tax-Summary-Line><TaxRate>23</TaxRate><TaxableBasis>126.00</TaxableBasis>"
-                + "<TaxableAmount>126.00</TaxableAmount><TaxAmount>28.98</TaxAmount><GrossAmount>154.98</GrossAmount></Tax-Summary-Line></Tax-Summary></Invoice-Summary></Document-Invoice>");
+                + "<TaxableAmount>126.00</TaxableAmount><TaxAmount>28.98</TaxAmount><GrossAmount>154.98</GrossAmount></Tax-Summary-Line></Tax-Summary></Invoice-Summary></Document-Invoice>";
+            string plik = Plik("ecod.xml", xml), zly = Plik("zly.xml", xml.Replace("<TotalLines>2<", "<TotalLines>dwie<"));
             string konfiguracja = dsKonfiguracja.getPath();
             File.WriteAllText(konfiguracja, "<dsKonfiguracja><JM><Zewnetrzna>PCE</Zewnetrzna><Erp>szt</Erp></JM><JM><Zewnetrzna>op</Zewnetrzna><Erp>opak</Erp></JM></dsKonfiguracja>");
             var d = new dsDokument();
@@ -157,6 +158,7 @@ namespace DokumentLibraryCore.Tests
             {
                 d.readFilie(plik, dsSchematyImportu.TypSchematu.ECOD);
                 d.sprawdzJednoski();
+                d.actuailzeCurRow();
             }
             finally
             {
@@ -171,6 +173,8 @@ namespace DokumentLibraryCore.Tests
                 d.Elements.Select(e => (e.Lp, e.Code, e.InvoiceQuantity, e.UnitOfMeasure, e.InvoiceUnitPacksize, e.PackItemUnitOfMeasure, e.InvoiceUnitNetPrice, e.NetAmount)));
             Assert.Equal((2, 156.00m, 31.38m, 187.38m), (d.TotalLines, d.TotalNetAmount, d.TotalTaxAmount, d.TotalGrossAmount));
             Assert.Equal("154.98", Assert.Single(d.TaxSummary).GrossAmount);
+            Assert.Equal((new DateTime(2026, 1, 15), new DateTime(2026, 1, 29)), (d.currRow.TrN_DataDok, d.currRow.PaymentDueDate));
+            Assert.Throws<FormatException>(() => new dsDokument().readFilie(zly, dsSchematyImportu.TypSchematu.ECOD));
         }
 
         private static string Linia(int lp, string ean, string kod, string nazwa, string ilosc, string jm, string opakowanie, string cena, string vat, string netto) =>
@@ -223,6 +227,18 @@ namespace DokumentLibraryCore.Tests
             Assert.Equal("2|" + nowyId, S.Wykonaj("SELECT CAST(StateId AS nvarchar(10)) + '|' + CAST(ErpId AS nvarchar(10)) FROM dbo.WmsDokumenty WHERE Id = 1"));
             Assert.Equal(0, S.Wykonaj("SELECT ISNULL(ErpId, 0) + StateId FROM dbo.WmsDokumenty WHERE Id = 2"));
             Assert.Equal("TWR-001 2, TWR-004 1", S.Wykonaj("SELECT STRING_AGG(TrE_TwrKod + ' ' + CAST(CAST(TrE_Ilosc AS int) AS nvarchar(10)), ', ') FROM CDN.TraElem WHERE TrE_TrNId = " + nowyId));
+
+            // Komponent wywołany wprost, bez bieżącego schematu wyników; warunek z parametrów do WHERE w nowej linii, przed ORDER BY.
+            S.Wykonaj("UPDATE dbo.WmsDokumenty SET ErpId = NULL; UPDATE dbo.ImportSchematExt SET Isc_ImpNagQuery = "
+                + "'SELECT Id, NumberString, DefId, Direction, Date, Description, ErpId FROM dbo.WmsDokumenty' + CHAR(10) + 'WHERE ISNULL(ErpId, 0) = 0 ORDER BY Id', "
+                + "Isc_ImpElemQuery = 'SELECT * FROM dbo.BrakTabeli' WHERE Isc_Id = 20");
+            S.Erp.ResultsList = new SchemaResultList();
+            S.Erp.WMS.uruchomSchemat(dsSchematyImportu.getSchemat(20), false, "Id = 1");
+            var blad = Assert.Single(S.Erp.ResultsList.Results);
+            Assert.Equal((1, "WMS/1/2026", 1), (blad.ObjectId, blad.ObjectName, blad.Error));
+            Assert.Contains("BrakTabeli", blad.Resoult);
+            S.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_ImpNagQuery = 'SELECT * FROM dbo.BrakTabeli' WHERE Isc_Id = 20");
+            Assert.Equal((20, 1), S.Uruchom("20").Select(w => (w.SchemaId, w.Error)).Single());
         }
 
         [Fact]
@@ -242,6 +258,9 @@ namespace DokumentLibraryCore.Tests
             try
             {
                 Assert.True(new ZebraProcesor().printRow(towar));
+                towar["ValideDate"] = DBNull.Value;
+                ustawienia.ZebraPrinterName = "Zebra 2";
+                Assert.True(new ZebraProcesor().printRow(towar));
                 Assert.False(new ZebraProcesor().printFile("brak.prn", "", 0, "", DateTime.Today, 0, "", "", "", "", 0, "", "", "", "", 0));
             }
             finally
@@ -252,6 +271,7 @@ namespace DokumentLibraryCore.Tests
 
             Assert.Equal($"^XA^FDTWR-ZOLC|5901234123457|Kubek|ceramiczny|Rozklad A|sklad B|{1.5m:N2} kg|{3m:N0}|szt|N/1|XL|P1|XXX|2026-03-01|{12.5m:N2}|^FS^XZ",
                 File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(kolejka, "Zebra 1"))), Encoding.GetEncoding(1250)));
+            Assert.Contains("|XXX||", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(kolejka, "Zebra 2")))));
             Assert.Empty(Directory.GetFiles(_katalog, "*tmp_*"));
         }
 

@@ -62,7 +62,7 @@ namespace DokumentLibraryCore.Tests
             // Źródło zamówienia z ERP (BASE), dane z blOrders (Es_BlDane) ma tylko RO/3; RO/5 zatwierdzone przed chwilą.
             _s.Parametry(18, "Konto=EASYSHIP;Kurier=DPD;CzekajBL=60");
             _s.Wykonaj("UPDATE dbo.ImportSchematExt SET Isc_ImpNagQuery = REPLACE(Isc_ImpNagQuery, 'SELECT v.*', "
-                + "'SELECT v.TrN_TrNID, v.TrN_NumerPelny, v.TrN_DataDok, v.TrN_DataOpe, v.Es_NumerObcy, v.Es_Odbiorca, v.Es_Ulica, v.Es_Miasto, v.Es_KodPocztowy, v.Es_Kurier, v.Es_BlDane, v.Es_WiekMin, ''BASE'' AS Es_Zrodlo') WHERE Isc_Id = 18");
+                + "'SELECT v.TrN_TrNID, v.TrN_NumerPelny, v.TrN_DataDok, v.TrN_DataOpe, v.Es_NumerObcy, v.Es_Odbiorca, v.Es_Ulica, v.Es_Miasto, v.Es_KodPocztowy, v.Es_Kurier, v.Es_BlDane, v.Es_WiekMin, ''BASE'' AS Es_Zrodlo') + ' ORDER BY v.TrN_TrNID' WHERE Isc_Id = 18");
             _s.Wykonaj("UPDATE CDN.TraNag SET TrN_DataDok = GETDATE() WHERE TrN_TrNID = 6");
 
             _s.Uruchom("18");

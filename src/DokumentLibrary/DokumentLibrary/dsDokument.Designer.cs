@@ -48,7 +48,7 @@ namespace DokumentLibraryCore {
         public void savePCMFormat(string filePath, bool markasexported) {
             if (this.Elements.Count > 0) {
                 System.Text.Encoding encoding = System.Text.Encoding.GetEncoding(28592);
-                System.IO.TextWriter writer = new System.IO.StreamWriter(filePath, false, encoding);
+                using System.IO.TextWriter writer = new System.IO.StreamWriter(filePath, false, encoding);
                 writer.WriteLine("TypPolskichLiter: LA");
                 writer.WriteLine("IloscLinii:" + this.Elements.Count.ToString());
                 foreach (ElementsRow line in this.Elements) {
@@ -473,9 +473,9 @@ namespace DokumentLibraryCore {
                     line.GrossAmount = taxSummaryLine["GrossAmount"].InnerText;
                     this.TaxSummary.AddTaxSummaryRow(line);
                 }
-            } catch (Exception) {
-                
-
+            } catch (Exception ex) {
+                Log.Message("Błąd podczas odczytu pliku ECOD " + ex);
+                throw;
             }
         }
 
@@ -588,7 +588,9 @@ namespace DokumentLibraryCore {
             Microsoft.Data.SqlClient.SqlCommand cmd = new Microsoft.Data.SqlClient.SqlCommand(query, conn);
             try {
                 cmd.ExecuteScalar();
-            } catch {
+            } catch (Exception ex) {
+                Log.Message("Błąd podczas oznaczania eksportu nagłówków " + ex);
+                throw;
             }
         }
 
@@ -731,7 +733,7 @@ namespace DokumentLibraryCore {
                 this.currRow.TrN_NumerPelny = this.InvoiceNumber;
                 this.currRow.TrN_DataDok = this.InvoiceDate;
                 this.currRow.TrN_DataOpe = this.SalesDate;
-                this.currRow.TrN_DataDok = this.InvoicePaymentDueDate;
+                this.currRow.PaymentDueDate = this.InvoicePaymentDueDate;
                 this.currRow.TrN_PodId = this.SellerId;
                 this.currRow.TrN_PodmiotGLN = this.SellerILN;
                 this.currRow.TrN_PodNipKraj = this.SellerTaxID;

@@ -70,7 +70,8 @@ namespace DokumentLibraryCore {
             }
             catch (Exception ex)
             {
-
+                Log.Message("Bład podczas pobierania pozycji WMS :" + ex);
+                throw;
             }
         }
 
@@ -89,8 +90,10 @@ namespace DokumentLibraryCore {
             {
                 ordersDA.Fill(this.WmsDocuments);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Message("Bład podczas pobierania dokumentów WMS :" + ex);
+                throw;
             }
         }
     }

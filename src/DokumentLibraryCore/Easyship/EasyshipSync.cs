@@ -48,8 +48,7 @@ namespace DokumentLibraryCore.Easyship
             string query = dsSchematyImportu.prepareNagQuery(_schemat, "");
             if (impRecordId > 0)
             {
-                query += (query.IndexOf(" where ", StringComparison.OrdinalIgnoreCase) >= 0 ? " AND " : " WHERE ")
-                       + EasyshipKonfig.KolumnaIdDokumentu(query) + " = " + impRecordId;
+                query = dsSchematyImportu.DolozWarunek(query, EasyshipKonfig.KolumnaIdDokumentu(query) + " = " + impRecordId);
             }
             try
             {

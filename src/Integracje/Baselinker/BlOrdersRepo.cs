@@ -284,7 +284,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
         private static BlZamowienieRekord ZnajdzWTx(SqlConnection conn, SqlTransaction tx, int kontoId, long orderId)
         {
             using var cmd = new SqlCommand(
-                @"SELECT TOP 1 Id, Stan, LiczbaProb, ISNULL(ErpId, 0) FROM dbo.blOrders WITH (UPDLOCK)
+                @"SELECT TOP 1 Id, Stan, LiczbaProb, ISNULL(ErpId, 0) FROM dbo.blOrders WITH (UPDLOCK, HOLDLOCK)
                   WHERE order_id = @o AND (KontoId = @k OR KontoId IS NULL) ORDER BY CASE WHEN KontoId = @k THEN 0 ELSE 1 END, Id", conn, tx);
             cmd.Parameters.Add("@o", SqlDbType.Int).Value = checked((int)orderId);
             cmd.Parameters.Add("@k", SqlDbType.Int).Value = kontoId;

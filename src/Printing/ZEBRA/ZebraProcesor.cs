@@ -53,7 +53,7 @@ namespace DokumentLibraryCore
             { keywords = arrNameAndKeywords[1]; }
             int kopii = ileKopi;
 
-            DateTime termin = DateTime.Today;
+            DateTime termin = DateTime.MinValue;
             try
             {
                 termin = trow.ValideDate;

@@ -49,8 +49,7 @@ namespace DokumentLibraryCore.Easyship
             if (impRecordId > 0)
             {
                 // Eksport jednego dokumentu: filtr dokumentu dokładany do zapytania nagłówków.
-                query += (query.IndexOf(" where ", StringComparison.OrdinalIgnoreCase) >= 0 ? " AND " : " WHERE ")
-                       + EasyshipKonfig.KolumnaIdDokumentu(query) + " = " + impRecordId;
+                query = dsSchematyImportu.DolozWarunek(query, EasyshipKonfig.KolumnaIdDokumentu(query) + " = " + impRecordId);
             }
             Log.LogAdd("Easyship eksport: " + query, 4);
 
