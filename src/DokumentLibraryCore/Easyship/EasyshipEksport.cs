@@ -129,17 +129,17 @@ namespace DokumentLibraryCore.Easyship
                 }
             }
 
-            string wezel = (nag.Table.Columns.Contains("Es_NumerObcy") && !nag.IsNull("Es_NumerObcy"))
+            string numerObcy = (nag.Table.Columns.Contains("Es_NumerObcy") && !nag.IsNull("Es_NumerObcy"))
                 ? Convert.ToString(nag["Es_NumerObcy"]) ?? ""
                 : "";
-            int esoId = repo.OznaczWysylanie(_schemat.Isc_Id, trnId, numer, wezel, orderNb, zamowienie.Courier ?? "");
+            int eszId = repo.OznaczWysylanie(_schemat.Isc_Id, trnId, numer, numerObcy, orderNb, zamowienie.Courier ?? "");
             string request = JsonConvert.SerializeObject(new List<EasyshipOrder> { zamowienie }, JsonLog);
 
             if (braki.Count > 0)
             {
                 string msg = "Dane dokumentu niekompletne: " + string.Join("; ", braki);
-                repo.OznaczBlad(esoId, EasyshipStan.BladWysylki, msg);
-                repo.Log(esoId, trnId, "CREATE_ORDER", null, null, request, null, msg);
+                repo.OznaczBlad(eszId, EasyshipStan.BladWysylki, msg);
+                repo.Log(eszId, trnId, "CREATE_ORDER", null, null, request, null, msg);
                 PoBledzie(trnId, numer, msg);
                 return false;
             }
@@ -152,9 +152,9 @@ namespace DokumentLibraryCore.Easyship
             catch (EasyshipApiException ex)
             {
                 // 4xx = odrzucenie walidacji — retry sensowne dopiero po poprawieniu danych.
-                bool wWyszukiwaniu = ex.StatusCode >= 400 && ex.StatusCode < 500;
-                repo.Log(esoId, trnId, "CREATE_ORDER", UrlCreateOrder, ex.StatusCode, request, ex.RawBody, ex.Message);
-                repo.OznaczBlad(esoId, wWyszukiwaniu ? EasyshipStan.BladWysylki : EasyshipStan.Wysylanie, ex.Message);
+                bool odrzucenieWalidacji = ex.StatusCode >= 400 && ex.StatusCode < 500;
+                repo.Log(eszId, trnId, "CREATE_ORDER", UrlCreateOrder, ex.StatusCode, request, ex.RawBody, ex.Message);
+                repo.OznaczBlad(eszId, odrzucenieWalidacji ? EasyshipStan.BladWysylki : EasyshipStan.Wysylanie, ex.Message);
                 PoBledzie(trnId, numer, ex.Message);
                 return false;
             }
@@ -163,15 +163,15 @@ namespace DokumentLibraryCore.Easyship
             EasyshipOrder utworzone = wynik?.FirstOrDefault(o => o.OrderNb == orderNb && o.Id != 0) ?? wynik?.FirstOrDefault(o => o.Id != 0);
             if (utworzone == null)
             {
-                repo.Log(esoId, trnId, "CREATE_ORDER", UrlCreateOrder, null, request, response, "API nie zwróciło id zamówienia (odpowiedź pusta) — weryfikacja w następnym przebiegu");
-                repo.OznaczBlad(esoId, EasyshipStan.Wysylanie, "API nie zwróciło id zamówienia (odpowiedź pusta) — weryfikacja w następnym przebiegu");
+                repo.Log(eszId, trnId, "CREATE_ORDER", UrlCreateOrder, null, request, response, "API nie zwróciło id zamówienia (odpowiedź pusta) — weryfikacja w następnym przebiegu");
+                repo.OznaczBlad(eszId, EasyshipStan.Wysylanie, "API nie zwróciło id zamówienia (odpowiedź pusta) — weryfikacja w następnym przebiegu");
                 PoBledzie(trnId, numer, "API nie zwróciło id zamówienia (odpowiedź pusta) — weryfikacja w następnym przebiegu");
                 return false;
             }
 
-            repo.Log(esoId, trnId, "CREATE_ORDER", UrlCreateOrder, 201, request, response, null);
-            repo.OznaczWyslane(esoId, utworzone.Id, utworzone.Status);
-            repo.ZapiszPozycje(esoId, zamowienie.EspOrderLines ?? new List<EasyshipOrderLine>());
+            repo.Log(eszId, trnId, "CREATE_ORDER", UrlCreateOrder, 201, request, response, null);
+            repo.OznaczWyslane(eszId, utworzone.Id, utworzone.Status);
+            repo.ZapiszPozycje(eszId, zamowienie.EspOrderLines ?? new List<EasyshipOrderLine>());
 
             // Znacznik Isc_Eksport jak przy każdym normalnym eksporcie.
             var wynikEksportu = new dsSchematyImportu.ImportResoult(utworzone.Id, numer, 0) { ErrMsg = "" };
@@ -187,7 +187,7 @@ namespace DokumentLibraryCore.Easyship
             {
                 OrderNb = numer,
                 CompanyName = string.IsNullOrEmpty(k.Company) ? null : k.Company,
-                OrderType = "OUTBOUND",
+                OrderType = EasyshipMapper.OrderTypeOutbound,
             };
             try
             {

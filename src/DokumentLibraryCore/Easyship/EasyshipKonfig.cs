@@ -105,7 +105,7 @@ namespace DokumentLibraryCore.Easyship
             if (int.TryParse(k.Parametr("MaxProb", "5"), out int maxProb) && maxProb > 0) k.MaxProb = maxProb;
             foreach (string cod in k.Parametr("CodFPl", "").Split(new[] { '+', ' ' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                if (int.TryParse(cod, out int fe)) k.CodFPl.Add(fe);
+                if (int.TryParse(cod, out int fPlId)) k.CodFPl.Add(fPlId);
             }
             return k;
         }

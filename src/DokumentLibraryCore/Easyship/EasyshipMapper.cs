@@ -25,14 +25,14 @@ namespace DokumentLibraryCore.Easyship
         public static EasyshipOrder ZbudujZamowienie(dsDokument.NaglowkiRow nag, DataTable elementy,
                                                      EasyshipKonfig k, List<string> bledy)
         {
-            string tresc = Str(nag, "TrN_NumerPelny");
+            string numer = Str(nag, "TrN_NumerPelny");
             string obcy = Str(nag, "Es_NumerObcy");
             bool nbZObcego = k.OrderNbZNumeruObcego && obcy != "";
 
             EasyshipOrder z = new EasyshipOrder
             {
                 CompanyName = Pusty(k.Company),
-                OrderNb = nbZObcego ? obcy : tresc,
+                OrderNb = nbZObcego ? obcy : numer,
                 OrderType = OrderTypeOutbound,
                 ReceiverName = Str(nag, "Es_Odbiorca"),
                 Street = Str(nag, "Es_Ulica"),
@@ -44,7 +44,7 @@ namespace DokumentLibraryCore.Easyship
                 Courier = Pusty(Str(nag, "Es_Kurier")) ?? Pusty(k.Kurier),
                 Reference = Pusty(Str(nag, "Es_PunktOdbioru")),                        // punkt odbioru
                 Remarks = Pusty(OpisBezMyslnika(Str(nag, "TrN_Opis"))),
-                AdditionalCustomerNb = nbZObcego ? tresc : Pusty(obcy),                 // drugi numer
+                AdditionalCustomerNb = nbZObcego ? numer : Pusty(obcy),                 // drugi numer
                 StockLocation = Pusty(k.StockLocation),                                 // magazyn realizujący
                 FReservationAllowed = k.Rezerwacja,
                 Location = Pusty(k.Location)
@@ -167,19 +167,19 @@ namespace DokumentLibraryCore.Easyship
         private static string MetaZamowienia(DataRow n, string punktTyp, string punktId)
         {
             var meta = new List<Dictionary<string, string>>();
-            void dh(string nazwa, string wartosc)
+            void Dodaj(string nazwa, string wartosc)
             {
                 if (!string.IsNullOrWhiteSpace(wartosc))
                     meta.Add(new Dictionary<string, string> { ["Name"] = nazwa, ["Value"] = wartosc.Trim() });
             }
-            dh("BaselinkerOrderId",     Str(n, "Es_BlOrderId"));
-            dh("OrderSource",           Str(n, "Es_BlZrodlo"));
-            dh("MarketplaceOrderId",    Str(n, "Es_ZamowienieMarketplace"));
-            dh("DeliveryMethod",        Str(n, "Es_SposobDostawy"));
-            dh("PickupPointType",       punktTyp);
-            dh("PickupPointId",         punktId);
-            dh("PickupPointName",       Str(n, "Es_PunktNazwa"));
-            dh("PickupPointAddress",    Str(n, "Es_PunktAdres"));
+            Dodaj("BaselinkerOrderId",     Str(n, "Es_BlOrderId"));
+            Dodaj("OrderSource",           Str(n, "Es_BlZrodlo"));
+            Dodaj("MarketplaceOrderId",    Str(n, "Es_ZamowienieMarketplace"));
+            Dodaj("DeliveryMethod",        Str(n, "Es_SposobDostawy"));
+            Dodaj("PickupPointType",       punktTyp);
+            Dodaj("PickupPointId",         punktId);
+            Dodaj("PickupPointName",       Str(n, "Es_PunktNazwa"));
+            Dodaj("PickupPointAddress",    Str(n, "Es_PunktAdres"));
             if (meta.Count == 0) return null;
             return JsonConvert.SerializeObject(new Dictionary<string, object> { ["Meta"] = meta });
         }

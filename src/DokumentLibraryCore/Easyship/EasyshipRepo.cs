@@ -42,13 +42,12 @@ namespace DokumentLibraryCore.Easyship
                 using (SqlDataReader r = c.ExecuteReader())
                 {
                     if (!r.Read()) return null;
-                    EasyshipZamowienieInfo z = new EasyshipZamowienieInfo{
+                    return new EasyshipZamowienieInfo{
                                                       Id = r.GetInt32(0),
                                                       Stan = (EasyshipStan)r.GetByte(1),
                                                       EspOrderId = r.IsDBNull(2) ? (int?)null : r.GetInt32(2),
                                                       LiczbaProb = r.GetInt32(3),
                                                       OrderNb = r.IsDBNull(4) ? null : r.GetString(4)};
-                    return z;
                 }
             }
         }
