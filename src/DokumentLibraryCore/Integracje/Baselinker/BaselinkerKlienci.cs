@@ -20,12 +20,12 @@ namespace DokumentLibraryCore.Integracje.Baselinker
             {
                 if (!_klienci.TryGetValue(klucz, out var pozycja))
                 {
-                    var przeleczalnyLog = new PrzelaczalnyLog();
-                    var opcje = new BaselinkerClientOptions { LogSink = przeleczalnyLog };
+                    var przelaczalnyLog = new PrzelaczalnyLog();
+                    var opcje = new BaselinkerClientOptions { LogSink = przelaczalnyLog };
                     if (!string.IsNullOrWhiteSpace(konto.BaseUrl)) opcje.Endpoint = konto.BaseUrl.Trim();
                     if (konto.LimitNaMin.HasValue && konto.LimitNaMin.Value > 0) opcje.RequestsPerMinute = konto.LimitNaMin.Value;
                     KonfigurujOpcje?.Invoke(opcje);
-                    pozycja = (new BaselinkerClient(token, opcje, FabrykaHandlera?.Invoke()), przeleczalnyLog);
+                    pozycja = (new BaselinkerClient(token, opcje, FabrykaHandlera?.Invoke()), przelaczalnyLog);
                     _klienci[klucz] = pozycja;
                 }
                 pozycja.Log.Cel = log;

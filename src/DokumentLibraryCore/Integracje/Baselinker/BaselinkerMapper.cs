@@ -116,11 +116,11 @@ namespace DokumentLibraryCore.Integracje.Baselinker
 
         internal static string Uwagi(BlOrder o)
         {
-            var casti = new List<string>();
-            if (!string.IsNullOrWhiteSpace(o.ExternalOrderId)) casti.Add("Zam. zewn.: " + o.ExternalOrderId.Trim());
-            if (!string.IsNullOrWhiteSpace(o.UserLogin)) casti.Add("Login: " + o.UserLogin.Trim());
-            if (!string.IsNullOrWhiteSpace(o.UserComments)) casti.Add("Klient: " + o.UserComments.Trim());
-            return string.Join(" | ", casti);
+            var czesci = new List<string>();
+            if (!string.IsNullOrWhiteSpace(o.ExternalOrderId)) czesci.Add("Zam. zewn.: " + o.ExternalOrderId.Trim());
+            if (!string.IsNullOrWhiteSpace(o.UserLogin)) czesci.Add("Login: " + o.UserLogin.Trim());
+            if (!string.IsNullOrWhiteSpace(o.UserComments)) czesci.Add("Klient: " + o.UserComments.Trim());
+            return string.Join(" | ", czesci);
         }
 
         internal static string Kraj(string? kod)

@@ -225,7 +225,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 const string SQL = @"UPDATE dbo.blOrders SET NrListu = @nr, TS_Mod = SYSDATETIME() WHERE Id = @id";
                 using (var cmd = new SqlCommand(SQL, conn))
                 {
-                    cmd.Parameters.Add("@nr", SqlDbType.NVarChar, 100).Value = (object)Skroc(nr, 100) ?? "";
+                    cmd.Parameters.Add("@nr", SqlDbType.NVarChar, 100).Value = Skroc(nr, 100) ?? "";
                     cmd.Parameters.Add("@id", SqlDbType.Int).Value = blOrdersId;
                     cmd.ExecuteNonQuery();
                     return 0;

@@ -33,23 +33,23 @@ namespace DokumentLibraryCore.Integracje.Baselinker
         internal static KatalogOdswiezony Odswiez(IntegracjaKontekst k, BaselinkerClient klient, long inventoryId, IReadOnlyList<string> kolejnosc, BlKatalogRepo repo)
         {
             List<BlInventoryProduct> pozycje = klient.GetAllInventoryProductsAsync(inventoryId.ToString(CultureInfo.InvariantCulture)).WaitResult();
-            var parenty = new HashSet<long>(pozycje.Where((BlInventoryProduct p) => p.ParentId != 0).Select(selector: (BlInventoryProduct p) => p.ParentId));
+            var parenty = new HashSet<long>(pozycje.Where(p => p.ParentId != 0).Select(p => p.ParentId));
             KatalogOdswiezony r = new KatalogOdswiezony();
-            foreach (BlInventoryProduct p2 in pozycje)
+            foreach (BlInventoryProduct produkt in pozycje)
             {
                 BlKatalogWiersz wiersz = new BlKatalogWiersz
                 {
-                    BlId = p2.Id,
-                    ParentId = p2.ParentId,
-                    MaWarianty = parenty.Contains(p2.Id),
-                    Sku = p2.Sku,
-                    Ean = p2.Ean,
-                    Nazwa = p2.Name,
-                    StanyBl = p2.Stock != null ? new Dictionary<string, decimal>(p2.Stock) : new Dictionary<string, decimal>()
+                    BlId = produkt.Id,
+                    ParentId = produkt.ParentId,
+                    MaWarianty = parenty.Contains(produkt.Id),
+                    Sku = produkt.Sku,
+                    Ean = produkt.Ean,
+                    Nazwa = produkt.Name,
+                    StanyBl = produkt.Stock != null ? new Dictionary<string, decimal>(produkt.Stock) : new Dictionary<string, decimal>()
                 };
-                if (p2.Prices != null)
+                if (produkt.Prices != null)
                 {
-                    foreach (KeyValuePair<string, decimal> cena in p2.Prices)
+                    foreach (KeyValuePair<string, decimal> cena in produkt.Prices)
                     {
                         if (long.TryParse(cena.Key, NumberStyles.Integer, CultureInfo.InvariantCulture, out var gid))
                         {
@@ -60,15 +60,15 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 r.Wiersze.Add(wiersz);
             }
             Dictionary<long, WynikDopasowania> dop = KatalogDopasowanie.Dopasuj(
-                r.Wiersze.Select((BlKatalogWiersz w) => new PozycjaDoDopasowania { BlId = w.BlId, Sku = w.Sku, Ean = w.Ean, MaWarianty = w.MaWarianty }),
+                r.Wiersze.Select(w => new PozycjaDoDopasowania { BlId = w.BlId, Sku = w.Sku, Ean = w.Ean, MaWarianty = w.MaWarianty }),
                 repo.PobierzTowaryErp(), kolejnosc, k.Parametry.Flaga("PreferujEan", false));
-            foreach (BlKatalogWiersz w2 in r.Wiersze)
+            foreach (BlKatalogWiersz w in r.Wiersze)
             {
-                WynikDopasowania d = dop[w2.BlId];
-                w2.Dopasowanie = d.Dopasowanie;
-                w2.ErpId = d.ErpId;
-                w2.ErpKod = d.ErpKod;
-                if (w2.ParentId == 0L)
+                WynikDopasowania d = dop[w.BlId];
+                w.Dopasowanie = d.Dopasowanie;
+                w.ErpId = d.ErpId;
+                w.ErpKod = d.ErpKod;
+                if (w.ParentId == 0L)
                 {
                     r.Produktow++;
                 }
@@ -101,7 +101,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
 
         private static List<string> KolejnoscDopasowania(IntegracjaKontekst k)
         {
-            List<string> r = k.Parametry.ListaTekst("Dopasowanie").Select((string s) => s.ToUpperInvariant()).Where((string s) => s == "SKU" || s == "EAN").ToList();
+            List<string> r = k.Parametry.ListaTekst("Dopasowanie").Select(s => s.ToUpperInvariant()).Where(s => s == "SKU" || s == "EAN").ToList();
             if (r.Count == 0)
             {
                 r = new List<string> { "SKU", "EAN" };
@@ -146,26 +146,26 @@ namespace DokumentLibraryCore.Integracje.Baselinker
             BlKatalogRepo repo = Katalog;
             KatalogOdswiezony katalog = Odswiez(k, klient, inventoryId, KolejnoscDopasowania(k), repo);
             var magSet = new HashSet<string>(magazyny, StringComparer.OrdinalIgnoreCase);
-            Dictionary<int, decimal> wartoscery = new Dictionary<int, decimal>();
-            foreach ((int Z_Id, string Mag_Symbol, decimal Do, decimal Rez) in repo.PobierzStanyErp())
+            Dictionary<int, decimal> stanyErp = new Dictionary<int, decimal>();
+            foreach ((int erpId, string magazyn, decimal ilosc, decimal rezerwacje) in repo.PobierzStanyErp())
             {
-                if (!magSet.Contains((Mag_Symbol ?? "").Trim()))
+                if (!magSet.Contains((magazyn ?? "").Trim()))
                 {
                     continue;
                 }
-                wartoscery.TryGetValue(Z_Id, out var juz);
-                wartoscery[Z_Id] = juz + (odejmijRez ? Do - Rez : Do);
+                stanyErp.TryGetValue(erpId, out var juz);
+                stanyErp[erpId] = juz + (odejmijRez ? ilosc - rezerwacje : ilosc);
             }
-            List<BlKatalogWiersz> dopasowane = katalog.Wiersze.Where((BlKatalogWiersz w) => w.DoWysylki).ToList();
+            List<BlKatalogWiersz> dopasowane = katalog.Wiersze.Where(w => w.DoWysylki).ToList();
             var snapWyliczone = new List<(int, int)>();
             var roznice = new List<(BlKatalogWiersz, int)>();
             foreach (BlKatalogWiersz w in dopasowane)
             {
-                wartoscery.TryGetValue(w.ErpId.Value, out var sumaD);
+                stanyErp.TryGetValue(w.ErpId.Value, out var sumaD);
                 int docelowy = (int)Math.Max(decimal.Zero, Math.Floor(sumaD));
                 snapWyliczone.Add((w.Id, docelowy));
-                w.StanyBl.TryGetValue(magBl, out var bieg);
-                if (bieg != (decimal)docelowy)
+                w.StanyBl.TryGetValue(magBl, out var stanBl);
+                if (stanBl != docelowy)
                 {
                     roznice.Add((w, docelowy));
                 }
@@ -181,7 +181,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 }
                 BlUpdateOutcome wynik = klient.UpdateInventoryProductsStockWithWarningsAsync(inventoryId.ToString(CultureInfo.InvariantCulture), towary).WaitResult();
                 List<(int Id, string Tresc)> bledyLista = new List<(int, string)>();
-                List<(int Id, int S)> wyslaneLista = new List<(int, int)>();
+                List<(int Id, int Stan)> wyslaneLista = new List<(int, int)>();
                 foreach ((BlKatalogWiersz w, int docelowy) in roznice)
                 {
                     if (wynik.Warnings.TryGetValue(w.BlId, out string tresc))
@@ -211,13 +211,13 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 return 0;
             }
             bool testowy = k.Parametry.Flaga("TrybTestowy", true);
-            List<(int Cena, long Grupa)> mapowania = new List<(int, long)>();
+            List<(int NrCeny, long Grupa)> mapowania = new List<(int, long)>();
             foreach (string txt in k.Parametry.ListaTekst("GrupyCen"))
             {
                 string[] cz = txt.Split(':');
-                if (cz.Length == 2 && int.TryParse(cz[0].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var ce) && long.TryParse(cz[1].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var gr))
+                if (cz.Length == 2 && int.TryParse(cz[0].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nrCeny) && long.TryParse(cz[1].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var grupa))
                 {
-                    mapowania.Add((ce, gr));
+                    mapowania.Add((nrCeny, grupa));
                 }
                 else
                 {
@@ -231,9 +231,9 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 return 0;
             }
             List<BlPriceGroup> grupyBl = klient.GetInventoryPriceGroupsAsync().WaitResult();
-            foreach ((int Cena, long Grupa) m in mapowania)
+            foreach ((int NrCeny, long Grupa) m in mapowania)
             {
-                BlPriceGroup g = grupyBl.FirstOrDefault((BlPriceGroup x) => x.PriceGroupId == m.Grupa);
+                BlPriceGroup g = grupyBl.FirstOrDefault(x => x.PriceGroupId == m.Grupa);
                 if (g == null)
                 {
                     k.Wynik("Zadanie CENY: grupa cen BL " + m.Grupa + " nie istnieje na koncie. Nic nie wysłano.", 1, 0, "");
@@ -247,16 +247,16 @@ namespace DokumentLibraryCore.Integracje.Baselinker
             }
             BlKatalogRepo repo = Katalog;
             KatalogOdswiezony katalog = Odswiez(k, klient, inventoryId, KolejnoscDopasowania(k), repo);
-            Dictionary<(int, int), decimal> cenyErp = repo.PobierzCenyErp(mapowania.Select((m) => m.Cena));
-            List<BlKatalogWiersz> dopasowane = katalog.Wiersze.Where((BlKatalogWiersz w) => w.DoWysylki).ToList();
+            Dictionary<(int, int), decimal> cenyErp = repo.PobierzCenyErp(mapowania.Select(m => m.NrCeny));
+            List<BlKatalogWiersz> dopasowane = katalog.Wiersze.Where(w => w.DoWysylki).ToList();
             var snap = new List<(int, long, decimal)>();
             var roznice = new List<(BlKatalogWiersz, long, decimal)>();
             int bezCeny = 0;
             foreach (BlKatalogWiersz w in dopasowane)
             {
-                foreach ((int Cena, long Grupa) m in mapowania)
+                foreach ((int NrCeny, long Grupa) m in mapowania)
                 {
-                    if (cenyErp.TryGetValue((w.ErpId.Value, m.Cena), out var cERP) && cERP > decimal.Zero)
+                    if (cenyErp.TryGetValue((w.ErpId.Value, m.NrCeny), out var cERP) && cERP > decimal.Zero)
                     {
                         cERP = Math.Round(cERP, 2, MidpointRounding.AwayFromZero);
                         snap.Add((w.Id, m.Grupa, cERP));
@@ -286,7 +286,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 }
                 BlUpdateOutcome wynik = klient.UpdateInventoryProductsPricesWithWarningsAsync(inventoryId.ToString(CultureInfo.InvariantCulture), towary).WaitResult();
                 List<(int Id, string Tresc)> bledyLista = new List<(int, string)>();
-                List<(int Id, long G, decimal C)> wyslaneLista = new List<(int, long, decimal)>();
+                List<(int Id, long Grupa, decimal Cena)> wyslaneLista = new List<(int, long, decimal)>();
                 foreach ((BlKatalogWiersz w, long grupa, decimal cena) in roznice)
                 {
                     if (wynik.Warnings.TryGetValue(w.BlId, out string tresc))

@@ -42,7 +42,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
         internal static BlOrdersRepo ZamowieniaRepo => new BlOrdersRepo(Polaczenie, Zamykaj);
         internal static BlKatalogRepo KatalogRepo => new BlKatalogRepo(Polaczenie, Zamykaj);
 
-        /// <summary>Statusy, źródła, przewoźnicy i grupy cen -> Integracja.Slownik.</summary>
+        /// <summary>Statusy, źródła, przewoźnicy i grupy cen -> dbo.ApiIntegracjeSlowniki.</summary>
         public static int Slownikowe(IntegracjaKontekst k, BaselinkerClient klient)
         {
             int konto = k.Konto.Id;
@@ -78,7 +78,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
         }
 
         /// <summary>
-        /// Dziennik zdarzeń BL -> Integracja.BaselinkerDziennik. Start = zapamiętany
+        /// Dziennik zdarzeń BL -> dbo.blJurnalList. Start = zapamiętany
         /// kursor konta; filtr typów i limit z parametrów zadania; kursor ruszamy
         /// wyłącznie do przodu, do ostatniego pobranego wpisu.
         /// </summary>
@@ -146,15 +146,15 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 if (pdf) klient.AddOrderInvoiceFileAsync(invoiceId, plik, d.Numer).WaitResult();
                 if (statusPo > 0) klient.SetOrderStatusAsync(d.BlOrderId, statusPo).WaitResult();
                 return invoiceId.ToString();
-            }, tylkoChceFakture ? (System.Func<BlDokumentDoWyslania, string>)(d => BezChcemFaktury(k, klient, d)) : null);
+            }, tylkoChceFakture ? (System.Func<BlDokumentDoWyslania, string>)(d => PowodPominieciaBezFaktury(k, klient, d)) : null);
         }
 
         /// <summary>
         /// Bez zaznaczonego „chcę fakturę" -> powód pominięcia, null = wysyłaj.
-        /// Najpierw kolumna Integracja.BaselinkerZamowienia (zapisana przy pobieraniu
+        /// Najpierw kolumna want_invoice w dbo.blOrders (zapisana przy pobieraniu
         /// zamówień przez ERP); brak wiersza -> zapytanie getorders(order_id).
         /// </summary>
-        private static string BezChcemFaktury(IntegracjaKontekst k, BaselinkerClient klient, BlDokumentDoWyslania d)
+        private static string PowodPominieciaBezFaktury(IntegracjaKontekst k, BaselinkerClient klient, BlDokumentDoWyslania d)
         {
             bool? chce = ZamowieniaRepo.ChceFakture(k.Konto.Id, d.BlOrderId);
             if (chce == null)
@@ -185,7 +185,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
             var repo = Repo;
             var dokumenty = repo.PobierzDoWyslania(k.Konto.Id, rodzaj, limit, maxProb);
             int ok = 0, niepowodzen = 0, pominietych = 0;
-            int poryadek = 0;
+            int bledowZRzedu = 0;
             foreach (var d in dokumenty)
             {
                 k.Log.ObiektTyp = "DOKUMENT"; k.Log.ObiektId = d.ErpId.ToString();
@@ -197,12 +197,12 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                         // Nie wysłane (np. bez zaznaczonego „chcę fakturę") - wiersz jako
                         // pominięty: wypada z kolejki i nie wraca przy kolejnych przebiegach.
                         repo.ZapiszPominiecie(k.Konto.Id, rodzaj, d, powod);
-                        pominietych++; poryadek = 0;
+                        pominietych++; bledowZRzedu = 0;
                         continue;
                     }
                     string odpowiedz = wyslij(d);
                     repo.ZapiszWysylke(k.Konto.Id, rodzaj, d, odpowiedz, null);
-                    ok++; poryadek = 0;
+                    ok++; bledowZRzedu = 0;
                     k.Log.Zapisz("WYSLIJ_" + rodzaj, null, null, null, opis + " " + d.Wartosc + " -> zamówienie BL " + d.BlOrderId);
                 }
                 catch (System.Exception e) when (e is BaselinkerApiException || e is ApiTransportException || e is System.InvalidOperationException || e is System.NotSupportedException)
@@ -211,9 +211,9 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                         ? "Baselinker " + ba.Method + ": " + (ba.ErrorCode ?? "błąd") + (string.IsNullOrEmpty(ba.ErrorMessage) ? "" : " - " + ba.ErrorMessage)
                         : e.Message;
                     repo.ZapiszWysylke(k.Konto.Id, rodzaj, d, null, blad);
-                    niepowodzen++; poryadek++;
+                    niepowodzen++; bledowZRzedu++;
                     k.Wynik(d.Numer + " (zamówienie BL " + d.BlOrderId + "): " + blad, 1, d.ErpId, "");
-                    if (poryadek >= MaxBledowZRzedu) { k.Wynik("Przerwano po " + MaxBledowZRzedu + " błędach z rzędu.", 1, 0, ""); break; }
+                    if (bledowZRzedu >= MaxBledowZRzedu) { k.Wynik("Przerwano po " + MaxBledowZRzedu + " błędach z rzędu.", 1, 0, ""); break; }
                 }
             }
             k.Log.ObiektTyp = null; k.Log.ObiektId = null;

@@ -66,7 +66,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 if (przetworzono >= limit) break; // reszta w kolejnym przebiegu
                 przetworzono++;
 
-                var rozumie = $"zamówienie BL {o.OrderId}";
+                var opisZamowienia = $"zamówienie BL {o.OrderId}";
                 bool sprzedazWykonana = rec.Stan == BlOrdersRepo.StanSprzedane;
                 try
                 {
@@ -81,7 +81,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                             // przejęcie dokumentu utworzonego wcześniej dla tego zamówienia
                             erpId = istniejacy.Value.Item1; erpNumer = istniejacy.Value.Item2;
                             przejeto++;
-                            k.Log.Zapisz("PRZEJECIE", null, null, null, $"{rozumie} -> istniejący dokument {erpNumer}");
+                            k.Log.Zapisz("PRZEJECIE", null, null, null, $"{opisZamowienia} -> istniejący dokument {erpNumer}");
                         }
                         else
                         {
@@ -93,12 +93,12 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                                 var powod = string.IsNullOrEmpty(res.ErrMsg) ? "ERP nie utworzył dokumentu" : res.ErrMsg;
                                 OznaczBlad(k, klient, repo, rec, o, powod, res.ErrStatus == ErrBrakKartoteki ? statusBrakKartoteki : statusBlad, maxProb);
                                 bledy++; kolejneBledy++;
-                                if (kolejneBledy >= 3) { k.Wynik("Przerwano po 3 błędach z rzędu.", 1, 0, ""); break; }
+                                if (kolejneBledy >= BaselinkerZadania.MaxBledowZRzedu) { k.Wynik("Przerwano po 3 błędach z rzędu.", 1, 0, ""); break; }
                                 continue;
                             }
                             erpId = res.Id; erpNumer = res.Numer ?? "";
                             utworzono++;
-                            k.Log.Zapisz("UTWORZ_DOKUMENT", null, null, null, $"{rozumie} -> {erpNumer}");
+                            k.Log.Zapisz("UTWORZ_DOKUMENT", null, null, null, $"{opisZamowienia} -> {erpNumer}");
                         }
                         repo.UstawStan(rec.Id, BlOrdersRepo.StanSprzedane, erpId, typDokumentu);
                         sprzedazWykonana = true;
@@ -112,9 +112,9 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 {
                     var powod = ex is BaselinkerApiException bl ? $"Baselinker {bl.Method}: {bl.ErrorCode ?? "błąd"}" : ex.Message;
                     repo.UstawStan(rec.Id, sprzedazWykonana ? BlOrdersRepo.StanSprzedane : BlOrdersRepo.StanBlad, 0, 0, powod);
-                    k.Wynik($"{rozumie}: {powod}", 1, (int)o.OrderId);
+                    k.Wynik($"{opisZamowienia}: {powod}", 1, (int)o.OrderId);
                     bledy++; kolejneBledy++;
-                    if (kolejneBledy >= 3) { k.Wynik("Przerwano po 3 błędach z rzędu.", 1, 0, ""); break; }
+                    if (kolejneBledy >= BaselinkerZadania.MaxBledowZRzedu) { k.Wynik("Przerwano po 3 błędach z rzędu.", 1, 0, ""); break; }
                 }
             }
 

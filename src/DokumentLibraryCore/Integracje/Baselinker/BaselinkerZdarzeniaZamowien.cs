@@ -46,12 +46,12 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 {
                     // Dokument w ERP anuluje operator; tu tylko oznaczenie lokalne i zgłoszenie w wyniku zadania.
                     var st = dok.pobierzStatusDokumentu(rek.ErpId);
-                    var wzor = !st.Istnieje ? $"dokument {rek.ErpId} nie istnieje w ERP"
+                    var opisStanu = !st.Istnieje ? $"dokument {rek.ErpId} nie istnieje w ERP"
                         : st.Anulowany ? $"dokument {st.Numer} jest już anulowany"
                         : $"dokument {st.Numer} WYMAGA RĘCZNEGO ANULOWANIA w ERP";
                     repoZam.UstawStan(rek.Id, BlOrdersRepo.StanAnulowane);
                     juzRozpatrzone.Add(z.OrderId);
-                    k.Wynik($"Zamówienie BL {z.OrderId} anulowane: {wzor}", st.Istnieje && !st.Anulowany ? 1 : 0, (int)z.OrderId);
+                    k.Wynik($"Zamówienie BL {z.OrderId} anulowane: {opisStanu}", st.Istnieje && !st.Anulowany ? 1 : 0, (int)z.OrderId);
                     wykryte++;
                 }
                 repo.OznaczZdarzeniePrzetworzone(z.Id);

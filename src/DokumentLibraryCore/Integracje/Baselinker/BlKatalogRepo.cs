@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using System.Linq;
 using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
 
@@ -77,7 +78,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
         {
             return Wykonaj(conn =>
             {
-                string lista = string.Join(",", System.Linq.Enumerable.Select(System.Linq.Enumerable.Distinct(numeryCen), n => n.ToString(CultureInfo.InvariantCulture)));
+                string lista = string.Join(",", numeryCen.Distinct().Select(n => n.ToString(CultureInfo.InvariantCulture)));
                 var wynik = new Dictionary<(int, int), decimal>();
                 if (lista.Length == 0) return wynik;
                 using var cmd = new SqlCommand(
@@ -142,16 +143,16 @@ namespace DokumentLibraryCore.Integracje.Baselinker
 
                 foreach (var w in wiersze)
                 {
-                    pb.Value = (object)w.BlId;
-                    pp.Value = (object)w.ParentId;
-                    pmw.Value = (object)w.MaWarianty;
+                    pb.Value = w.BlId;
+                    pp.Value = w.ParentId;
+                    pmw.Value = w.MaWarianty;
                     psku.Value = (object)Skroc(w.Sku, 100) ?? DBNull.Value;
                     pean.Value = (object)Skroc(w.Ean, 64) ?? DBNull.Value;
                     pnaz.Value = (object)Skroc(w.Nazwa, 300) ?? DBNull.Value;
                     perp.Value = (object)w.ErpId ?? DBNull.Value;
                     pkod.Value = (object)Skroc(w.ErpKod, 60) ?? DBNull.Value;
-                    pdop.Value = (object)w.Dopasowanie;
-                    pstany.Value = (object)JsonConvert.SerializeObject(w.StanyBl);
+                    pdop.Value = w.Dopasowanie;
+                    pstany.Value = JsonConvert.SerializeObject(w.StanyBl);
                     w.Id = Convert.ToInt32(upsert.ExecuteScalar(), CultureInfo.InvariantCulture);
                     foreach (var cv in w.CenyBl)
                     {
@@ -225,8 +226,8 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 var pid = cmd.Parameters.Add("@id", System.Data.SqlDbType.Int);
                 foreach (var (id, stan) in stany)
                 {
-                    ps.Value = (object)stan;
-                    pid.Value = (object)id;
+                    ps.Value = stan;
+                    pid.Value = id;
                     cmd.ExecuteNonQuery();
                 }
                 tx.Commit();
@@ -244,8 +245,8 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 var pid = cmd.Parameters.Add("@id", System.Data.SqlDbType.Int);
                 foreach (var (id, stan) in stany)
                 {
-                    ps.Value = (object)stan;
-                    pid.Value = (object)id;
+                    ps.Value = stan;
+                    pid.Value = id;
                     cmd.ExecuteNonQuery();
                 }
                 tx.Commit();
@@ -263,8 +264,8 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                 var pid = cmd.Parameters.Add("@id", System.Data.SqlDbType.Int);
                 foreach (var (id, blad) in bledy)
                 {
-                    pb.Value = (object)(Skroc(blad, 2000) ?? "");
-                    pid.Value = (object)id;
+                    pb.Value = Skroc(blad, 2000) ?? "";
+                    pid.Value = id;
                     cmd.ExecuteNonQuery();
                 }
                 tx.Commit();

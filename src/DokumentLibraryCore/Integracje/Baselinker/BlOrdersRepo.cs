@@ -81,7 +81,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
             {
                 using var tx = conn.BeginTransaction();
                 var istniejacy = ZnajdzWTx(conn, tx, kontoId, o.OrderId);
-                if (istniejacy != null && istniejacy.Stan != 0 && istniejacy.Stan != 3)
+                if (istniejacy != null && istniejacy.Stan != 0 && istniejacy.Stan != StanBlad)
                 {
                     // Zamowienie jest wykonane/w trakcie — nie ruszamy (unik duplikatu pozycji przy ponownym dostarczeniu).
                     tx.Commit();
@@ -246,7 +246,7 @@ namespace DokumentLibraryCore.Integracje.Baselinker
                     if (!kol.ContainsKey(para.Key)) continue;
                     kolumny.Add("[" + para.Key + "]");
                     params_.Add("@p" + i);
-                    cmd.Parameters.AddWithValue("@p" + i, para.Value ?? (object)DBNull.Value);
+                    cmd.Parameters.AddWithValue("@p" + i, para.Value ?? DBNull.Value);
                     i++;
                 }
                 if (dodatkowe != null && kol.ContainsKey(dodatkowe))
@@ -264,18 +264,18 @@ namespace DokumentLibraryCore.Integracje.Baselinker
         private static void Aktualizuj(SqlConnection conn, SqlTransaction tx, string tabela, Dictionary<string, Kolumna> kol,
                                        Dictionary<string, object> wartosci, int id)
         {
-            var setki = new List<string>();
+            var przypisania = new List<string>();
             using (var cmd = new SqlCommand { Connection = conn, Transaction = tx })
             {
                 int i = 0;
                 foreach (var para in wartosci)
                 {
                     if (!kol.ContainsKey(para.Key)) continue;
-                    setki.Add("[" + para.Key + "] = @p" + i);
-                    cmd.Parameters.AddWithValue("@p" + i, para.Value ?? (object)DBNull.Value);
+                    przypisania.Add("[" + para.Key + "] = @p" + i);
+                    cmd.Parameters.AddWithValue("@p" + i, para.Value ?? DBNull.Value);
                     i++;
                 }
-                cmd.CommandText = "UPDATE " + tabela + " SET " + string.Join(",", setki) + " WHERE Id = @id";
+                cmd.CommandText = "UPDATE " + tabela + " SET " + string.Join(",", przypisania) + " WHERE Id = @id";
                 cmd.Parameters.Add("@id", SqlDbType.Int).Value = id;
                 cmd.ExecuteNonQuery();
             }
