@@ -74,7 +74,7 @@ namespace DokumentLibraryCore
             int lines = 0;
             string[] schematy = ids.Split(',');
             ResultsList = GetResoultObject();
-            List<DokumentLibraryCore.dsSchematyImportu.ImportSchematRow> impschemends = new List<DokumentLibraryCore.dsSchematyImportu.ImportSchematRow>();
+            List<DokumentLibraryCore.dsSchematyImportu.ImportSchematRow> pobraneSchematy = new List<DokumentLibraryCore.dsSchematyImportu.ImportSchematRow>();
 
             for (int i = 0; i < schematy.Length; i++)
             {
@@ -86,7 +86,7 @@ namespace DokumentLibraryCore
                     DokumentLibraryCore.dsSchematyImportu.ImportSchematRow sch = DokumentLibraryCore.dsSchematyImportu.getSchemat(Int32.Parse(schematy[i]));
                     if (sch != null)
                     {
-                        impschemends.Add(sch);
+                        pobraneSchematy.Add(sch);
                         DokumentLibraryCore.Log.LogAdd("Uruchamiam schemat id " + schematy[i]);
                         lines = lines + this.uruchomSchemat(sch, null, null, false, false, true, true);
                     }
@@ -131,15 +131,15 @@ namespace DokumentLibraryCore
                 return -licznik;
 
             SqlCommand cmd = new SqlCommand("INSERT INTO [dbo].[ApiSynchronizations]  ([SaveTS],[SchemaId],[ObjectType],[OperatorId],[Message],[Status],[TS],[SyncType])  VALUES  ([dbo].[ApiGetSec](CURRENT_TIMESTAMP),@SchemaId, @ObjectType,@OperatorId,'',1,CURRENT_TIMESTAMP,1);SELECT SCOPE_IDENTITY(); ", Erp.conn);
-            var par = new SqlParameter("@SchemaId", System.Data.SqlDbType.Int);
-            par.Value = schemat.Isc_Id;
-            cmd.Parameters.Add(par);
-            var par2 = new SqlParameter("@ObjectType", System.Data.SqlDbType.Int);
-            par2.Value = schemat.Isc_Rodzaj;
-            cmd.Parameters.Add(par2);
-            var par3 = new SqlParameter("@OperatorId", System.Data.SqlDbType.Int);
-            par3.Value = this.getOperator().Id;
-            cmd.Parameters.Add(par3);
+            var parSchemaId = new SqlParameter("@SchemaId", System.Data.SqlDbType.Int);
+            parSchemaId.Value = schemat.Isc_Id;
+            cmd.Parameters.Add(parSchemaId);
+            var parObjectType = new SqlParameter("@ObjectType", System.Data.SqlDbType.Int);
+            parObjectType.Value = schemat.Isc_Rodzaj;
+            cmd.Parameters.Add(parObjectType);
+            var parOperatorId = new SqlParameter("@OperatorId", System.Data.SqlDbType.Int);
+            parOperatorId.Value = this.getOperator().Id;
+            cmd.Parameters.Add(parOperatorId);
          
             try
             {
@@ -221,7 +221,7 @@ namespace DokumentLibraryCore
                 {
                     DokumentLibraryCore.Log.LogAdd("Schemat typu dokumenty " + parms, 4);
 
-                    if (schemat.Isc_Kierunek == 1)// export
+                    if (schemat.Isc_Kierunek == (int)dsSchematyImportu.KierunekSchematu.Eksport)// export
                     {
                         ret = dokument.eksportSchemat(schemat, parms, impRecordId);
                     }
@@ -467,7 +467,7 @@ namespace DokumentLibraryCore
         {
             bool result = false;
             if (schemat.Isc_Typ == (int)dsSchematyImportu.SchematTyp.FirebirdOptima ||
-                (schemat.Isc_Kierunek == 1 && schemat.Isc_Serwer != "" && schemat.Isc_DB != ""
+                (schemat.Isc_Kierunek == (int)dsSchematyImportu.KierunekSchematu.Eksport && schemat.Isc_Serwer != "" && schemat.Isc_DB != ""
                 && schemat.Isc_Typ != (int)dsSchematyImportu.SchematTyp.Infomax
                 && schemat.Isc_Rodzaj != (int)dsSchematyImportu.RodzajSchematu.Zalaczniki))
             {
@@ -563,7 +563,7 @@ namespace DokumentLibraryCore
             }
             catch (Exception ex)
             {
-                DokumentLibraryCore.Log.LogAdd("Błąd Logowanie SQL: " + ex?.ToString(), 2, "LogowanieSQL");
+                DokumentLibraryCore.Log.LogAdd("Błąd Logowanie SQL: " + ex.ToString(), 2, "LogowanieSQL");
             }
             return cn;
         }
@@ -604,7 +604,7 @@ namespace DokumentLibraryCore
             }
             catch(Exception e)
             {
-                DokumentLibraryCore.Log.LogAdd("błąd podczas wykonywania procedury " + proc + ": " + e?.ToString());
+                DokumentLibraryCore.Log.LogAdd("błąd podczas wykonywania procedury " + proc + ": " + e.ToString());
             }
         }
 

@@ -27,7 +27,7 @@ namespace DokumentLibraryCore
         public static string USER = "USER";
         public static string DUEDATE = "TERMIN";
         public static string NAZWA = "NAZWA";
-        public static string PRINCE = "CENA";
+        public static string PRICE = "CENA";
         public static string TABLE = "TAB";
         public static string CONTENT = "SKLAD";
         public static string TS = "TS"; // bieżący czas drukowania etykiety (data)
@@ -68,13 +68,13 @@ namespace DokumentLibraryCore
         }
 
         public bool printFile(string templatePath, string ean, decimal weight, string serial, DateTime dueDate, decimal price, string kod, string name, string table, string content, decimal quantity, 
-            string um, string number, string features, string uuuSer, decimal taraWeight, int kopii = 1, string serial2 = "", string codeItem = "", string deliverer = "", string docNumber = "",
+            string um, string number, string features, string userName, decimal taraWeight, int kopii = 1, string serial2 = "", string codeItem = "", string deliverer = "", string docNumber = "",
             string foreignNumber = "", string orgNumber = "", DateTime dataProd = default(DateTime),
             string stationName = "", string printServer = "", string printerNo = "", string runNumber = ""
             ) {
-	        if (!string.IsNullOrEmpty(uuuSer))
+	        if (!string.IsNullOrEmpty(userName))
 	        {
-                user = uuuSer;
+                user = userName;
 	        } 
             bool result = true;
             if (kopii > 0)
@@ -153,7 +153,7 @@ namespace DokumentLibraryCore
                     sourceText = sourceText.Replace(PRM + ILOSC + ":1" + SRM, quantity.ToString("N1")); // ilość 1 miejsce po przecinku
                     sourceText = sourceText.Replace(PRM + ILOSC + ":0" + SRM, quantity.ToString("N0")); // ilość 0 miejsc po przecinku
                     sourceText = sourceText.Replace(PRM + ILOSC + SRM, quantity.ToString()); // ilość bez formatowania
-                    sourceText = sourceText.Replace(PRM + PRINCE + SRM, price.ToString("N2")); // cena 2 miejsca po przecinku
+                    sourceText = sourceText.Replace(PRM + PRICE + SRM, price.ToString("N2")); // cena 2 miejsca po przecinku
                     
 
                     sourceText = sourceText.Replace(PRM + UM + SRM, um);

@@ -396,40 +396,40 @@ namespace DokumentLibraryCore {
                 } catch {
                 }
 
-                System.Xml.XmlNode invoiceParties = xDoc.DocumentElement["Invoice-Parties"]["Seller"];
+                System.Xml.XmlNode invoiceSeller = xDoc.DocumentElement["Invoice-Parties"]["Seller"];
                 try {
-                    this.SellerILN = invoiceParties["ILN"].InnerText;
+                    this.SellerILN = invoiceSeller["ILN"].InnerText;
                 } catch {
 
                 }
                 try {
-                    this.SellerTaxID = invoiceParties["TaxID"].InnerText;
+                    this.SellerTaxID = invoiceSeller["TaxID"].InnerText;
                 } catch {
 
                 }
-                if (invoiceParties["AccountNumber"] != null) {
-                    this.SellerAccountNumber = invoiceParties["AccountNumber"].InnerText;
+                if (invoiceSeller["AccountNumber"] != null) {
+                    this.SellerAccountNumber = invoiceSeller["AccountNumber"].InnerText;
                 }
                 try {
-                    this.SellerName = invoiceParties["Name"].InnerText;
-                } catch {
-
-                }
-                try {
-                    this.SellerStreetAndNumber = invoiceParties["StreetAndNumber"].InnerText;
+                    this.SellerName = invoiceSeller["Name"].InnerText;
                 } catch {
 
                 }
                 try {
-                    this.SellerPostalCode = invoiceParties["PostalCode"].InnerText;
+                    this.SellerStreetAndNumber = invoiceSeller["StreetAndNumber"].InnerText;
                 } catch {
 
                 }
-                if (invoiceParties["CityName"] != null) {
-                    this.SellerCityName = invoiceParties["CityName"].InnerText;
+                try {
+                    this.SellerPostalCode = invoiceSeller["PostalCode"].InnerText;
+                } catch {
+
                 }
-                if (invoiceParties["Country"] != null) {
-                    this.SellerCountry = invoiceParties["Country"].InnerText;
+                if (invoiceSeller["CityName"] != null) {
+                    this.SellerCityName = invoiceSeller["CityName"].InnerText;
+                }
+                if (invoiceSeller["Country"] != null) {
+                    this.SellerCountry = invoiceSeller["Country"].InnerText;
                 }
 
                 System.Xml.XmlNodeList invoiceLines = xDoc.DocumentElement["Invoice-Lines"].SelectNodes("Line");
@@ -595,24 +595,24 @@ namespace DokumentLibraryCore {
         }
 
         public void getElemFromDataBase(Microsoft.Data.SqlClient.SqlConnection conn, int TrNId, int CenaId, string Zaznaczenia, string IdNaglowkow, string elemquery) {
-            string elemQuery1 = elemquery;
-            if (TrNId != 0 && !elemQuery1.Contains("@TrnId")) {
-                elemQuery1 = elemQuery1 + " where TrE_TrNId=\t" + TrNId.ToString();
+            string query = elemquery;
+            if (TrNId != 0 && !query.Contains("@TrnId")) {
+                query = query + " where TrE_TrNId=\t" + TrNId.ToString();
             } else {
                 if (IdNaglowkow != null && IdNaglowkow != "") {
-                    elemQuery1 = elemQuery1.Replace("HEADERS_ID", IdNaglowkow);
+                    query = query.Replace("HEADERS_ID", IdNaglowkow);
                 }
                 if (Zaznaczenia != "") {
-                    elemQuery1 = elemQuery1 + " JOIN  cdn. RptZaznaczenia2 ON RPZ2_GIDNumer = TrN_TrNId and  RpZ2_GUID = '" + (Zaznaczenia ?? "").Replace("'", "''") + "'";
+                    query = query + " JOIN  cdn. RptZaznaczenia2 ON RPZ2_GIDNumer = TrN_TrNId and  RpZ2_GUID = '" + (Zaznaczenia ?? "").Replace("'", "''") + "'";
                 }
             }
-            Microsoft.Data.SqlClient.SqlDataAdapter da = new Microsoft.Data.SqlClient.SqlDataAdapter(elemQuery1, conn);
-            if (elemQuery1.Contains("@CenaId")) {
+            Microsoft.Data.SqlClient.SqlDataAdapter da = new Microsoft.Data.SqlClient.SqlDataAdapter(query, conn);
+            if (query.Contains("@CenaId")) {
                 var param = new Microsoft.Data.SqlClient.SqlParameter("@CenaId", System.Data.SqlDbType.Int);
                 param.Value = CenaId;
                 da.SelectCommand.Parameters.Add(param);
             }
-            if (TrNId != 0 && elemQuery1.Contains("@TrnId")) {
+            if (TrNId != 0 && query.Contains("@TrnId")) {
                 var param = new Microsoft.Data.SqlClient.SqlParameter("@TrnId", System.Data.SqlDbType.Int);
                 param.Value = TrNId;
                 da.SelectCommand.Parameters.Add(param);
@@ -698,8 +698,7 @@ namespace DokumentLibraryCore {
 
         public void actuailzeHeader() {
             if (this.Naglowki.Count > 0) {
-                var currRow = Naglowki[0];
-                this.currRow = currRow;
+                this.currRow = Naglowki[0];
             }
             if (this.currRow != null) {
 

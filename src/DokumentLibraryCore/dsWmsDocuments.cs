@@ -20,7 +20,7 @@ namespace DokumentLibraryCore {
 
         public void uruchomSchemat(dsSchematyImportu.ImportSchematRow schemat, bool pokażForm = false, string parms = "", int impRecordId = 0)
         {
-            if (schemat.Isc_Kierunek == 0)
+            if (schemat.Isc_Kierunek == (int)dsSchematyImportu.KierunekSchematu.Import)
             {
 
                 getFromDb(schemat, parms);
@@ -61,12 +61,12 @@ namespace DokumentLibraryCore {
         {
             Erp.PolaczRemoteSql(schema);
             string selectCmd = schema.Isc_ImpElemQuery + " where DocumentId = " + DocId;
-            var ordersDA = new Microsoft.Data.SqlClient.SqlDataAdapter(selectCmd, Erp.remoteConn);
+            var linesDA = new Microsoft.Data.SqlClient.SqlDataAdapter(selectCmd, Erp.remoteConn);
 
             this.WmsLines.Clear();
             try
             {
-                ordersDA.Fill(this.WmsLines);
+                linesDA.Fill(this.WmsLines);
             }
             catch (Exception ex)
             {
@@ -83,12 +83,12 @@ namespace DokumentLibraryCore {
         public void getFromDb(dsSchematyImportu.ImportSchematRow schemat, string parms = "")
         {
             this.schema = schemat;
-            var ordersDA = dsSchematyImportu.getNagFromDB(schemat, parms);
+            var documentsDA = dsSchematyImportu.getNagFromDB(schemat, parms);
 
             this.WmsDocuments.Clear();
             try
             {
-                ordersDA.Fill(this.WmsDocuments);
+                documentsDA.Fill(this.WmsDocuments);
             }
             catch (Exception ex)
             {

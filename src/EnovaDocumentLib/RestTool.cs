@@ -58,7 +58,6 @@ namespace EnovaDocumentLib
 			catch(Exception ex)
 			{
 				LastException = ex;
-				var wex = ex as System.Net.WebException;
 			}
 
 			if (!string.IsNullOrEmpty(responseString))
