@@ -89,9 +89,9 @@ namespace DokumentLibraryCore.Integracje
             {
                 sekrety.Add(konto.Tokeny.RefreshToken);
             }
-            var conn = PolaczenieLoguDlaTestow ?? (() => Erp.conn
+            var polaczenie = PolaczenieLoguDlaTestow ?? (() => Erp.conn
                 ?? throw new InvalidOperationException("Brak Erp.conn"));
-            var log = new IntegracjaLog(conn, system, konto.Id, ctx.Schemat.Isc_Id,
+            var log = new IntegracjaLog(polaczenie, system, konto.Id, ctx.Schemat.Isc_Id,
                 zamykaj: PolaczenieLoguDlaTestow != null, sekrety: sekrety);
             return new IntegracjaKontekst(ctx, system, konto, SchematKonfig.Polacz(konto.Parametry, schemat), log);
         }

@@ -60,8 +60,8 @@ namespace DokumentLibraryCore.Integracje.Apilo
         {
             lock (_lock)
             {
-                foreach (var cel in _klienci.Values)
-                    cel.client.Dispose();
+                foreach (var para in _klienci.Values)
+                    para.client.Dispose();
                 _klienci.Clear();
             }
         }

@@ -35,22 +35,21 @@ namespace DokumentLibraryCore.Integracje.Apilo
             z.ApiloStatusPlatnosci = o.PaymentStatus;
             z.ApiloIdZewnetrzny = (o.IdExternal ?? "").Trim();
 
-            ZamowienieZewnetrzne result = z;
-            result.Dostawa = Adres(o.AddressDelivery ?? o.AddressCustomer);
-            result.Dostawa.Email = Pierwszy(result.Dostawa.Email, o.AddressCustomer?.Email);
-            result.Dostawa.Telefon = Pierwszy(result.Dostawa.Telefon, o.AddressCustomer?.Phone);
+            z.Dostawa = Adres(o.AddressDelivery ?? o.AddressCustomer);
+            z.Dostawa.Email = Pierwszy(z.Dostawa.Email, o.AddressCustomer?.Email);
+            z.Dostawa.Telefon = Pierwszy(z.Dostawa.Telefon, o.AddressCustomer?.Phone);
             if (o.IsInvoice && o.AddressInvoice != null)
             {
-                result.Faktura = Adres(o.AddressInvoice);
-                result.Faktura.Email = Pierwszy(result.Faktura.Email, result.Dostawa.Email);
-                result.Faktura.Telefon = Pierwszy(result.Faktura.Telefon, result.Dostawa.Telefon);
+                z.Faktura = Adres(o.AddressInvoice);
+                z.Faktura.Email = Pierwszy(z.Faktura.Email, z.Dostawa.Email);
+                z.Faktura.Telefon = Pierwszy(z.Faktura.Telefon, z.Dostawa.Telefon);
             }
-            result.Nabywca = result.Faktura != null && result.Faktura.Nip != "" ? result.Faktura : result.Dostawa;
+            z.Nabywca = z.Faktura != null && z.Faktura.Nip != "" ? z.Faktura : z.Dostawa;
 
             foreach (ApiloOrderItem it in o.OrderItems ?? new List<ApiloOrderItem>())
             {
                 bool usluga = it.Type == TypPozycjiUsluga;
-                result.Pozycje.Add(new PozycjaZamowieniaZewnetrznego
+                z.Pozycje.Add(new PozycjaZamowieniaZewnetrznego
                 {
                     ZewnetrznyId = it.Id.ToString(CultureInfo.InvariantCulture),
                     Kod = usluga ? parametry.Tekst("UslugaTransport", "TRANSPORT") : (it.Sku ?? "").Trim(),
@@ -63,9 +62,9 @@ namespace DokumentLibraryCore.Integracje.Apilo
                     Usluga = usluga,
                     ZewnetrznyProduktId = it.ProductId?.ToString(CultureInfo.InvariantCulture) ?? "",
                 });
-                if (usluga) result.KosztDostawy += it.OriginalPriceWithTax * it.Quantity;
+                if (usluga) z.KosztDostawy += it.OriginalPriceWithTax * it.Quantity;
             }
-            return result;
+            return z;
         }
 
         internal static AdresZewnetrzny Adres(ApiloAddress a)

@@ -30,11 +30,11 @@ namespace DokumentLibraryCore.Integracje.Apilo
 
             var nazwa = kontekst.Parametry.Tekst("Zadanie");
             if (nazwa == "") { kontekst.Wynik("Brak parametru Zadanie= w Isc_Parm schematu. Dostępne: " +
-                string.Join(", ", new List<string>(Zadania.Keys)) + ".", 1); return 0; }
+                string.Join(", ", Zadania.Keys) + ".", 1); return 0; }
             if (!Zadania.TryGetValue(nazwa, out var zadanie))
             {
                 kontekst.Wynik("Nieznane zadanie Apilo '" + nazwa + "'. Dostępne: " +
-                    string.Join(", ", new List<string>(Zadania.Keys)) + ".", 1);
+                    string.Join(", ", Zadania.Keys) + ".", 1);
                 return 0;
             }
 

@@ -43,7 +43,7 @@ namespace DokumentLibraryCore.Integracje.Apilo
         public static int Slownikowe(IntegracjaKontekst k, ApiloClient klient)
         {
             var slow = Slowniki;
-            int konto = k.Konto.Id;
+            int kontoId = k.Konto.Id;
             int suma = 0;
             var detale = new List<string>();
             foreach (var wczytanie in new (string Typ, Func<Task<List<ApiloMapItem>>> Pob)[]
@@ -63,7 +63,7 @@ namespace DokumentLibraryCore.Integracje.Apilo
                     Nazwa = string.IsNullOrEmpty(x.Name) ? x.Key : x.Name,
                     Dane = JsonConvert.SerializeObject(x)
                 });
-                int n = slow.Zastap(konto, wczytanie.Typ, items);
+                int n = slow.Zastap(kontoId, wczytanie.Typ, items);
                 suma += n;
                 detale.Add(wczytanie.Typ.ToLowerInvariant() + " " + n);
             }
@@ -260,9 +260,9 @@ namespace DokumentLibraryCore.Integracje.Apilo
                 var plik = (BaselinkerZadania.PlikDokumentuDlaTestow ?? (id => dok.pobierzPlikDokumentu(id)))(d.ErpId);
                 if (plik == null || plik.Length == 0)
                     throw new InvalidOperationException("ERP nie zwrócił pliku dokumentu " + d.Numer + ".");
-                string rozszerzenie = new string(d.Numer.Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_').ToArray()) + ".pdf";
+                string nazwaPliku = new string(d.Numer.Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_').ToArray()) + ".pdf";
                 var odp = klient.AddOrderInvoiceAsync(d.ApiloId, d.Numer, d.Numer, d.Netto, d.Brutto, d.Waluta,
-                                                     plik, rozszerzenie).WaitResult();
+                                                     plik, nazwaPliku).WaitResult();
                 repo.ZapiszDokument(k.Konto.Id, d, odp?.Id, null, odp?.Type ?? 0, null);
                 if (statusPo > 0)
                     UstawStatus(klient, d.ApiloId, statusPo);
